@@ -1,0 +1,24 @@
+using System.Text.Json.Nodes;
+using Brilelin.Domain.Administration;
+using Brilelin.Domain.Authentication;
+using Brilelin.Domain.ExamManagement;
+using Brilelin.Domain.Security;
+
+namespace Brilelin.Application.Administration;
+
+/// <summary>
+/// Administrator operations that create, update and archive exams.
+/// </summary>
+public interface IAdminExamManagementService
+{
+    Task<AdminEndpointResult> CreateAsync(string sessionToken, JsonObject body, CancellationToken cancellationToken);
+    Task<AdminEndpointResult> UpdateAsync(
+        string sessionToken,
+        string examId,
+        JsonObject body,
+        CancellationToken cancellationToken);
+    /// <summary>
+    /// Archiving takes no body; the exam id alone identifies the target.
+    /// </summary>
+    Task<AdminEndpointResult> ArchiveAsync(string sessionToken, string examId, CancellationToken cancellationToken);
+}

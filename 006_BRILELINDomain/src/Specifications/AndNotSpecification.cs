@@ -1,0 +1,16 @@
+using System;
+using System.Linq.Expressions;
+
+namespace BRILELIN.Domain.Specifications
+{
+    /// <summary>
+    /// Composite rule that combines two specifications as "and not".
+    /// </summary>
+    public class AndNotSpecification<T> : CompositeSpecification<T>
+    {
+        public override Expression<Func<T, bool>> GetExpression()
+        {
+            return null;
+        }
+    }
+}

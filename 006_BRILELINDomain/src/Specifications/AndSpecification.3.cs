@@ -1,0 +1,18 @@
+using BRILELIN.Infrastructure.Specifications;
+using System;
+using System.Linq.Expressions;
+
+namespace BRILELIN.Domain.Specifications
+{
+    /// <summary>
+    /// Composite filter meant to join business rules with "and"; its GetExpression always returns
+    /// null.
+    /// </summary>
+    public class AndSpecification<T> : CompositeSpecification<T>
+    {
+        public override System.Linq.Expressions.Expression<Func<T, bool>> GetExpression()
+        {
+            return null;
+        }
+    }
+}

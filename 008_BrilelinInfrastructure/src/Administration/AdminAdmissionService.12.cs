@@ -1,0 +1,5 @@
+namespace Brilelin.Infrastructure.Administration;
+
+internal sealed partial class AdminAdmissionService
+{
+}

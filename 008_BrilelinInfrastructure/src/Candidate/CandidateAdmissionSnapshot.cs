@@ -1,0 +1,10 @@
+using System.Data.Common;
+using System.Text.Json.Nodes;
+using Brilelin.Application.Candidates;
+
+namespace Brilelin.Infrastructure.Candidate;
+
+/// <summary>准考证记录与学校的只读事实集合。</summary>
+internal sealed record CandidateAdmissionSnapshot(
+    IReadOnlyList<CandidateAdmissionRecord> Records,
+    IReadOnlyDictionary<string, CandidateAdmissionSchool> Schools);

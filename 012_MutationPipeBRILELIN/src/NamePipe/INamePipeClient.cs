@@ -1,0 +1,7 @@
+namespace MutationPipeBRILELIN.NamePipe
+{
+    interface INamePipeClient
+    {
+        int SendPipeMsg(string message);
+    }
+}
