@@ -15,6 +15,20 @@ namespace MutationPipeBRILELIN.Common
         /// <param name="message"></param>
         public static void WriteError(string message)
         {
+            lock (_lockSync)
+            {
+                try
+                {
+                    var path = Path.Combine(System.AppDomain.CurrentDomain.BaseDirectory, "MutationPipeError.log");
+                    using (streamWriter = new StreamWriter(path, true))
+                    {
+                        streamWriter.WriteLine(System.DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss") + " " + message);
+                    }
+                }
+                catch (IOException)
+                {
+                }
+            }
         }
     }
 }

@@ -12,7 +12,7 @@ namespace MutationPipeBRILELIN.MsgMutationBrilelin
         private readonly int SUCCESS = 0;
         private readonly int FAIL = 1;
         private readonly string _pipeName = "BrilelinNamePipe";
-        private readonly string _serverName = "localhost";
+        private readonly string _serverName = ".";
         private string Version = string.Empty;
         private readonly string Addition = "51f";
         private Func<string, string, string, int, int> _actSendSignatureMsgAsync;
