@@ -1,7 +1,5 @@
 using System.Collections.Concurrent;
 using System.Text.Json;
-using Brilelin.Application.Common;
-using Brilelin.Infrastructure.Accounting;
 
 namespace Brilelin.Infrastructure.Administration;
 

@@ -4,7 +4,6 @@ using System.Text.Json;
 using System.Text.Json.Nodes;
 using System.Text.RegularExpressions;
 using Brilelin.Application.Administration;
-using Brilelin.Domain;
 using Brilelin.Infrastructure.Authentication;
 using Brilelin.Infrastructure.Candidate;
 using Brilelin.Infrastructure.Security;
@@ -62,7 +61,7 @@ internal sealed partial class AdminAdmissionService : IAdminAdmissionService
         if (selected.Length != ids.Length) return Error(409, "所选记录中包含已处理或不属于本校的投档记录，请刷新后重试");
         var now = NowIso();
         var updated = selected.Select(item => ReviewedPlacement(item, decision, note, now)).ToArray();
-        await _repository.SaveRecordsAsync(updated, Audit(user!, decision == "accept" ? "批量接收投档考生" : "批量申请退档", $"{school.Name} · {updated.Length} 人"), cancellationToken);
+        await repository.SaveRecordsAsync(updated, Audit(user!, decision == "accept" ? "批量接收投档考生" : "批量申请退档", $"{school.Name} · {updated.Length} 人"), cancellationToken);
         return Success(new JsonObject { ["ok"] = true, ["count"] = updated.Length, ["decision"] = decision });
     }
 
@@ -80,7 +79,7 @@ internal sealed partial class AdminAdmissionService : IAdminAdmissionService
         if (decision is not ("accept" or "withdraw")) return Error(400, "请选择接收或申请退档");
         if (decision == "withdraw" && note.Length < 8) return Error(400, "申请退档必须填写至少 8 个字的特殊理由");
         var updatedPlacement = ReviewedPlacement(placement, decision, note, NowIso());
-        await _repository.SaveRecordsAsync([updatedPlacement], Audit(user!, decision == "accept" ? "接收投档考生" : "申请退档", school.Name + " · " + placement.Id), cancellationToken);
+        await repository.SaveRecordsAsync([updatedPlacement], Audit(user!, decision == "accept" ? "接收投档考生" : "申请退档", school.Name + " · " + placement.Id), cancellationToken);
         return Success(new JsonObject { ["ok"] = true, ["placement"] = RecordJson(updatedPlacement) });
     }
 
@@ -135,7 +134,7 @@ internal sealed partial class AdminAdmissionService : IAdminAdmissionService
     /// Null user or school ids are replaced with empty strings before hashing, so the code
     /// generator never receives null.
     /// </summary>
-    private string NoticeCode(CandidateAdmissionRecord placement) => _noticeCodes.AdmissionNoticeCode(placement.Id, placement.UserId ?? "", placement.SchoolId ?? "", placement.ExamId, Text(placement.Payload["categoryCode"]), Text(placement.Payload["noticeNumber"]), placement.UpdatedAt);
+    private string NoticeCode(CandidateAdmissionRecord placement) => documentCodes.AdmissionNoticeCode(placement.Id, placement.UserId ?? "", placement.SchoolId ?? "", placement.ExamId, Text(placement.Payload["categoryCode"]), Text(placement.Payload["noticeNumber"]), placement.UpdatedAt);
 
     private static Dictionary<string, JsonObject> ReportingRowMap(CandidateAdmissionRecord record)
     {

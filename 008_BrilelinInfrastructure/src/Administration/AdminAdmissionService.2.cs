@@ -2,10 +2,8 @@ using System.Security.Cryptography;
 using System.Text.Json;
 using System.Text.Json.Nodes;
 using Brilelin.Infrastructure.Authentication;
-using Brilelin.Domain.RoleCompetition;
 using Brilelin.Infrastructure.Candidate;
 using Admin = Brilelin.Application.Administration;
-using Roles = Brilelin.Application.RoleCompetition;
 
 namespace Brilelin.Infrastructure.Administration;
 
@@ -54,7 +52,7 @@ internal sealed partial class AdminAdmissionService : Admin.IAdminAdmissionServi
         // Reusing the existing id and CreatedAt makes a re-upload update the same plan, which is
         // saved as approved straight away.
         var plan = new CandidateAdmissionRecord(existing?.Id ?? Uid("plan"), "plan", exam.Id, user.Id, school.Id, "approved", payload, existing?.CreatedAt ?? now, now);
-        await apx.SaveRecordsAsync(new[] { plan }, Audit(user, "代上传招生计划", $"{school.Name} · {Text(exam.Data["name"])}"), cancellationToken);
+        await repository.SaveRecordsAsync(new[] { plan }, Audit(user, "代上传招生计划", $"{school.Name} · {Text(exam.Data["name"])}"), cancellationToken);
         // 201 signals a newly created plan and 200 an update of an existing one.
         return new Admin.AdminEndpointResult(existing is null ? 201 : 200, new JsonObject { ["ok"] = true, ["plan"] = RecordJson(plan) });
     }
@@ -64,7 +62,7 @@ internal sealed partial class AdminAdmissionService : Admin.IAdminAdmissionServi
         var resolved = await ResolveAsync(sessionToken, "只有超级管理员可以审核招生计划", cancellationToken);
         if (resolved.Error is not null) return resolved.Error;
         var user = resolved.User;
-        var snapshot = await apt.LoadAsync(cancellationToken);
+        var snapshot = await admissionRepository.LoadAsync(cancellationToken);
         var plan = snapshot.Records.FirstOrDefault(item => item.Id == planId && item.Kind == "plan");
         if (plan is null) return Error(404, "招生计划不存在");
         var status = Text(body["status"]);
@@ -78,7 +76,7 @@ internal sealed partial class AdminAdmissionService : Admin.IAdminAdmissionServi
         payload["reviewedAt"] = now;
         // The with-copy keeps the plan's id, owner, school and CreatedAt.
         plan = plan with { Status = status, UpdatedAt = now, Payload = payload };
-        await apx.SaveRecordsAsync(new[] { plan }, Audit(user, status == "approved" ? "审核通过招生计划" : "退回招生计划", plan.Id), cancellationToken);
+        await repository.SaveRecordsAsync(new[] { plan }, Audit(user, status == "approved" ? "审核通过招生计划" : "退回招生计划", plan.Id), cancellationToken);
         return Success(new JsonObject { ["ok"] = true, ["plan"] = RecordJson(plan) });
     }
 
@@ -104,7 +102,7 @@ internal sealed partial class AdminAdmissionService : Admin.IAdminAdmissionServi
             payload["progress"] = $"第 {Integer(payload["round"], 1)} 轮投档完成，{placements.Count} 人已发送招生学校审核";
             setting = setting with { Status = "school_review", UpdatedAt = NowIso(), Payload = payload };
             // The new status and all placements go in one save with a single audit entry.
-            await apx.SaveRecordsAsync([setting, .. placements], Audit(user, "执行分数优先志愿投档", $"{setting.ExamId} · {placements.Count} 人"), cancellationToken);
+            await repository.SaveRecordsAsync([setting, .. placements], Audit(user, "执行分数优先志愿投档", $"{setting.ExamId} · {placements.Count} 人"), cancellationToken);
             return Success(new JsonObject { ["ok"] = true, ["setting"] = RecordJson(setting), ["placementCount"] = placements.Count });
         }
         if (action != "finalize") return Error(404, "录取操作不存在");
@@ -164,7 +162,7 @@ internal sealed partial class AdminAdmissionService : Admin.IAdminAdmissionServi
         setting = setting with { Status = "reporting", UpdatedAt = now, Payload = settingPayload };
         // Setting, final placements, notifications, reporting lists and publication are saved
         // together under one audit entry.
-        await apx.SaveRecordsAsync([setting, .. admitted, .. notifications, .. reporting, publication],
+        await repository.SaveRecordsAsync([setting, .. admitted, .. notifications, .. reporting, publication],
             Audit(user, "签发录取通知书并公示本轮录取名单", $"{examId} · 第 {round} 轮 · {admitted.Count} 人"), cancellationToken);
         return Success(new JsonObject { ["ok"] = true, ["admittedCount"] = admitted.Count, ["reportingSchoolCount"] = reporting.Length, ["publicationId"] = publication.Id });
     }

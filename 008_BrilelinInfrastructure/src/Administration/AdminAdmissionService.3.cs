@@ -4,7 +4,6 @@ using Brilelin.Application.Administration;
 using Brilelin.Infrastructure.Authentication;
 using Brilelin.Infrastructure.Candidate;
 
-using Brilelin.Domain.Administration;
 
 namespace Brilelin.Infrastructure.Administration;
 
@@ -41,7 +40,7 @@ internal sealed partial class AdminAdmissionService : IAdminAdmissionService
             payload["rejectedAt"] = now;
             payload["rejectedBy"] = admin.DisplayName;
             record = record with { Status = "rejected", UpdatedAt = now, Payload = payload };
-            await apx.SaveRecordsAsync([record], Audit(
+            await repository.SaveRecordsAsync([record], Audit(
                 admin,
                 "退回报到与补录决定",
                 $"{record.SchoolId} · 第 {Integer(payload["round"], 1)} 轮"),
@@ -167,7 +166,7 @@ internal sealed partial class AdminAdmissionService : IAdminAdmissionService
             }
             saved.Add(setting);
         }
-        await apx.SaveRecordsAsync(
+        await repository.SaveRecordsAsync(
             saved,
             Audit(admin, supplementing ? "批准补录申请并公开报到情况" : "批准不补录决定并公开报到情况", $"{record.SchoolId} · 第 {round} 轮"),
             cancellationToken);
@@ -192,7 +191,7 @@ internal sealed partial class AdminAdmissionService : IAdminAdmissionService
             cancellationToken);
         if (resolved.Error is not null) return resolved.Error;
         var admin = resolved.User;
-        var candidateData = await apt.LoadAsync(cancellationToken);
+        var candidateData = await admissionRepository.LoadAsync(cancellationToken);
         var placement = candidateData.Records.FirstOrDefault(item =>
             item.Id == placementId && item.Kind == "placement" &&
             item.Status == "withdrawal_pending");
@@ -205,7 +204,7 @@ internal sealed partial class AdminAdmissionService : IAdminAdmissionService
             UpdatedAt = NowIso(),
             Payload = payload,
         };
-        await apx.SaveRecordsAsync([placement],
+        await repository.SaveRecordsAsync([placement],
             Audit(admin, placement.Status == "withdrawn" ? "批准退档" : "驳回退档", placement.Id),
             cancellationToken);
         return Success(new JsonObject { ["ok"] = true, ["placement"] = RecordJson(placement) });
@@ -289,7 +288,7 @@ internal sealed partial class AdminAdmissionService : IAdminAdmissionService
                 old?.CreatedAt ?? now,
                 now));
         }
-        await apx.SaveRecordsAsync(
+        await repository.SaveRecordsAsync(
             [.. qualifications, .. publications],
             Audit(admin, bulk ? "批量确认指标分配资格" : "确认指标分配资格", $"{qualifications.Count} 人 · {(eligible ? "有资格" : "无资格")}"),
             cancellationToken);
@@ -313,11 +312,11 @@ internal sealed partial class AdminAdmissionService : IAdminAdmissionService
     /// </summary>
     private async Task<AdmissionData> LoadAsync(CancellationToken cancellationToken)
     {
-        var admission = await apt.LoadAsync(cancellationToken);
-        var operational = await apu.LoadAsync(cancellationToken);
-        var accounts = await apv.LoadAsync(cancellationToken);
-        var results = await apw.LoadAsync(cancellationToken);
-        var summaries = await apw.LoadSummariesAsync(cancellationToken);
+        var admission = await admissionRepository.LoadAsync(cancellationToken);
+        var operational = await operationalLoader.LoadAsync(cancellationToken);
+        var accounts = await directoryLoader.LoadAsync(cancellationToken);
+        var results = await resultLoader.LoadAsync(cancellationToken);
+        var summaries = await resultLoader.LoadSummariesAsync(cancellationToken);
         return new AdmissionData(admission, operational, accounts, results, summaries);
     }
     private static IEnumerable<CandidateAdmissionRecord> Records(AdmissionData data, string kind, string? examId = null) =>

@@ -2,14 +2,6 @@ using System.Linq;
 using System.Text.Json;
 using System.Text.Json.Nodes;
 using Brilelin.Application.Administration;
-using Brilelin.Application.Administration.Models;
-using Brilelin.Application.Core.Models;
-using Brilelin.Domain.Abstractions;
-using Brilelin.Domain.Administration;
-using Brilelin.Domain.Core;
-using Brilelin.Domain.Candidate;
-using Brilelin.Domain.Communication;
-using Brilelin.Domain.Examination;
 using Brilelin.Infrastructure.Candidate;
 
 namespace Brilelin.Infrastructure.Administration;
@@ -118,12 +110,12 @@ internal sealed partial class AdminAdmissionService : IAdminAdmissionService
         var accepted = proposals.Values.SelectMany(item => item).OrderByDescending(item => item.TotalScore)
             .ThenBy(item => item.Candidate.Preference.UserId, StringComparer.Ordinal).ToArray();
         var now = NowIso();
-        return accepted.Select(item => new CandidateAdmissionRecord($"admission_placement_{setting.ExamId}_{item.Candidate.Preference.UserId}_{round}_{item.Category["code"]}", "placement", item.Candidate.Preference.UserId, item.Competition.SchoolId, setting.ExamId, "admitted", JsonSerializer.Deserialize<JsonObject>(JsonSerializer.Serialize(new Dictionary<string, object?>
+        return accepted.Select(item => new CandidateAdmissionRecord($"admission_placement_{setting.ExamId}_{item.Candidate.Preference.UserId}_{round}_{item.Category["code"]}", "placement", setting.ExamId, item.Candidate.Preference.UserId, item.Plan.SchoolId, "admitted", JsonSerializer.Deserialize<JsonObject>(JsonSerializer.Serialize(new Dictionary<string, object?>
         {
-            ["choiceIndex"] = item.ChoiceIndex,
-            ["feasibleChoiceIndex"] = item.ChoiceIndex,
-            ["quotaBucket"] = item.QuotaBucket,
-            ["planId"] = item.Competition.Id,
+            ["choiceIndex"] = item.PreferenceOrder,
+            ["feasibleChoiceIndex"] = item.PreferenceOrder,
+            ["quotaBucket"] = item.Bucket,
+            ["planId"] = item.Plan.Id,
             ["categoryCode"] = item.Category["code"],
             ["totalScore"] = item.TotalScore,
             ["categoryName"] = item.Category["name"],
@@ -131,7 +123,7 @@ internal sealed partial class AdminAdmissionService : IAdminAdmissionService
             ["round"] = round,
             ["setting"] = setting.Id,
             ["updatedAt"] = now
-        }))!)).ToList();
+        }))!, now, now)).ToList();
     }
 
     private static double? CandidateTotalScore(AdmissionData data, string examId, string userId)

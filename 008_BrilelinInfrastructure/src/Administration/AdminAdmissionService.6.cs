@@ -184,7 +184,7 @@ internal sealed partial class AdminAdmissionService : IAdminAdmissionService
         {
             return ResolvedAdmin.Failed(Error(401, "请先登录"));
         }
-        var userId = await authenticationStateStore.GetSessionUserIdAsync(token);
+        var userId = await authenticationState.GetSessionUserIdAsync(token);
         if (userId is null)
         {
             return ResolvedAdmin.Failed(Error(401, "请先登录"));
@@ -310,4 +310,9 @@ internal sealed partial class AdminAdmissionService : IAdminAdmissionService
         return new CandidateAdmissionRecord("", "plan", examId, null, schoolId, "",
             new JsonObject { ["categories"] = new JsonArray() }, "", "");
     }
+
+    /// <summary>
+    /// The share of the quota as a percentage with one decimal; an empty quota gives 0.
+    /// </summary>
+    private static double Rate(int count, double quota) => quota <= 0 ? 0 : Math.Round(count * 100d / quota, 1, MidpointRounding.AwayFromZero);
 }

@@ -272,7 +272,7 @@ internal sealed partial class AdminAdmissionService : IAdminAdmissionService
             },
             current?.CreatedAt ?? now,
             now);
-        await apx.SaveRecordsAsync([record], Audit(user, "保存录取通知书模板", school.Name), cancellationToken);
+        await repository.SaveRecordsAsync([record], Audit(user, "保存录取通知书模板", school.Name), cancellationToken);
         return Success(new JsonObject { ["ok"] = true, ["template"] = template, ["updatedAt"] = now });
     }
 

@@ -167,7 +167,7 @@ internal sealed partial class AdminAdmissionService
                 UpdatedAt = reportingTime,
                 Payload = nextPayload,
             };
-            await admission.SaveRecordsAsync(
+            await repository.SaveRecordsAsync(
                 [updated],
                 Audit(user, "Excel 暂存考生报到状态", $"{school.Name} · 实际更新 {changedCount} 人"),
                 cancellationToken);
@@ -260,7 +260,7 @@ internal sealed partial class AdminAdmissionService
         var examName = Text(exam.Data["name"]);
         return new AdminDocumentResult(
             StatusCode: 200,
-            Content: SystemWorkbook.Build("admitted_candidates", rows, title: $"{examName}｜{school.Name}"),
+            Content: SystemWorkbook.Build("admitted_candidates", rows, subtitle: $"{examName}｜{school.Name}"),
             ContentType: WorkbookContentType,
             FileName: $"{examName}-{school.Name}-录取考生信息.xlsx");
     }
@@ -335,7 +335,7 @@ internal sealed partial class AdminAdmissionService
             var fileName = $"志愿填报实时台账-{DateTime.UtcNow:yyyy-MM-dd}.xlsx";
             return new AdminDocumentResult(
                 200,
-                SystemWorkbook.Build("admission_preferences", rows, title: title),
+                SystemWorkbook.Build("admission_preferences", rows, subtitle: title),
                 WorkbookContentType,
                 fileName);
         }
@@ -384,7 +384,7 @@ internal sealed partial class AdminAdmissionService
         var placementFileName = $"招生录取情况台账-{DateTime.UtcNow:yyyy-MM-dd}.xlsx";
         return new AdminDocumentResult(
             200,
-            SystemWorkbook.Build("admission_placements", placementRows, title: title),
+            SystemWorkbook.Build("admission_placements", placementRows, subtitle: title),
             WorkbookContentType,
             placementFileName);
     }
@@ -396,7 +396,7 @@ internal sealed partial class AdminAdmissionService
             return ResolvedAdmin.Failed(Error(401, "请先登录"));
         }
 
-        var userId = await sessionStore.GetSessionUserIdAsync(token);
+        var userId = await authenticationState.GetSessionUserIdAsync(token);
         if (userId is null)
         {
             return ResolvedAdmin.Failed(Error(401, "请先登录"));

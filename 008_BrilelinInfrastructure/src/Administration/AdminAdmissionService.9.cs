@@ -8,7 +8,6 @@ using ClosedXML.Excel;
 using Brilelin.Application.Administration;
 using Brilelin.Application.Authentication;
 using Brilelin.Application.Public;
-using Brilelin.Domain;
 using Brilelin.Infrastructure;
 using Brilelin.Infrastructure.Candidate;
 namespace Brilelin.Infrastructure.Administration;
@@ -97,7 +96,7 @@ internal sealed partial class AdminAdmissionService : IAdminAdmissionService
         OperationalExam? exam = data.Operational.Exams.FirstOrDefault(entry => entry.Id == item.ExamId);
         // Scores are found through the candidate's registration for this exam. Without a
         // registration the list is empty rather than null.
-        JsonNode[] results = registration is null ? [] : [.. data.Results.Where(result => result.RegistrationId == registration.Id).Select(result => (JsonNode)new JsonObject { ["subjectCode"] = result.SubjectCode, ["score"] = result.Score, ["feature"] = result.Feature, ["credential"] = result.Data["credential"] })];
+        JsonNode[] results = registration is null ? [] : [.. data.Results.Where(result => result.RegistrationId == registration.Id).Select(result => (JsonNode)new JsonObject { ["subjectCode"] = result.SubjectId, ["score"] = result.Score, ["feature"] = Number(registration.Data["featureScore"]) })];
         result["examName"] = Text(exam?.Data["name"]) is { Length: > 0 } name ? name : item.ExamId;
         JsonObject candidate = new() { ["registrationNumber"] = candidateUser?.CandidateNumber ?? "", ["name"] = Text(candidateProfile?.Data["name"]), ["gender"] = Text(candidateProfile?.Data["gender"]), ["idNumberMasked"] = MaskId(Text(candidateProfile?.Data["idNumber"])) };
         // The profile's specialty is resolved four times with the same input. An absent profile
@@ -145,7 +144,7 @@ internal sealed partial class AdminAdmissionService : IAdminAdmissionService
             ["specialtyCertificate"] = Text(profile?.Data["specialtyCertificate"]),
             ["policyEligibility"] = Text(profile?.Data["policyEligibility"]),
             ["featureScore"] = Number(registration?.Data["featureScore"]),
-            ["subjectScores"] = string.Join('；', results.Select(result => $"{result.SubjectCode}:{Text(result.Data["score"])}")),
+            ["subjectScores"] = string.Join('；', results.Select(result => $"{result.SubjectId}:{AdminResultStatistics.Format(result.Score)}")),
             ["totalScore"] = Number(item.Payload["totalScore"]),
             ["admittedSchool"] = school.Name,
             ["categoryName"] = Text(item.Payload["categoryName"]),
@@ -196,7 +195,7 @@ internal sealed partial class AdminAdmissionService : IAdminAdmissionService
             result["progress"] = PlanProgress(data, item);
             return result;
         })];
-        var home = await apz.GetHomeAsync(cancellationToken);
+        var home = await publicQueries.GetHomeAsync(cancellationToken);
         JsonArray notices = home["notices"] as JsonArray ?? [];
         // Only notices that have a sourceType and are either unscoped or scoped to this school
         // qualify. The first six after filtering are kept, in their home-page order.

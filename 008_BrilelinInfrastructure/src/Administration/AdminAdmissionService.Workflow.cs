@@ -97,7 +97,7 @@ internal sealed partial class AdminAdmissionService : IAdminAdmissionService
                 ["reviewNote"] = ""
             },
             existing?.CreatedAt ?? now, now);
-        await apx.SaveRecordsAsync([plan], Audit(user, "提交招生计划", school.Name + " · " + Text(exam.Data["name"])), cancellationToken);
+        await repository.SaveRecordsAsync([plan], Audit(user, "提交招生计划", school.Name + " · " + Text(exam.Data["name"])), cancellationToken);
         // 201 marks a newly created plan and 200 an updated one.
         return new AdminEndpointResult(
             existing is null ? 201 : 200,
@@ -141,7 +141,7 @@ internal sealed partial class AdminAdmissionService : IAdminAdmissionService
             resolved.Record, "draft", map.Values, resolved.User.DisplayName, now,
             ("savedAt", JsonValue.Create(now)!),
             ("savedBy", JsonValue.Create(resolved.User.DisplayName)!));
-        await apx.SaveRecordsAsync(
+        await repository.SaveRecordsAsync(
             [record],
             Audit(resolved.User, "暂存考生报到状态", $"{resolved.School.Name} · {updates.Length} 人"),
             cancellationToken);
@@ -218,7 +218,7 @@ internal sealed partial class AdminAdmissionService : IAdminAdmissionService
             target.Record, "draft", map.Values, target.User.DisplayName, now,
             ("savedAt", JsonValue.Create(now)!),
             ("savedBy", JsonValue.Create(target.User.DisplayName)!));
-        await apx.SaveRecordsAsync(
+        await repository.SaveRecordsAsync(
             [record],
             Audit(target.User, "扫码确认并暂存考生报到", target.School.Name + " · " + (Text(target.Placement.Payload["noticeNumber"]) is { Length: > 0 } number ? number : target.Placement.Id) + " · " + ReportingCode(status)),
             cancellationToken);
@@ -251,7 +251,7 @@ internal sealed partial class AdminAdmissionService : IAdminAdmissionService
         // Only status, time and submitter change here; the row states already saved in the payload
         // are submitted as they stand, without taking new rows from the body.
         var record = resolved.Record with { Status = "submitted", UpdatedAt = now, Payload = payload };
-        await apx.SaveRecordsAsync(
+        await repository.SaveRecordsAsync(
             [record],
             Audit(resolved.User, "提交考生报到情况", $"{resolved.School.Name} · {rows.Length} 人"),
             cancellationToken);
@@ -292,7 +292,7 @@ internal sealed partial class AdminAdmissionService : IAdminAdmissionService
         // was made on, even if placements change later.
         payload["statistics"] = progress.DeepClone();
         var record = resolved.Record with { Status = "pending_approval", UpdatedAt = now, Payload = payload };
-        await apx.SaveRecordsAsync(
+        await repository.SaveRecordsAsync(
             [record],
             Audit(resolved.User, supplement ? "提交补录申请" : "提交不补录决定", $"{resolved.School.Name} · 缺额 {gap} 人"),
             cancellationToken);

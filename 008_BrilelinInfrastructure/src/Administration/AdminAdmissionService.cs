@@ -233,14 +233,14 @@ internal sealed partial class AdminAdmissionService(
             Role: "admission_school",
             ClassId: null,
             SchoolId: school.Id,
-            SchoolName: null,
+            AdminLevel: null,
             DisplayName: Clean(Text(body["displayName"]), 80) is { Length: > 0 } displayName
                 ? displayName : school.Name + "招生办",
-            ExamNo: null,
+            CandidateNumber: null,
             Active: true,
-            NeedPwdChange: false,
-            PasswordResetRequired: false,
-            EnterpriseWechat: null,
+            MustChangePassword: false,
+            TotpEnabled: false,
+            ArchivedAt: null,
             CreatedAt: now);
         await repository.CreateAccountAsync(
             account,

@@ -1,4 +1,3 @@
-using Brilelin.Application.UseCases.Administration;
 
 namespace Brilelin.Infrastructure.Administration;
 

@@ -1,10 +1,5 @@
 using System.Data.Common;
-using Brilelin.Application.Abstractions;
 using Brilelin.Application.Administration;
-using Brilelin.Application.Numbering;
-using Brilelin.Application.Workflows;
-using Brilelin.Domain.Users;
-using Brilelin.Domain.Workflows;
 using Brilelin.Infrastructure.Data;
 
 namespace Brilelin.Infrastructure.Administration;

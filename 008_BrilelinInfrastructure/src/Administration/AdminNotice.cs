@@ -1,4 +1,3 @@
-using Brilelin.Infrastructure.Persistence;
 using MySqlConnector;
 
 namespace Brilelin.Infrastructure.Administration;

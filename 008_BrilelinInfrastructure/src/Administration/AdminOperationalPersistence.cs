@@ -1,6 +1,4 @@
 using System.Data.Common;
-using Brilelin.Application.Common;
-using Brilelin.Domain;
 using Brilelin.Infrastructure.Data;
 
 namespace Brilelin.Infrastructure.Administration;

@@ -1,6 +1,5 @@
 using System.Text.Json.Nodes;
 
-using Brilelin.Domain;
 
 namespace Brilelin.Infrastructure.Administration;
 

@@ -95,7 +95,7 @@ internal sealed partial class AdminOrganizationService : IAdminOrganizationServi
             Active: !ExactlyFalse(body["active"]));
         await this.repository.SaveSchoolAsync(
             school,
-            created: true,
+            isNew: true,
             Audit(user, "创建学校", $"{name} · {code}"),
             cancellationToken);
         return Result(201, new JsonObject
@@ -180,7 +180,7 @@ internal sealed partial class AdminOrganizationService : IAdminOrganizationServi
         };
         await this.repository.SaveSchoolAsync(
             school,
-            created: false,
+            isNew: false,
             Audit(user, "维护学校", $"{name} · {code} · {(active ? "启用" : "停用")}"),
             cancellationToken);
         return Success(new JsonObject
@@ -237,7 +237,7 @@ internal sealed partial class AdminOrganizationService : IAdminOrganizationServi
             Active: !ExactlyFalse(body["active"]));
         await this.repository.SaveClassAsync(
             schoolClass,
-            created: true,
+            isNew: true,
             Audit(user, "新增本校班级", $"{grade} · {name}"),
             cancellationToken);
         return Result(201, new JsonObject
@@ -298,7 +298,7 @@ internal sealed partial class AdminOrganizationService : IAdminOrganizationServi
         };
         await this.repository.SaveClassAsync(
             schoolClass,
-            created: false,
+            isNew: false,
             Audit(user, "更新本校班级", $"{grade} · {name} · {(schoolClass.Active ? "启用" : "停用")}"),
             cancellationToken);
         return Success(new JsonObject

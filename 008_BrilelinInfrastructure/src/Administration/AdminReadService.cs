@@ -3,7 +3,6 @@ using System.Text.Json.Nodes;
 using ClosedXML.Excel;
 using Brilelin.Application.Administration;
 using Brilelin.Infrastructure.Authentication;
-using Brilelin.Infrastructure.Examinations;
 
 namespace Brilelin.Infrastructure.Administration;
 

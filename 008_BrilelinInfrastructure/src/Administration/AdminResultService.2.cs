@@ -5,12 +5,7 @@ using System.Text.Json.Nodes;
 
 namespace Brilelin.Infrastructure.Administration;
 
-internal sealed partial class AdminResultService(
-    AdminOperationalSnapshotLoader operationalLoader,
-    AdminWorkflowResultSnapshotLoader resultLoader,
-    AdminAccountBatchSnapshotLoader accountBatchLoader,
-    AdminResultRepository repository,
-    IApplicationCache cache) : IAdminResultService
+internal sealed partial class AdminResultService : IAdminResultService
 {
     /// <summary>
     /// Records feature scores for several approved registrations of one unarchived exam in a single
@@ -21,17 +16,17 @@ internal sealed partial class AdminResultService(
         JsonObject body,
         CancellationToken cancellationToken)
     {
-        var authorized = await ResolveAsync(sessionToken, writable: true, cancellationToken);
+        var authorized = await ResolveAsync(sessionToken, superOnly: true, cancellationToken);
         if (authorized.Error is not null) return authorized.Error;
         var user = authorized.User!;
 
-        var snapshot = await operationalLoader.LoadAsync(cancellationToken);
+        var snapshot = await operationalSnapshotLoader.LoadAsync(cancellationToken);
         var exam = snapshot.Exams.FirstOrDefault(item =>
             item.Id == Clean(Text(body["examId"]), 64) && item.Data["archivedAt"] is null);
-        if (exam is null) return Error(StatusCodes.Status400BadRequest, "请选择有效且未归档的考试");
+        if (exam is null) return Error(400, "请选择有效且未归档的考试");
 
         var rows = body["rows"] as JsonArray ?? [];
-        if (rows.Count == 0) return Error(StatusCodes.Status400BadRequest, "没有需要保存的特征分");
+        if (rows.Count == 0) return Error(400, "没有需要保存的特征分");
         var seen = new HashSet<string>(StringComparer.Ordinal);
         var entries = new List<FeatureScoreWrite>();
         for (var index = 0; index < rows.Count; index++)
@@ -43,12 +38,12 @@ internal sealed partial class AdminResultService(
             // only once per batch. The first bad row rejects the whole request before anything is
             // saved. The message uses index + 1 so the row number shown matches what the
             // administrator counts from one.
-            if (registration is null || !seen.Add(registration.Id)) return Error(StatusCodes.Status400BadRequest, $"第 {index + 1} 条考生记录无效或重复");
+            if (registration is null || !seen.Add(registration.Id)) return Error(400, $"第 {index + 1} 条考生记录无效或重复");
             var featureScore = Number(row["featureScore"]);
             // NaN and infinities are rejected explicitly. The range is inclusive, so both 0 and
             // 1000 are accepted.
             if (!double.IsFinite(featureScore) || featureScore is < 0 or > 1000)
-                return Error(StatusCodes.Status400BadRequest, $"第 {index + 1} 条特征分必须在 0—1000 之间");
+                return Error(400, $"第 {index + 1} 条特征分必须在 0—1000 之间");
             // Scores are stored to two decimals, with halves rounded away from zero, so 87.125
             // becomes 87.13. The audit text is formatted from this rounded value, so it matches
             // what is stored.
@@ -78,21 +73,21 @@ internal sealed partial class AdminResultService(
         JsonObject body,
         CancellationToken cancellationToken)
     {
-        var authorized = await ResolveAsync(sessionToken, writable: true, cancellationToken);
+        var authorized = await ResolveAsync(sessionToken, superOnly: true, cancellationToken);
         if (authorized.Error is not null) return authorized.Error;
         var user = authorized.User!;
 
-        var snapshot = await operationalLoader.LoadAsync(cancellationToken);
+        var snapshot = await operationalSnapshotLoader.LoadAsync(cancellationToken);
         var registration = snapshot.Registrations.FirstOrDefault(item =>
             item.Id == registrationId && item.Status == "approved");
-        if (registration is null) return Error(StatusCodes.Status404NotFound, "已通过的报名记录不存在");
+        if (registration is null) return Error(404, "已通过的报名记录不存在");
         var exam = snapshot.Exams.FirstOrDefault(item => item.Id == registration.ExamId);
         // Only an exam that is found and carries archivedAt blocks the write. Archived exams keep
         // their feature scores fixed.
-        if (exam?.Data["archivedAt"] is not null) return Error(StatusCodes.Status409Conflict, "该考试已归档，特征分已永久锁定");
+        if (exam?.Data["archivedAt"] is not null) return Error(409, "该考试已归档，特征分已永久锁定");
         var featureScore = Number(body["featureScore"]);
         if (!double.IsFinite(featureScore) || featureScore is < 0 or > 1000)
-            return Error(StatusCodes.Status400BadRequest, "特征分必须在 0—1000 之间");
+            return Error(400, "特征分必须在 0—1000 之间");
         featureScore = Math.Round(featureScore, 2, MidpointRounding.AwayFromZero);
         var profile = snapshot.Profiles.FirstOrDefault(item => item.UserId == registration.UserId);
         await repository.SaveFeatureScoresAsync(
@@ -111,7 +106,7 @@ internal sealed partial class AdminResultService(
 
     public async Task<AdminEndpointResult> RefreshCacheAsync(string? sessionToken, CancellationToken cancellationToken)
     {
-        var authorized = await ResolveAsync(sessionToken, writable: true, cancellationToken);
+        var authorized = await ResolveAsync(sessionToken, superOnly: true, cancellationToken);
         if (authorized.Error is not null) return authorized.Error;
         // The call returns false when Redis is not connected or the delete fails. Queries then
         // keep reading the database, so this is reported to the caller rather than raised as an
@@ -138,14 +133,14 @@ internal sealed partial class AdminResultService(
         IReadOnlySet<string> selectedIds,
         CancellationToken cancellationToken)
     {
-        var authorized = await ResolveAsync(sessionToken, writable: false, cancellationToken);
+        var authorized = await ResolveAsync(sessionToken, superOnly: false, cancellationToken);
         if (authorized.Error is not null) return DocumentError(authorized.Error);
-        var operational = await operationalLoader.LoadAsync(cancellationToken);
-        var directory = await accountBatchLoader.LoadAsync(cancellationToken);
+        var operational = await operationalSnapshotLoader.LoadAsync(cancellationToken);
+        var directory = await directorySnapshotLoader.LoadAsync(cancellationToken);
         // An empty examId loads results for all exams rather than a single one.
         var results = examId.Length > 0
-            ? await resultLoader.LoadForExamAsync(examId, cancellationToken)
-            : await resultLoader.LoadAsync(cancellationToken);
+            ? await resultSnapshotLoader.LoadForExamAsync(examId, cancellationToken)
+            : await resultSnapshotLoader.LoadAsync(cancellationToken);
         var rows = new List<AdminResultExportRow>();
         foreach (var registration in operational.Registrations.Where(item => item.Status == "approved"))
         {
@@ -186,7 +181,7 @@ internal sealed partial class AdminResultService(
             }
         }
         var bytes = AdminResultExporter.Build(rows);
-        return new AdminDocumentResult(StatusCodes.Status200OK, bytes, "application/vnd.openxmlformats-officedocument.spreadsheetml.sheet", "考试成绩台账.xlsx");
+        return new AdminDocumentResult(200, bytes, "application/vnd.openxmlformats-officedocument.spreadsheetml.sheet", "考试成绩台账.xlsx");
     }
 
     /// <summary>
@@ -268,6 +263,27 @@ internal sealed partial class AdminResultService(
         response["specialtyCategory"] = specialtyCategory;
         response["specialtyType"] = specialtyType;
         response["specialtyLabel"] = SpecialtyLabel(specialtyCategory, specialtyType);
+        return response;
+    }
+
+    /// <summary>
+    /// One roster row: the registration with its candidate details, the chosen subject and the
+    /// stored result for it (null when none is recorded yet).
+    /// </summary>
+    private static JsonNode RosterItem(
+        AdminOperationalSnapshot operational,
+        ResultLookups lookups,
+        OperationalExam exam,
+        string subjectId,
+        AdminWorkflowResult? result,
+        OperationalRegistration registration,
+        bool featureMode)
+    {
+        var response = RegistrationJson(lookups, registration);
+        response["registrationId"] = registration.Id;
+        response["subjectId"] = featureMode ? "" : subjectId;
+        response["featureScore"] = registration.Data["featureScore"]?.DeepClone();
+        response["result"] = result is null || featureMode ? null : ResultJson(lookups, exam, result);
         return response;
     }
 }

@@ -2,7 +2,6 @@ using System.Buffers;
 using System.Globalization;
 using System.Text.Json.Nodes;
 using Brilelin.Application.Administration;
-using Brilelin.Application.Common;
 using Brilelin.Infrastructure.Authentication;
 using Brilelin.Infrastructure.Caching;
 
@@ -22,13 +21,13 @@ internal sealed partial class AdminResultService : IAdminResultService
             return ResolvedAdmin.Failed(Error(401, "请先登录"));
         }
 
-        var userId = await bio.GetSessionUserIdAsync(token);
+        var userId = await authenticationState.GetSessionUserIdAsync(token);
         if (userId is null)
         {
             return ResolvedAdmin.Failed(Error(401, "请先登录"));
         }
 
-        var user = await bip.FindUserByIdAsync(userId, cancellationToken);
+        var user = await authenticationRepository.FindUserByIdAsync(userId, cancellationToken);
         if (user is null || !user.Active || user.ArchivedAt is not null)
         {
             return ResolvedAdmin.Failed(Error(401, "请先登录"));
@@ -196,8 +195,8 @@ internal sealed partial class AdminResultService : IAdminResultService
     private JsonObject CacheStatus() =>
         new()
         {
-            ["enabled"] = biu.Enabled,
-            ["status"] = biu.Status
+            ["enabled"] = cache.Enabled,
+            ["status"] = cache.Status
         };
 
     private static AdminWorkflowResult ApplyMetric(

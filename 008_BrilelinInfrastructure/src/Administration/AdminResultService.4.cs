@@ -66,12 +66,4 @@ internal sealed partial class AdminResultService : IAdminResultService
                 directory.Classes.ToDictionary(item => item.Id, StringComparer.Ordinal));
         }
     }
-    private sealed partial record ResolvedAdmin
-    {
-        public ResolvedAdmin(AuthenticationUser User, AdminEndpointResult Error)
-        {
-            this.User = User;
-            this.Error = Error;
-        }
-    }
 }

@@ -12,8 +12,8 @@ internal sealed partial class AdminResultService : IAdminResultService
         if (resolved.Error is not null)
             return resolved.Error;
 
-        AdminOperationalSnapshot operational = await operationalRepository.LoadAsync(cancellationToken);
-        List<AdminWorkflowResult> allResults = (await workflowRepository.LoadAsync(cancellationToken)).ToList();
+        AdminOperationalSnapshot operational = await operationalSnapshotLoader.LoadAsync(cancellationToken);
+        List<AdminWorkflowResult> allResults = (await resultSnapshotLoader.LoadAsync(cancellationToken)).ToList();
         JsonArray rows = body["rows"] as JsonArray ?? [];
         List<PreparedImport> prepared = [];
         HashSet<string> identities = new(StringComparer.Ordinal);
@@ -87,17 +87,16 @@ internal sealed partial class AdminResultService : IAdminResultService
         AdminResultCalculation[] calculations = prepared
             .Select(item => item.Exam)
             .DistinctBy(item => item.Id)
-            .Select(exam => AdminResultStatistics.ForExam(exam, allResults, operational.Registrations, operational.Exams, operational.Users))
+            .Select(exam => AdminResultStatistics.Calculate(exam, operational.Registrations, allResults, NowIso()))
             .ToArray();
         Dictionary<string, AdminResultMetric> metricByResultId = calculations
             .SelectMany(item => item.Metrics)
             .ToDictionary(item => item.ResultId, StringComparer.Ordinal);
-        // Subjects with no order sort last, at 9999.
-        ResultWrite[] writes = prepared.Select(item => new ResultWrite(item.Result, metricByResultId[item.Result.Id], item.Existing is null, item.CandidateNumber, item.Registration.SessionSequence, item.Subject["order"]?.GetValue<double?>() ?? 9999)).ToArray();
-        await resultRepository.SaveManyAsync(writes, calculations, cancellationToken);
+        ResultWrite[] writes = prepared.Select(item => new ResultWrite(ApplyMetric(item.Result, metricByResultId[item.Result.Id]), item.Existing is null, Audit(resolved.User!, "导入成绩", $"{item.CandidateNumber} · {Text(item.Subject["name"])} · {AdminResultStatistics.Format(item.Result.Score)}"))).ToArray();
+        await repository.SaveManyAsync(writes, calculations, cancellationToken);
 
         // The cache is cleared only after the save completes, so readers do not reload stale rows.
-        await cacheInvalidation.InvalidateAsync("results");
+        await cache.InvalidateAsync("results");
         int created = prepared.Count(item => item.Existing is null);
         return Success(new JsonObject
         {

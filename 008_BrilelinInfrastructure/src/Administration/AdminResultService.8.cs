@@ -6,7 +6,7 @@ namespace Brilelin.Infrastructure.Administration;
 
 internal sealed partial class AdminResultService : IAdminResultService
 {
-    public async Task<AdminEndpointResult> ResolveResultAsync(string sessionToken, string resultId, JsonObject body,
+    public async Task<AdminEndpointResult> ReviewAppealAsync(string sessionToken, string resultId, JsonObject body,
         CancellationToken cancellationToken)
     {
         ResolvedAdmin admin = await ResolveAsync(sessionToken, false, cancellationToken);
@@ -15,18 +15,18 @@ internal sealed partial class AdminResultService : IAdminResultService
         string status = Text(body["status"]);
         if (status != "approved" && status != "rejected")
             return Error(400, "复议处理状态无效");
-        AdminOperationalSnapshot current = await repository.LoadAsync(cancellationToken);
-        AdminAccountBatchSnapshot accountBatch = await accounts.LoadAsync(cancellationToken);
-        List<AdminWorkflowResult> snapshot = (await results.LoadAsync(cancellationToken)).ToList();
+        AdminOperationalSnapshot current = await operationalSnapshotLoader.LoadAsync(cancellationToken);
+        AdminAccountBatchSnapshot accountBatch = await directorySnapshotLoader.LoadAsync(cancellationToken);
+        List<AdminWorkflowResult> snapshot = (await resultSnapshotLoader.LoadAsync(cancellationToken)).ToList();
         AdminWorkflowResult result = snapshot.FirstOrDefault(item => item.Id == resultId);
         OperationalRegistration registration = current.Registrations.FirstOrDefault(item => item.Id == result?.RegistrationId);
-        OperationalProfile profile = current.Profiles.FirstOrDefault(item => item.Id == registration?.ProfileId);
+        OperationalProfile profile = current.Profiles.FirstOrDefault(item => item.UserId == registration?.UserId);
         if (result == null || registration == null || profile == null) return Error(404, "待处理的成绩复议不存在");
         if (!InScope(admin.User, profile)) return Error(403, "该成绩复议不在你的数据范围内");
 
-        AccountWorkflowInstance instance = accountBatch.Instances.FirstOrDefault(item => item.ResultId == resultId);
+        AccountWorkflowInstance instance = accountBatch.Instances.FirstOrDefault(item => item.BusinessType == "score_appeal" && item.BusinessId == resultId);
         AccountWorkflow workflow = accountBatch.Workflows.FirstOrDefault(item => item.Id == instance?.WorkflowId);
-        AccountWorkflowStep step = workflow?.Steps.FirstOrDefault(item => item.Id == instance.CurrentStep);
+        AccountWorkflowStep step = workflow?.Steps.FirstOrDefault(item => item.Position == instance.CurrentStep);
         // A result without a matching instance, workflow or current step cannot be advanced, so
         // this is a conflict rather than a missing record.
         if (instance == null || workflow == null || step == null) return Error(409, "成绩复议流程状态异常");
@@ -65,9 +65,8 @@ internal sealed partial class AdminResultService : IAdminResultService
         else if (!finalStep)
         {
             action = "approve";
-            // The next step is found by sort order one past the current step number, so step
-            // numbers and sort orders are assumed to line up.
-            AccountWorkflowStep nextStep = workflow.Steps.FirstOrDefault(item => item.SortOrder == instance.CurrentStep + 1);
+            // The next step is the one whose position is one past the current step number.
+            AccountWorkflowStep nextStep = workflow.Steps.FirstOrDefault(item => item.Position == instance.CurrentStep + 1);
             AdminUser pick = nextStep == null ? null : SelectAssignee(accountBatch, nextStep.AdminLevel, profile);
             // If no step follows or nobody at its level fits the profile, the appeal stays where
             // it is instead of moving unassigned.
@@ -134,7 +133,7 @@ internal sealed partial class AdminResultService : IAdminResultService
             ? $" · {AdminResultStatistics.Format(reviewedScore)} 分" : "");
         // Instance, action, score, statistics and audit are passed together; updated and metric
         // stay null unless this is the final approval.
-        await resultRepository.ReviewAppealAsync(nextInstance, audit, updated, metric, Audit(admin.User, auditAction, detail), cancellationToken);
+        await repository.ReviewAppealAsync(nextInstance, audit, updated, metric, Audit(admin.User, auditAction, detail), cancellationToken);
         // Only a final approval changes a score, so the results cache is refreshed only then.
         if (updated != null) await cache.InvalidateAsync("results");
         // Non-final outcomes return the stored result unchanged, with whatever statistics it
@@ -155,13 +154,13 @@ internal sealed partial class AdminResultService : IAdminResultService
         });
     }
 
-    public async Task<AdminEndpointResult> UpsertAsync(string sessionToken, JsonObject body,
+    public async Task<AdminEndpointResult> SaveAsync(string sessionToken, JsonObject body,
         CancellationToken cancellationToken)
     {
         ResolvedAdmin admin = await ResolveAsync(sessionToken, true, cancellationToken);
         if (admin.Error != null) return admin.Error;
 
-        AdminOperationalSnapshot current = await repository.LoadAsync(cancellationToken);
+        AdminOperationalSnapshot current = await operationalSnapshotLoader.LoadAsync(cancellationToken);
         OperationalRegistration registration =
             current.Registrations.FirstOrDefault(item => item.Id == body["registrationId"]?.ToString() && item.Status == "approved");
         if (registration == null) return Error(404, "已通过的报名记录不存在");
@@ -179,7 +178,7 @@ internal sealed partial class AdminResultService : IAdminResultService
 
         // Only this exam's results are loaded, since ranks and pass statistics are computed per
         // exam.
-        List<AdminWorkflowResult> snapshot = (await results.LoadForExamAsync(exam.Id, cancellationToken)).ToList();
+        List<AdminWorkflowResult> snapshot = (await resultSnapshotLoader.LoadForExamAsync(exam.Id, cancellationToken)).ToList();
         AdminWorkflowResult existing = snapshot.FirstOrDefault(item =>
             item.RegistrationId == registration.Id && item.SubjectId == subjectId);
         bool published = JsBoolean(body["published"]);
@@ -198,8 +197,8 @@ internal sealed partial class AdminResultService : IAdminResultService
         Replace(snapshot, result);
         AdminResultCalculation metric = AdminResultStatistics.Calculate(exam, current.Registrations, snapshot, now);
         result = ApplyMetric(result, metric);
-        OperationalProfile profile = current.Profiles.FirstOrDefault(item => item.Id == registration.ProfileId);
-        await resultRepository.SaveAsync(
+        OperationalProfile profile = current.Profiles.FirstOrDefault(item => item.UserId == registration.UserId);
+        await repository.SaveAsync(
             new ResultWrite(result, existing == null, Audit(admin.User, published ? "发布成绩" : "保存成绩",
                 $"{Text(profile?.Data["name"])} · {Text(subject["name"])} · {AdminResultStatistics.Format(score)}")),
             metric, cancellationToken);

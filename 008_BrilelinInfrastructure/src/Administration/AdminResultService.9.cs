@@ -5,7 +5,7 @@ using Brilelin.Application.Administration;
 
 internal sealed partial class AdminResultService : IAdminResultService
 {
-    public async Task<AdminEndpointResult?> UpdateResultsAsync(
+    public async Task<AdminEndpointResult> SaveBulkAsync(
         string sessionToken,
         JsonObject body,
         CancellationToken cancellationToken
@@ -16,8 +16,8 @@ internal sealed partial class AdminResultService : IAdminResultService
         }
 
         var user = resolved.User;
-        var operational = await _operationalData.LoadAsync(cancellationToken);
-        var exam = operational.Exams.FirstOrDefault(item => !item.Archived && item.Id == AdminJson.Text(body["id"]));
+        var operational = await operationalSnapshotLoader.LoadAsync(cancellationToken);
+        var exam = operational.Exams.FirstOrDefault(item => item.Data["archivedAt"] is null && item.Id == AdminJson.Text(body["id"]));
         var subject = exam?.Subjects.FirstOrDefault(item => item["id"]?.GetValue<string>() == AdminJson.Text(body["subject"]));
         if (exam is null || subject is null) {
             return Error(400, "请选择有效且未归档的考试科目");
@@ -29,7 +29,7 @@ internal sealed partial class AdminResultService : IAdminResultService
         }
 
         var published = AdminResultService.JsBoolean(body["published"]);
-        var existingResults = await _operationalResultRepository.LoadForExamAsync(exam.Id, cancellationToken, null);
+        var existingResults = await resultSnapshotLoader.LoadForExamAsync(exam.Id, cancellationToken);
         var existing = existingResults.ToList();
         var prepared = new List<PreparedResult>();
         var seenRegistrationIds = new HashSet<string>(StringComparer.Ordinal);
@@ -71,9 +71,9 @@ internal sealed partial class AdminResultService : IAdminResultService
         }
 
         var calculation = AdminResultStatistics.Calculate(exam, operational.Registrations, existing, NowIso());
-        var writes = prepared.Select(item => item.New).ToArray();
-        await _resultWriteRepository.SaveManyAsync(writes, [calculation], cancellationToken);
-        await _cacheInvalidation.InvalidateAsync("results");
+        var writes = prepared.Select(item => new ResultWrite(ApplyMetric(item.Result, calculation), item.Existing is null, Audit(user!, published ? "批量发布成绩" : "批量保存成绩", $"{Text(exam.Data["name"])} · {Text(subject["name"])} · {AdminResultStatistics.Format(item.Result.Score)}"))).ToArray();
+        await repository.SaveManyAsync(writes, [calculation], cancellationToken);
+        await cache.InvalidateAsync("results");
 
         // invalid is always 0 because any invalid row returns an error earlier.
         return Success(new JsonObject(default(JsonNodeOptions?)) {

@@ -212,9 +212,9 @@ internal sealed partial class AdminResultService(
             {
                 ["total"] = allCandidates.Length,
                 ["recorded"] = allCandidates.Count(item => featureMode ? Number(item.Data["featureScore"]) != 0 : resultByRegistration.ContainsKey(item.Id)),
-                ["published"] = allCandidates.Count(item => featureMode ? bool.TryParse(item.Data["featureScoreVisibility"], out var visible) && visible : resultByRegistration.GetValueOrDefault(item.Id)?.Published == true),
+                ["published"] = allCandidates.Count(item => featureMode ? bool.TryParse(Text(item.Data["featureScoreVisibility"]), out var visible) && visible : resultByRegistration.GetValueOrDefault(item.Id)?.Published == true),
                 ["modified"] = allCandidates.Count(item => Number(item.Data["featureScore"]) != 0),
-                ["specialty"] = allCandidates.Count(item => !string.IsNullOrWhiteSpace(item.Data["featureScoreSource"]))
+                ["specialty"] = allCandidates.Count(item => !string.IsNullOrWhiteSpace(Text(item.Data["featureScoreSource"])))
             }
         });
     }

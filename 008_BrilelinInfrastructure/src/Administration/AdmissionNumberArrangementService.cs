@@ -1,5 +1,4 @@
 using Brilelin.Application;
-using Brilelin.Domain;
 
 namespace Brilelin.Infrastructure.Administration;
 

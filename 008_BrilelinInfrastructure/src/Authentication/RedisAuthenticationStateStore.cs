@@ -1,4 +1,3 @@
-using Brilelin.Application.Interfaces;
 using StackExchange.Redis;
 
 namespace Brilelin.Infrastructure.Authentication;

@@ -1,6 +1,5 @@
 using System.Data.Common;
 using System.Text.Json.Nodes;
-using Brilelin.Application.Candidates;
 
 namespace Brilelin.Infrastructure.Candidate;
 

@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using Brilelin.Application;
-using Brilelin.Domain;
 using MySqlConnector;
 
 namespace Brilelin.Infrastructure.Candidate;

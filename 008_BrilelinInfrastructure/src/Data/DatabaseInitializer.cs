@@ -1,7 +1,6 @@
 using System.Globalization;
 using System.Reflection;
 using System.Text.Json;
-using Brilelin.Application.Models;
 using Brilelin.Infrastructure.Authentication;
 
 namespace Brilelin.Infrastructure.Data;

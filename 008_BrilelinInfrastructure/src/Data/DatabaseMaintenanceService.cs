@@ -33,7 +33,7 @@ public sealed partial class DatabaseMaintenanceService
         ValidateTarget();
         // Initialize and dry runs need no confirmation; every other real run must name the target
         // exactly.
-        if (mode is not DatabaseMaintenanceMode.Initialize && !dryRun)
+        if (mode is not DatabaseMaintenanceMode.Init && !dryRun)
             RequireConfirmedTarget(confirmedTarget);
 
         if (dryRun)
@@ -53,7 +53,7 @@ public sealed partial class DatabaseMaintenanceService
                     : null);
         }
 
-        if (mode == DatabaseMaintenanceMode.Initialize)
+        if (mode == DatabaseMaintenanceMode.Init)
         {
             await CreateInitializer(_options).InitializeAsync(cancellationToken);
             return new DatabaseMaintenanceResult(mode, _options.TargetDescription, false, null, null);

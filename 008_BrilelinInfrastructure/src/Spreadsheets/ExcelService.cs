@@ -14,4 +14,4 @@ internal sealed record WorkbookColumn(
 internal sealed record WorkbookSpec(
     string Title,
     string Sheet,
-    WorkbookColumn[] Columns);
+    params WorkbookColumn[] Columns);

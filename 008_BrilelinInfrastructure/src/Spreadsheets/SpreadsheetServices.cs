@@ -1,7 +1,6 @@
 using System.Globalization;
 using System.Text.Json.Nodes;
 using ClosedXML.Excel;
-using Brilelin.Infrastructure.Persistence;
 namespace Brilelin.Infrastructure.Spreadsheets;
 internal sealed class WorkbookException(int statusCode, string message) : Exception(message) { public int StatusCode { get; } = statusCode; }
 internal static class SystemWorkbook

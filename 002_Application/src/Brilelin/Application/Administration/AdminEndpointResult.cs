@@ -14,4 +14,4 @@ public sealed record AdminDocumentResult(
     byte[] Content,
     string ContentType,
     string? FileName,
-    JsonObject? Error);
+    JsonObject? Error = null);

@@ -1,13 +1,6 @@
 using System.Security.Cryptography;
 using System.Text.Json.Nodes;
 using Brilelin.Application.Authentication;
-using Brilelin.Domain.Authentication;
-using Brilelin.Domain.Exams;
-using Brilelin.Domain.ExamManagement;
-using Brilelin.Domain.Organizations;
-using Brilelin.Domain.Results;
-using Brilelin.Domain.Security;
-using Brilelin.Domain.Workflows;
 
 namespace Brilelin.Application.Administration;
 

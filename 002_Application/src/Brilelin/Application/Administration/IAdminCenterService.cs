@@ -1,11 +1,5 @@
 using System.Text.Json.Nodes;
 using Brilelin.Application.Authentication;
-using Brilelin.Domain.Administration;
-using Brilelin.Domain.Authentication;
-using Brilelin.Domain.Identity;
-using Brilelin.Domain.Organizations;
-using Brilelin.Domain.Security;
-using Brilelin.Domain.Workflows;
 
 namespace Brilelin.Application.Administration;
 

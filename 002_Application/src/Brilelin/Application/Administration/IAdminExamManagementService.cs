@@ -1,8 +1,4 @@
 using System.Text.Json.Nodes;
-using Brilelin.Domain.Administration;
-using Brilelin.Domain.Authentication;
-using Brilelin.Domain.ExamManagement;
-using Brilelin.Domain.Security;
 
 namespace Brilelin.Application.Administration;
 

@@ -3,11 +3,6 @@ using System.IO.Compression;
 using System.Security.Cryptography;
 using System.Text.Json.Nodes;
 using Brilelin.Application.Authentication;
-using Brilelin.Domain.Administration;
-using Brilelin.Domain.Authentication;
-using Brilelin.Domain.ExamManagement;
-using Brilelin.Domain.Organizations;
-using Brilelin.Domain.Security;
 
 namespace Brilelin.Application.Administration;
 

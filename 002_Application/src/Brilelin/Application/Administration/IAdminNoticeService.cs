@@ -1,9 +1,4 @@
 using System.Text.Json.Nodes;
-using Brilelin.Domain.Administration;
-using Brilelin.Domain.Authentication;
-using Brilelin.Domain.Notices;
-using Brilelin.Domain.Security;
-using Brilelin.Domain.Workflows;
 
 namespace Brilelin.Application.Administration;
 

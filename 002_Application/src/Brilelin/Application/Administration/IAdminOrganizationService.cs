@@ -1,9 +1,5 @@
 using System.Text.Json.Nodes;
 using Brilelin.Application.Authentication;
-using Brilelin.Domain.Authentication;
-using Brilelin.Domain.Identity;
-using Brilelin.Domain.Organizations;
-using Brilelin.Domain.Security;
 
 namespace Brilelin.Application.Administration;
 

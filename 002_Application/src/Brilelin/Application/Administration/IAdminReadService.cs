@@ -1,9 +1,4 @@
 using System.Text.Json.Nodes;
-using Brilelin.Domain.Administration;
-using Brilelin.Domain.Authentication;
-using Brilelin.Domain.Identity;
-using Brilelin.Domain.Organizations;
-using Brilelin.Domain.Security;
 
 namespace Brilelin.Application.Administration;
 

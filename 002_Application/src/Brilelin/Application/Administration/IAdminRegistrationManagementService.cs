@@ -1,10 +1,5 @@
 using System.Security.Cryptography;
 using System.Text.Json.Nodes;
-using Brilelin.Domain.Administration;
-using Brilelin.Domain.Authentication;
-using Brilelin.Domain.Exams;
-using Brilelin.Domain.Payments;
-using Brilelin.Domain.Security;
 
 namespace Brilelin.Application.Administration;
 

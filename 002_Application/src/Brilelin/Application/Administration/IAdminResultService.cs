@@ -1,11 +1,6 @@
 using System.Security.Cryptography;
 using System.Text.Json.Nodes;
 using Brilelin.Application.Authentication;
-using Brilelin.Domain.Administration;
-using Brilelin.Domain.Authentication;
-using Brilelin.Domain.Exams;
-using Brilelin.Domain.Results;
-using Brilelin.Domain.Security;
 
 namespace Brilelin.Application.Administration;
 

@@ -1,8 +1,5 @@
 using System.Text.Json.Nodes;
 using Brilelin.Application.Authentication;
-using Brilelin.Domain.Authentication;
-using Brilelin.Domain.Security;
-using Brilelin.Domain.Workflows;
 
 namespace Brilelin.Application.Administration;
 

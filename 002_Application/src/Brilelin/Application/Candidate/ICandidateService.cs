@@ -1,10 +1,5 @@
 using System.Text.Json.Nodes;
 using Brilelin.Application.Administration;
-using Brilelin.Domain.Administration;
-using Brilelin.Domain.Authentication;
-using Brilelin.Domain.CandidateManagement;
-using Brilelin.Domain.Security;
-using Brilelin.Domain.Workflows;
 
 namespace Brilelin.Application.Candidate;
 

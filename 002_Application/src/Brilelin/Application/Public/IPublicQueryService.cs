@@ -1,10 +1,4 @@
 using System.Text.Json.Nodes;
-using Brilelin.Domain.Administration;
-using Brilelin.Domain.ExamManagement;
-using Brilelin.Domain.Notices;
-using Brilelin.Domain.Results;
-using Brilelin.Domain.Verification;
-using Brilelin.Domain.Workflows;
 
 namespace Brilelin.Application.Public;
 

@@ -1,4 +1,3 @@
-using Brilelin.Domain.Administration;
 
 namespace Brilelin.Application.Public;
 
