@@ -42,6 +42,27 @@ public class DatabaseCommandTests
     }
 
     [Fact]
+    public async Task SeedLoadsTheDemoDataOnSqlite()
+    {
+        using var folder = new TempFolder();
+        var path = folder.File("exam.sqlite");
+        Assert.Equal(0, await Run(folder, "database", "seed", "--path", path, "--confirm-target", path));
+        Assert.Equal(1200, TempFolder.Scalar(path, "SELECT COUNT(*) FROM candidate_profiles"));
+        Assert.Equal(10800, TempFolder.Scalar(path, "SELECT COUNT(*) FROM results"));
+        using var connection = new Microsoft.Data.Sqlite.SqliteConnection($"Data Source={path};Pooling=False");
+        connection.Open();
+        using var command = connection.CreateCommand();
+        command.CommandText = "SELECT password_hash FROM users WHERE username IN ('admin', '2026-HZ01-M-0001') ORDER BY username";
+        using var reader = command.ExecuteReader();
+        var passwords = new Brilelin.Infrastructure.Authentication.PasswordCompatibilityService();
+        for (var rows = 0; rows < 2; rows++)
+        {
+            Assert.True(reader.Read());
+            Assert.True(passwords.Verify("12345678", reader.GetString(0)));
+        }
+    }
+
+    [Fact]
     public async Task UsageErrorsExitWithTwo()
     {
         using var folder = new TempFolder();
@@ -54,7 +75,7 @@ public class DatabaseCommandTests
     /// test ends early, unless REQUIRE_MYSQL is set, as CI does.
     /// </summary>
     [Fact]
-    public async Task InitAndResetWorkOnMariaDb()
+    public async Task InitResetAndSeedWorkOnMariaDb()
     {
         var url = Environment.GetEnvironmentVariable("TEST_MYSQL_URL") ?? "mysql://brilelin@127.0.0.1:3306/brilelin_test";
         var uri = new Uri(url);
@@ -82,12 +103,22 @@ public class DatabaseCommandTests
                 await insert.ExecuteNonQueryAsync();
             }
             Assert.Equal(1, await Run(folder, "database", "reset", "--mysql", "--confirm-target", uri.AbsolutePath.Trim('/')));
+            Assert.Equal(1, await Run(folder, "database", "seed", "--mysql", "--confirm-target", uri.AbsolutePath.Trim('/')));
             Assert.Equal(0, await Run(folder, "database", "reset", "--mysql", "--confirm-target", uri.AbsolutePath.Trim('/'), "--force"));
             await using (var connection = new MySqlConnection(connectionString))
             {
                 await connection.OpenAsync();
                 await using var count = new MySqlCommand("SELECT (SELECT COUNT(*) FROM schools) * 100 + (SELECT COUNT(*) FROM users) * 10 + (SELECT COUNT(*) FROM admission_number_rules)", connection);
                 Assert.Equal(14L, Convert.ToInt64(await count.ExecuteScalarAsync()));
+            }
+            // Seed needs no --force over an empty database, nor over the demo data it loaded.
+            Assert.Equal(0, await Run(folder, "database", "seed", "--mysql", "--confirm-target", uri.AbsolutePath.Trim('/')));
+            Assert.Equal(0, await Run(folder, "database", "seed", "--mysql", "--confirm-target", uri.AbsolutePath.Trim('/')));
+            await using (var connection = new MySqlConnection(connectionString))
+            {
+                await connection.OpenAsync();
+                await using var count = new MySqlCommand("SELECT (SELECT COUNT(*) FROM candidate_profiles) + (SELECT COUNT(*) FROM results)", connection);
+                Assert.Equal(12000L, Convert.ToInt64(await count.ExecuteScalarAsync()));
             }
         }
         finally
