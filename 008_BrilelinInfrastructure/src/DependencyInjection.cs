@@ -110,6 +110,7 @@ public static class DependencyInjection
             services.AddScoped<IAdminExcelService, AdminExcelService>();
             // The notice formatter is a singleton and is shared by every scope.
             services.AddSingleton<NoticeContentFormatter>();
+            services.AddSingleton<IPublicSiteConfiguration>(PublicSiteConfiguration.FromEnvironment());
             services.AddScoped<IPublicQueryService, PublicQueryService>();
             return services;
         }

@@ -96,6 +96,7 @@ public class DatabaseCommandTests
         {
             Assert.Equal(0, await Run(folder, "database", "init", "--mysql"));
             Assert.Equal(0, await Run(folder, "database", "init", "--mysql"));
+            Assert.Equal(0, await Run(folder, "database", "reset", "--mysql", "--confirm-target", uri.AbsolutePath.Trim('/'), "--force"));
             await using (var connection = new MySqlConnection(connectionString))
             {
                 await connection.OpenAsync();

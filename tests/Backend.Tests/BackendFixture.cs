@@ -1,0 +1,55 @@
+using System.Text.Json.Nodes;
+using Brilelin.Application.Authentication;
+using Brilelin.Infrastructure;
+using Brilelin.Infrastructure.Administration;
+using Brilelin.Infrastructure.Authentication;
+using Brilelin.Infrastructure.Candidate;
+using Brilelin.Infrastructure.Data;
+using Brilelin.Infrastructure.Security;
+using Microsoft.Extensions.DependencyInjection;
+
+namespace Backend.Tests;
+
+/// <summary>
+/// A seeded SQLite database in a temp folder and the container AddBrilelinInfrastructure builds
+/// over it, as a host would use them: one scope per call.
+/// </summary>
+public sealed class BackendFixture : IAsyncLifetime
+{
+    private readonly TempFolder _folder = new();
+    public string DatabasePath => _folder.File("exam.sqlite");
+    public ServiceProvider Provider { get; private set; } = null!;
+
+    public async Task InitializeAsync()
+    {
+        var options = DatabaseOptions.CreateSqlite(DatabasePath);
+        await new DatabaseMaintenanceService(options).ExecuteAsync(DatabaseMaintenanceMode.Seed, DatabasePath, false, false, CancellationToken.None);
+        Provider = new ServiceCollection().AddBrilelinInfrastructure(options, DocumentVerificationOptions.FromEnvironment(false),
+            AuthenticationOptions.FromEnvironment(false), new CandidateMigrationOptions(false), new AdminMigrationOptions(false)).BuildServiceProvider();
+        await Provider.InitializeBrilelinDatabaseAsync();
+    }
+
+    public async Task DisposeAsync()
+    {
+        await Provider.DisposeAsync();
+        _folder.Dispose();
+    }
+
+    public async Task<T> Call<TService, T>(Func<TService, Task<T>> call) where TService : notnull
+    {
+        await using var scope = Provider.CreateAsyncScope();
+        return await call(scope.ServiceProvider.GetRequiredService<TService>());
+    }
+
+    /// <summary>Signs in and returns the session token from the hz_session cookie.</summary>
+    public async Task<string> LoginAsync(string username, string password = "12345678")
+    {
+        var result = await Call<IAuthenticationService, AuthenticationEndpointResult>(service => service.LoginAsync(username, password, CancellationToken.None));
+        Assert.Equal(200, result.StatusCode);
+        return result.SetCookie!.Split(';')[0]["hz_session=".Length..];
+    }
+
+    public long Scalar(string sql) => TempFolder.Scalar(DatabasePath, sql);
+
+    public static string Text(JsonNode? node) => node is JsonValue value && value.TryGetValue<string>(out var text) ? text : node?.ToJsonString() ?? "";
+}
