@@ -49,6 +49,22 @@ public sealed class BackendFixture : IAsyncLifetime
         return result.SetCookie!.Split(';')[0]["hz_session=".Length..];
     }
 
+    /// <summary>An exam whose registration and admit-card windows are open now, with two subjects.</summary>
+    public async Task<JsonObject> CreateOpenExamAsync(string adminToken, string code)
+    {
+        var now = DateTimeOffset.UtcNow;
+        string At(int days) => now.AddDays(days).ToString("yyyy-MM-dd'T'HH:mm:ss.fff'Z'");
+        var created = await Call<Brilelin.Application.Administration.IAdminExamManagementService, Brilelin.Application.Administration.AdminEndpointResult>(service => service.CreateAsync(adminToken, new JsonObject
+        {
+            ["name"] = "测试考试 " + code, ["code"] = code, ["status"] = "published", ["passPolicy"] = "none",
+            ["registrationStart"] = At(-1), ["registrationEnd"] = At(30), ["examStart"] = At(40), ["examEnd"] = At(41),
+            ["admitDownloadStart"] = At(-1), ["admitDownloadEnd"] = At(41),
+            ["subjects"] = new JsonArray(new JsonObject { ["name"] = "语文", ["fullScore"] = 120, ["fee"] = 20 }, new JsonObject { ["name"] = "数学", ["fullScore"] = 120, ["fee"] = 25 })
+        }, CancellationToken.None));
+        Assert.Equal(201, created.StatusCode);
+        return created.Body["exam"]!.AsObject();
+    }
+
     public long Scalar(string sql) => TempFolder.Scalar(DatabasePath, sql);
 
     public static string Text(JsonNode? node) => node is JsonValue value && value.TryGetValue<string>(out var text) ? text : node?.ToJsonString() ?? "";

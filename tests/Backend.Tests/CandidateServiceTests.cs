@@ -11,22 +11,6 @@ public class CandidateServiceTests(BackendFixture backend) : IClassFixture<Backe
 
     private Task<CandidateEndpointResult> Candidate(Func<ICandidateService, Task<CandidateEndpointResult>> call) => backend.Call(call);
 
-    /// <summary>An exam whose registration and admit-card windows are open now, with two subjects.</summary>
-    private async Task<JsonObject> CreateOpenExamAsync(string adminToken, string code)
-    {
-        var now = DateTimeOffset.UtcNow;
-        string At(int days) => now.AddDays(days).ToString("yyyy-MM-dd'T'HH:mm:ss.fff'Z'");
-        var created = await backend.Call<IAdminExamManagementService, AdminEndpointResult>(service => service.CreateAsync(adminToken, new JsonObject
-        {
-            ["name"] = "测试考试 " + code, ["code"] = code, ["status"] = "published", ["passPolicy"] = "none",
-            ["registrationStart"] = At(-1), ["registrationEnd"] = At(30), ["examStart"] = At(40), ["examEnd"] = At(41),
-            ["admitDownloadStart"] = At(-1), ["admitDownloadEnd"] = At(41),
-            ["subjects"] = new JsonArray(new JsonObject { ["name"] = "语文", ["fullScore"] = 120, ["fee"] = 20 }, new JsonObject { ["name"] = "数学", ["fullScore"] = 120, ["fee"] = 25 })
-        }, None));
-        Assert.True(created.StatusCode is 200 or 201, created.Body.ToJsonString());
-        return created.Body["exam"]!.AsObject();
-    }
-
     [Fact]
     public async Task WithoutAValidCandidateSessionTheCallIsRefused()
     {
@@ -102,7 +86,7 @@ public class CandidateServiceTests(BackendFixture backend) : IClassFixture<Backe
     public async Task ARegistrationGoesThroughReviewAndItsAdmitCardDownloads()
     {
         var admin = await backend.LoginAsync("admin");
-        var exam = await CreateOpenExamAsync(admin, "T-REG");
+        var exam = await backend.CreateOpenExamAsync(admin, "T-REG");
         var subjects = exam["subjects"]!.AsArray().Select(item => (JsonNode)BackendFixture.Text(item!["id"])).ToArray();
         var token = await backend.LoginAsync("2026-HZ03-M-0001");
         var body = new JsonObject { ["examId"] = BackendFixture.Text(exam["id"]), ["subjectIds"] = new JsonArray("nope") };
