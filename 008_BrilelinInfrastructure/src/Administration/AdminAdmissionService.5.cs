@@ -20,12 +20,12 @@ internal sealed partial class AdminAdmissionService : IAdminAdmissionService
             // plans.
             if (supplementarySchools.Count == 0) supplementarySchools = null;
         }
-        // Because && binds tighter than ||, a plan qualifies if it is published in a regular
+        // Because && binds tighter than ||, a plan qualifies if it is approved in a regular
         // round, or if its school received a pushed notification in a supplementary round,
         // whatever its status. ToDictionary throws if a school has two plans with the same
         // category code.
         var groups = Records(data, "plan", setting.ExamId).ToArray()
-            .Where(plan => Text(plan.Payload["status"]) == "published" && supplementarySchools is null || supplementarySchools?.Contains(plan.SchoolId ?? "") == true)
+            .Where(plan => plan.Status == "approved" && supplementarySchools is null || supplementarySchools?.Contains(plan.SchoolId ?? "") == true)
             .SelectMany(plan => PlanCategories(plan).Select(category => (Plan: plan, Category: category)))
             .ToDictionary(item => item.Plan.SchoolId + "|" + Text(item.Category["code"]), StringComparer.Ordinal);
         var placements = Records(data, "placement", setting.ExamId).ToArray();
@@ -110,7 +110,7 @@ internal sealed partial class AdminAdmissionService : IAdminAdmissionService
         var accepted = proposals.Values.SelectMany(item => item).OrderByDescending(item => item.TotalScore)
             .ThenBy(item => item.Candidate.Preference.UserId, StringComparer.Ordinal).ToArray();
         var now = NowIso();
-        return accepted.Select(item => new CandidateAdmissionRecord($"admission_placement_{setting.ExamId}_{item.Candidate.Preference.UserId}_{round}_{item.Category["code"]}", "placement", setting.ExamId, item.Candidate.Preference.UserId, item.Plan.SchoolId, "admitted", JsonSerializer.Deserialize<JsonObject>(JsonSerializer.Serialize(new Dictionary<string, object?>
+        return accepted.Select(item => new CandidateAdmissionRecord($"admission_placement_{setting.ExamId}_{item.Candidate.Preference.UserId}_{round}_{item.Category["code"]}", "placement", setting.ExamId, item.Candidate.Preference.UserId, item.Plan.SchoolId, "school_review", JsonSerializer.Deserialize<JsonObject>(JsonSerializer.Serialize(new Dictionary<string, object?>
         {
             ["choiceIndex"] = item.PreferenceOrder,
             ["feasibleChoiceIndex"] = item.PreferenceOrder,

@@ -57,7 +57,7 @@ internal sealed partial class AdminAdmissionService : IAdminAdmissionService
                         _ => "P"
                     },
                     ["note"] = Text(reportRow?["note"]),
-                    ["updatedAt"] = JsonValue.Create(reportRow?["updatedAt"])
+                    ["updatedAt"] = reportRow?["updatedAt"]?.DeepClone()
                 };
                 return result;
             })

@@ -184,7 +184,7 @@ internal sealed partial class AdminResultService(
         if (exam is null) return Error(404, "考试不存在");
         // In feature mode the subject id is not validated, since specialty-test scores are held on
         // the registration, not per subject.
-        if (!featureMode && exam.Subjects.All(item => item["sid"]?.GetValue<string>() != subjectId))
+        if (!featureMode && exam.Subjects.All(item => item["id"]?.GetValue<string>() != subjectId))
             return Error(400, "请选择有效的考试科目");
         var directory = await directorySnapshotLoader.LoadAsync(cancellationToken);
         var lookups = ResultLookups.Create(operational, directory);

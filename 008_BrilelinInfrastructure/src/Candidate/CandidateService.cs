@@ -326,7 +326,7 @@ internal sealed class CandidateService(
             return Error(403, "只有该考试审核通过的考生可以填报志愿");
         var admission = await admissionRepository.LoadAsync(cancellationToken);
         var setting = admission.Records.FirstOrDefault(item => item.Kind == "setting" && item.ExamId == examId && JsBoolean(item.Payload["enabled"]));
-        if (setting is null || setting.Status is not ("preference" or "supplementary")) return Error(409, "当前未开放志愿填报");
+        if (setting is null || setting.Status is not ("filling" or "supplementary")) return Error(409, "当前未开放志愿填报");
         var now = DateTimeOffset.UtcNow;
         if (TryDate(Text(setting.Payload["preferenceStart"]), out var start) && now < start
             || TryDate(Text(setting.Payload["preferenceEnd"]), out var end) && now > end)

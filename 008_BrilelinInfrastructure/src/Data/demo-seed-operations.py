@@ -121,7 +121,7 @@ insert("results", ["id", "registration_id", "subject_id", "score", "grade", "pub
 
 # Admission: the first-round setting, the plans of the two admission schools, 20 first-round preferences.
 record_columns = ["id", "kind", "exam_id", "user_id", "school_id", "status", "payload_json", "created_at", "updated_at"]
-records = [["admission_setting_exam_demo_2026", "setting", exam_id, None, None, "preference",
+records = [["admission_setting_exam_demo_2026", "setting", exam_id, None, None, "filling",
             json.dumps({"enabled": True, "round": 1, "preferenceStart": "2026-07-01T00:00:00.000Z", "preferenceEnd": "2030-12-31T23:59:59.000Z", "maxSubmissions": 3, "autoPublish": True}), NOW, NOW]]
 records += [[f"admission_plan_{exam_id}_{s['id']}", "plan", exam_id, None, s["id"], "approved",
              json.dumps({"categories": [{"code": "general", "name": "统招", "quota": 60}], "reviewedAt": NOW}, ensure_ascii=False), NOW, NOW] for s in schools if s["admission"]]
