@@ -307,5 +307,13 @@ namespace BRILELIN.Domain.Repositories
         {
             return DoPersistDeletedItem(aggregateRoot);
         }
+
+        /// <summary>
+        /// 判断表中是否存在记录。
+        /// </summary>
+        protected override bool DoExists()
+        {
+            return DoPersistExistItem("1=1");
+        }
     }
 }

@@ -212,7 +212,7 @@ namespace BRILELIN.Domain.Repositories
             strSqlWhere.Append(@"
 select a.id,a.nsrsbh,null as ptbm,null as zcm,substr(a.blldate,1,4)||'-'||substr(a.blldate,5,2)||'-'||substr(a.blldate,7,2)  as blldate,a.bllyear
 , null as filename,null as operatedate,null as filepath,null as fpqqlsh,a.fpdm as fpdm,a.fphm as fphm,a.kprq  as kprq
-,kpje,a.machineno,ghfmc,mainxmmc,kphjje,a.filename as byzd1,a.filepath as byzd2,a.byzd3,a.byzd4,a.byzd5,a.byzd6,a.byzd7,a.byzd8,a.byzd9,a.byzd10
+,kpje,a.machineno,ghfmc,mainxmmc,kphjje,a.filename as byzd1,a.filepath as byzd2,a.byzd3,a.byzd4,a.byzd5,a.byzd6,a.byzd7,a.byzd8,a.byzd9,a.byzd10,null as hjse,null as jym
 ,-1 as downpdfid from UT_COPYFILE a inner join ut_config b on a.nsrsbh=b.nsrsbh  where a.isfinished=0");
             strSqlWhere.Append(") a");
             strSqlWhere.Append(" where 1=1 ");
@@ -282,7 +282,7 @@ select a.id,a.nsrsbh,null as ptbm,null as zcm,substr(a.blldate,1,4)||'-'||substr
             strSqlWhere.Append(@"
 select a.id,a.nsrsbh,null as ptbm,null as zcm,substr(a.blldate,1,4)||'-'||substr(a.blldate,5,2)||'-'||substr(a.blldate,7,2)  as blldate,a.bllyear
 , null as filename,null as operatedate,null as filepath,null as fpqqlsh,a.fpdm as fpdm,a.fphm as fphm,a.kprq  as kprq
-,kpje,a.machineno,ghfmc,mainxmmc,kphjje,a.filename as byzd1,a.filepath as byzd2,a.byzd3,a.byzd4,a.byzd5,a.byzd6,a.byzd7,a.byzd8,a.byzd9,a.byzd10
+,kpje,a.machineno,ghfmc,mainxmmc,kphjje,a.filename as byzd1,a.filepath as byzd2,a.byzd3,a.byzd4,a.byzd5,a.byzd6,a.byzd7,a.byzd8,a.byzd9,a.byzd10,null as hjse,null as jym
 ,-1 as downpdfid from UT_COPYFILE a inner join ut_config b on a.nsrsbh=b.nsrsbh and (b.ptbm is not null and b.ptbm<>'') where a.isfinished=0");
             strSqlWhere.Append(") a");
             strSqlWhere.Append(" where 1=1 ");
@@ -362,7 +362,7 @@ select a.id,a.nsrsbh,null as ptbm,null as zcm,substr(a.blldate,1,4)||'-'||substr
             StringBuilder strSql = new StringBuilder();
             strSql.Append("select a.* ,b.downpdfid from UT_DownloadPdf a left join UT_PushHistory b on a.id=b.DownPdfID");
             strSql.Append(" where " + where);
-            strSql.Append(" order by @sort");
+            strSql.Append(" order by " + sort);
             SQLiteParameter[] parameters = {
 					new SQLiteParameter("@where", DbType.String),
 					new SQLiteParameter("@sort", DbType.String)};
@@ -374,8 +374,9 @@ select a.id,a.nsrsbh,null as ptbm,null as zcm,substr(a.blldate,1,4)||'-'||substr
 
         protected IEnumerable<BRILELIN.Domain.Entities.DownloadPdfEntity> DoPersistDoGetList(string where, string sort, int pageIndex, int pageSize)
         {
-
-            return null; ;
+            string strSql = string.Format("select a.* ,b.downpdfid from UT_DownloadPdf a left join UT_PushHistory b on a.id=b.DownPdfID where {0} order by {1} LIMIT {2},{3}",
+                where, sort, pageIndex * pageSize, pageSize);
+            return DbHelper.QueryForList<DownloadPdfEntity>(strSql, null);
         }
 
         public override int PersistNewItem(BRILELIN.Domain.Entities.DownloadPdfEntity aggregateRoot)
@@ -407,6 +408,14 @@ select a.id,a.nsrsbh,null as ptbm,null as zcm,substr(a.blldate,1,4)||'-'||substr
         public override int PersistFinishPDFItem(DownloadPdfEntity aggregateRoot)
         {
             return DoPersistNewItem(aggregateRoot);
+        }
+
+        /// <summary>
+        /// 判断表中是否存在记录。
+        /// </summary>
+        protected override bool DoExists()
+        {
+            return DoPersistExistItem("1=1");
         }
     }
 }

@@ -79,17 +79,19 @@ namespace BRILELIN.Domain.Repositories
         protected int DoPersistUpdatedItem(PathConfigEntity entity)
         {
             StringBuilder strSql = new StringBuilder();
-            strSql.Append("Update UT_ConfigPath Set XMLPATH = @XMLPATH, BYZD1=@XMLPATH ");
+            strSql.Append("Update UT_ConfigPath Set XMLPATH = @XMLPATH, BYZD1=@BYZD1 ");
             strSql.Append(" where NSRSBH = @NSRSBH and ID= @ID");
 
             SQLiteParameter[] Parameters ={
                                        new SQLiteParameter("@NSRSBH", DbType.String),
                                        new SQLiteParameter("@ID", DbType.String),
-                                       new SQLiteParameter("@XMLPATH", DbType.String)
+                                       new SQLiteParameter("@XMLPATH", DbType.String),
+                                       new SQLiteParameter("@BYZD1", DbType.String)
                                    };
             Parameters[0].Value = entity.NSRSBH;
             Parameters[1].Value = entity.ID;
             Parameters[2].Value = entity.XMLPATH;
+            Parameters[3].Value = entity.BYZD1;
 
             object result = DbHelper.ExecuteNonQuery(strSql.ToString(), Parameters);
             if (Convert.ToInt32(result) == 0)
@@ -149,7 +151,7 @@ namespace BRILELIN.Domain.Repositories
         protected bool DoPersistExistItem(string where)
         {
             StringBuilder strSql = new StringBuilder();
-            strSql.Append("select count(1) from UT_Config");
+            strSql.Append("select count(1) from UT_ConfigPath");
             strSql.Append(" where " + where);
 
             SQLiteParameter[] Parameters ={                                      
@@ -169,7 +171,7 @@ namespace BRILELIN.Domain.Repositories
         protected IEnumerable<PathConfigEntity> DoPersistGet(string where)
         {
             StringBuilder strSql = new StringBuilder();
-            strSql.Append("select * from ut_config");
+            strSql.Append("select * from UT_ConfigPath");
             strSql.Append(" where " + where);
 
             SQLiteParameter[] Parameters ={                                      
@@ -202,7 +204,7 @@ namespace BRILELIN.Domain.Repositories
         protected IEnumerable<PathConfigEntity> DoPersistDoGetList(string where, string sort, int pageIndex, int pageSize)
         {
             StringBuilder strSql = new StringBuilder();
-            strSql.Append(" from (select * from ut_config) a ");
+            strSql.Append(" from (select * from UT_ConfigPath) a ");
             strSql.Append(" where " + where);
             strSql.Append(" order by " + sort);
 
@@ -238,6 +240,14 @@ namespace BRILELIN.Domain.Repositories
         public override int PersistFinishPDFItem(PathConfigEntity aggregateRoot)
         {
             return DoPersistNewItem(aggregateRoot);
+        }
+
+        /// <summary>
+        /// 判断表中是否存在记录。
+        /// </summary>
+        protected override bool DoExists()
+        {
+            return DoPersistExistItem("1=1");
         }
     }
 }

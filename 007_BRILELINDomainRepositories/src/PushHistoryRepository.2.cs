@@ -93,17 +93,25 @@ namespace BRILELIN.Domain.Repositories
 
         protected int DoPersistUpdatedItem(PushHistoryEntity entity)
         {
-            return 0;
+            SQLiteParameter[] parameters = {
+                    new SQLiteParameter("@ID", DbType.Int32) { Value = entity.ID },
+                    new SQLiteParameter("@FPTSLSH", DbType.String) { Value = entity.FPTSLSH },
+                    new SQLiteParameter("@Mail", DbType.String) { Value = entity.Mail },
+                    new SQLiteParameter("@Phone", DbType.String) { Value = entity.Phone },
+                    new SQLiteParameter("@OPERATEDATE", DbType.DateTime) { Value = entity.OPERATEDATE }
+            };
+            return DbHelper.ExecuteNonQuery("update UT_PushHistory set FPTSLSH=@FPTSLSH, Mail=@Mail, Phone=@Phone, OPERATEDATE=@OPERATEDATE where ID=@ID", parameters);
         }
 
         protected int DoPersistDeletedItem(PushHistoryEntity aggregateRoot)
         {
-            return 0;
+            SQLiteParameter[] parameters = { new SQLiteParameter("@ID", DbType.Int32) { Value = aggregateRoot.ID } };
+            return DbHelper.ExecuteNonQuery("delete from UT_PushHistory where ID=@ID", parameters);
         }
 
         protected bool DoPersistExistItem(string where)
         {
-            return false;
+            return Convert.ToInt32(DbHelper.ExecuteScalar("select count(1) from UT_PushHistory where " + where, null)) > 0;
         }
 
         protected IEnumerable<PushHistoryEntity> DoPersistGet(string where)
@@ -124,12 +132,12 @@ namespace BRILELIN.Domain.Repositories
 
         protected IEnumerable<PushHistoryEntity> DoPersistDoGetList(string where, string sort)
         {
-            return null;
+            return DbHelper.QueryForList<PushHistoryEntity>("select * from UT_PushHistory where " + where + " order by " + sort, null);
         }
 
         protected IEnumerable<PushHistoryEntity> DoPersistDoGetList(string where, string sort, int pageIndex, int pageSize)
         {
-            return null;
+            return DbHelper.QueryForList<PushHistoryEntity>(string.Format("select * from UT_PushHistory where {0} order by {1} LIMIT {2},{3}", where, sort, pageIndex * pageSize, pageSize), null);
         }
 
         /// <summary>
@@ -214,6 +222,34 @@ namespace BRILELIN.Domain.Repositories
 
             string pageSql = string.Format("SELECT distinct ph.Mail {0}", fromSql.ToString());
             return DbHelper.QueryForList<PushHistoryEntity>(pageSql.ToString(), parameters);
+        }
+
+        /// <summary>
+        /// 判断表中是否存在记录。
+        /// </summary>
+        protected override bool DoExists()
+        {
+            return DoPersistExistItem("1=1");
+        }
+
+        /// <summary>
+        /// 与不带 Type 的重载相同；Type 不改变查询结果。
+        /// </summary>
+        public List<PushHistoryEntity> GetListPushHistory(int pageSize, int pageIndex, string NSRSBH, DateTime? start, DateTime? end, int Type, out int totalCount)
+        {
+            return GetListPushHistory(pageSize, pageIndex, NSRSBH, start, end, out totalCount);
+        }
+
+        /// <summary>
+        /// 某张发票（发票代码与号码）的推送记录，最新的在前。
+        /// </summary>
+        public IEnumerable<PushHistoryEntity> GetHistoryEntity(string FPHM, string FPDM)
+        {
+            SQLiteParameter[] parameters = {
+                    new SQLiteParameter("@FPDM", DbType.String) { Value = FPDM },
+                    new SQLiteParameter("@FPHM", DbType.String) { Value = FPHM }
+            };
+            return DbHelper.QueryForList<PushHistoryEntity>("SELECT ph.*,dp.BLLDATE,dp.BLLYEAR,dp.FILENAME,dp.NSRSBH FROM UT_PushHistory ph INNER JOIN UT_DownloadPdf dp on ph.DownPdfID = dp.ID WHERE dp.FPDM = @FPDM and dp.FPHM = @FPHM ORDER BY ph.OPERATEDATE DESC", parameters);
         }
     }
 }

@@ -274,5 +274,21 @@ namespace BRILELIN.Domain.Repositories
         {
             return this.DoPersistUpdatedItem(aggregateRoot);
         }
+
+        protected override bool DoExists(string @where)
+        {
+            var parameters = new[] { new SQLiteParameter("@where", DbType.String) { Value = @where } };
+            return Convert.ToInt32(DbHelper.ExecuteScalar("select count(1) from UT_SysConfig where " + @where, parameters)) > 0;
+        }
+
+        protected override IEnumerable<SysConfigEntity> DoGetList(string @where, string sort)
+        {
+            return DbHelper.QueryForList<SysConfigEntity>("select * from UT_SysConfig where " + @where + " order by " + sort, null);
+        }
+
+        protected override IEnumerable<SysConfigEntity> DoGetList(string @where, string sort, int pageNumber, int pageSize)
+        {
+            return DbHelper.QueryForList<SysConfigEntity>(string.Format("select * from UT_SysConfig where {0} order by {1} LIMIT {2},{3}", @where, sort, pageNumber * pageSize, pageSize), null);
+        }
     }
 }

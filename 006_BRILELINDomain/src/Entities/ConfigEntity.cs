@@ -13,8 +13,7 @@ namespace BRILELIN.Domain.Entities
         private string _pTBM;
         private string _dSPTBM;
         /// <summary>
-        /// These field names differ in case from the other fields, and the properties do not mirror
-        /// them.
+        /// These field names differ in case from the other fields.
         /// </summary>
         private string _ZCM;
         private string _SQM;
@@ -33,90 +32,99 @@ namespace BRILELIN.Domain.Entities
         {
             get
             {
-                return 0;
+                return _ID;
             }
             set
             {
+                _ID = value;
             }
         }
         public string NSRSBH
         {
             get
             {
-                return null;
+                return _nSRSBH;
             }
             set
             {
+                _nSRSBH = value;
             }
         }
         public string PTBM
         {
             get
             {
-                return null;
+                return _pTBM;
             }
             set
             {
+                _pTBM = value;
             }
         }
         public string DSPTBM
         {
             get
             {
-                return null;
+                return _dSPTBM;
             }
             set
             {
+                _dSPTBM = value;
             }
         }
         public string ZCM
         {
             get
             {
-                return null;
+                return _ZCM;
             }
             set
             {
+                _ZCM = value;
             }
         }
         public string SQM
         {
             get
             {
-                return null;
+                return _SQM;
             }
             set
             {
+                _SQM = value;
             }
         }
         public string BYZD1
         {
             get
             {
-                return null;
+                return _BYZD1;
             }
             set
             {
+                _BYZD1 = value;
             }
         }
         public string XMLPATH
         {
             get
             {
-                return null;
+                return _XMLPATH;
             }
             set
             {
+                _XMLPATH = value;
             }
         }
         public string BYZD2
         {
             get
             {
-                return null;
+                return _BYZD2;
             }
             set
             {
+                _BYZD2 = value;
             }
         }
         /// <summary>

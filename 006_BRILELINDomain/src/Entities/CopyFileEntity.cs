@@ -21,29 +21,29 @@ namespace BRILELIN.Domain.Entities
         /// </summary>
         public string ISFINISHED { get; set; }
         public DateTime OPERATEDATE { get; set; }
-        public string ReserveField1 { get; set; }
-        public string ReserveField2 { get; set; }
-        public string ReserveField3 { get; set; }
-        public string ReserveField4 { get; set; }
-        public string ReserveField5 { get; set; }
-        public string ReserveField6 { get; set; }
-        public string ItemCode { get; set; }
-        public string ItemCodeAlt { get; set; }
-        public string TaxCategoryCode { get; set; }
-        public string DeclarationCode { get; set; }
-        public string InvoiceCode { get; set; }
-        public string InvoiceNumber { get; set; }
+        public string BYZD1 { get; set; }
+        public string BYZD2 { get; set; }
+        public string BYZD3 { get; set; }
+        public string BYZD4 { get; set; }
+        public string BYZD5 { get; set; }
+        public string BYZD6 { get; set; }
+        public string PTBM { get; set; }
+        public string DSPTBM { get; set; }
+        public string ZCM { get; set; }
+        public string SQM { get; set; }
+        public string FPDM { get; set; }
+        public string FPHM { get; set; }
         /// <summary>
         /// DateTime is a value type, so an unset date reads as DateTime.MinValue rather than null.
         /// </summary>
-        public DateTime BillingDate { get; set; }
-        public string BillingAmount { get; set; }
+        public DateTime KPRQ { get; set; }
+        public string KPJE { get; set; }
         public string MACHINENO { get; set; }
-        public string GoodsTaxCategoryName { get; set; }
+        public string GHFMC { get; set; }
         public string TaxpayerNoOfGoodsSeller { get; set; }
         public string TaxRateText { get; set; }
         public string MainXMMC { get; set; }
-        public double BillingTotalAmount { get; set; }
+        public double KPHJJE { get; set; }
         public string HJSE { get; set; }
         public string InvoiceTaxAmount { get; set; }
         public string CheckCode { get; set; }

@@ -17,33 +17,33 @@ namespace BRILELIN.Domain.Entities
 
         public string FILENAME { get; set; }
 
-        public string TaxpayerNumber { get; set; }
+        public string NSRSBH { get; set; }
 
         public string FILEPATH { get; set; }
 
         public DateTime OPERATEDATE { get; set; }
 
-        public string ItemCode { get; set; }
+        public string PTBM { get; set; }
 
-        public string TaxCode { get; set; }
+        public string ZCM { get; set; }
 
-        public string InvoiceRequestSerial { get; set; }
+        public string FPQQLSH { get; set; }
 
-        public string InvoiceCode { get; set; }
+        public string FPDM { get; set; }
 
-        public string InvoiceNumber { get; set; }
+        public string FPHM { get; set; }
 
         /// <summary>
-        /// IssueDate is a DateTime while BLLDATE and BLLYEAR stay strings, so code comparing them
+        /// KPRQ is a DateTime while BLLDATE and BLLYEAR stay strings, so code comparing them
         /// must convert one side.
         /// </summary>
-        public DateTime IssueDate { get; set; }
+        public DateTime KPRQ { get; set; }
 
-        public string IssueAmount { get; set; }
+        public string KPJE { get; set; }
 
         public string MACHINENO { get; set; }
 
-        public string BuyerName { get; set; }
+        public string GHFMC { get; set; }
 
         public string BuyerTaxpayerNumber { get; set; }
 
@@ -51,23 +51,23 @@ namespace BRILELIN.Domain.Entities
 
         public string MainXMMC { get; set; }
 
-        public double TotalAmount { get; set; }
+        public double KPHJJE { get; set; }
 
         public double DOWNPDFID { get; set; }
 
-        public string Reserved1 { get; set; }
+        public string BYZD1 { get; set; }
 
-        public string Reserved2 { get; set; }
+        public string BYZD2 { get; set; }
 
-        public string Reserved3 { get; set; }
+        public string BYZD3 { get; set; }
 
-        public string Reserved4 { get; set; }
+        public string BYZD4 { get; set; }
 
-        public string Reserved5 { get; set; }
+        public string BYZD5 { get; set; }
 
-        public string Reserved6 { get; set; }
+        public string BYZD6 { get; set; }
 
-        public string Reserved7 { get; set; }
+        public string BYZD7 { get; set; }
 
         public string HJSE { get; set; }
 

@@ -41,160 +41,176 @@ namespace BRILELIN.Domain.Entities
         {
             get
             {
-                return 0;
+                return _ID;
             }
             set
             {
+                _ID = value;
             }
         }
         public string BLLDATE
         {
             get
             {
-                return null;
+                return _bDATE;
             }
             set
             {
+                _bDATE = value;
             }
         }
         public string BLLYEAR
         {
             get
             {
-                return null;
+                return _bYEAR;
             }
             set
             {
+                _bYEAR = value;
             }
         }
         public string FILENAME
         {
             get
             {
-                return null;
+                return _fILENAME;
             }
             set
             {
+                _fILENAME = value;
             }
         }
         public string NSRSBH
         {
             get
             {
-                return null;
+                return _nSRSBH;
             }
             set
             {
+                _nSRSBH = value;
             }
         }
         public string FILEPATH
         {
             get
             {
-                return null;
+                return _fILEpATH;
             }
             set
             {
+                _fILEpATH = value;
             }
         }
         public DateTime OPERATEDATE
         {
             get
             {
-                return default(DateTime);
+                return _oPERATEDATE;
             }
             set
             {
+                _oPERATEDATE = value;
             }
         }
         public string PTBM
         {
             get
             {
-                return null;
+                return _pTBM;
             }
             set
             {
+                _pTBM = value;
             }
         }
         public string ZCM
         {
             get
             {
-                return null;
+                return _zCM;
             }
             set
             {
+                _zCM = value;
             }
         }
         public string StartDate
         {
             get
             {
-                return null;
+                return _sDATE;
             }
             set
             {
+                _sDATE = value;
             }
         }
         public string EndDate
         {
             get
             {
-                return null;
+                return _eDATE;
             }
             set
             {
+                _eDATE = value;
             }
         }
         public string DeliveryStatus
         {
             get
             {
-                return null;
+                return _dSTATE;
             }
             set
             {
+                _dSTATE = value;
             }
         }
         public string FPDM
         {
             get
             {
-                return null;
+                return _fpdm;
             }
             set
             {
+                _fpdm = value;
             }
         }
         public string FPHM
         {
             get
             {
-                return null;
+                return _fphm;
             }
             set
             {
+                _fphm = value;
             }
         }
         public string GMFNSRSBH
         {
             get
             {
-                return null;
+                return _gMFNSRSBH;
             }
             set
             {
+                _gMFNSRSBH = value;
             }
         }
         public string GHFMC
         {
             get
             {
-                return null;
+                return _gHFMC;
             }
             set
             {
+                _gHFMC = value;
             }
         }
         /// <summary>

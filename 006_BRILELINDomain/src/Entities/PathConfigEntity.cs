@@ -8,8 +8,8 @@ namespace BRILELIN.Domain.Entities
     public class PathConfigEntity : IAggregateRoot, IEntity
     {
         public int ID { get; set; }
-        public string TaxpayerNo { get; set; }
-        public string ReserveField1 { get; set; }
+        public string NSRSBH { get; set; }
+        public string BYZD1 { get; set; }
         public string XMLPATH { get; set; }
         public IAggregateRoot Clone()
         {

@@ -24,7 +24,7 @@ namespace BRILELIN.Domain.Entities
             set { DownPdfID_Field = value; }
         }
         string InvoiceSerialNumber_Field;
-        public string InvoiceSerialNumber
+        public string FPTSLSH
         {
             get { return InvoiceSerialNumber_Field; }
             set { InvoiceSerialNumber_Field = value; }

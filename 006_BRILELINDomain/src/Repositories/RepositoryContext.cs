@@ -28,7 +28,7 @@ namespace BRILELIN.Domain.Repositories
         {
             get
             {
-                return null;
+                return _AddedEntities ?? (_AddedEntities = new Dictionary<IAggregateRoot, object>());
             }
         }
 
@@ -36,7 +36,7 @@ namespace BRILELIN.Domain.Repositories
         {
             get
             {
-                return null;
+                return _ChangededEntities ?? (_ChangededEntities = new Dictionary<IAggregateRoot, object>());
             }
         }
 
@@ -44,7 +44,7 @@ namespace BRILELIN.Domain.Repositories
         {
             get
             {
-                return null;
+                return _RemovedEntities ?? (_RemovedEntities = new Dictionary<IAggregateRoot, object>());
             }
         }
 
@@ -54,7 +54,9 @@ namespace BRILELIN.Domain.Repositories
         /// </summary>
         protected void ClearRegistrations()
         {
-
+            AddedEntities.Clear();
+            ChangededEntities.Clear();
+            RemovedEntities.Clear();
         }
 
         /// <summary>
@@ -62,7 +64,7 @@ namespace BRILELIN.Domain.Repositories
         /// </summary>
         public virtual void RegisterNew<TAggregateRoot>(TAggregateRoot obj, IRepository<TAggregateRoot> repository) where TAggregateRoot : class, IAggregateRoot
         {
-
+            AddedEntities[obj] = repository;
         }
 
         /// <summary>
@@ -70,7 +72,7 @@ namespace BRILELIN.Domain.Repositories
         /// </summary>
         public virtual void RegisterModified<TAggregateRoot>(TAggregateRoot obj, IRepository<TAggregateRoot> repository) where TAggregateRoot : class, IAggregateRoot
         {
-
+            ChangededEntities[obj] = repository;
         }
 
         /// <summary>
@@ -78,7 +80,7 @@ namespace BRILELIN.Domain.Repositories
         /// </summary>
         public virtual void RegisterDeleted<TAggregateRoot>(TAggregateRoot obj, IRepository<TAggregateRoot> repository) where TAggregateRoot : class, IAggregateRoot
         {
-
+            RemovedEntities[obj] = repository;
         }
 
         /// <summary>

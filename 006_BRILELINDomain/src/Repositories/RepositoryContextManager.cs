@@ -1,3 +1,6 @@
+using System;
+using System.Linq;
+using System.Reflection;
 using BRILELIN.Infrastructure;
 
 namespace BRILELIN.Domain.Repositories
@@ -26,7 +29,10 @@ namespace BRILELIN.Domain.Repositories
         /// </summary>
         protected override void Dispose(bool disposing)
         {
-
+            if (disposing && _Context != null)
+            {
+                _Context.Dispose();
+            }
         }
 
         /// <summary>
@@ -37,10 +43,11 @@ namespace BRILELIN.Domain.Repositories
         {
             get
             {
-                return null;
+                return _Context;
             }
             set
             {
+                _Context = value;
             }
         }
 
@@ -50,7 +57,8 @@ namespace BRILELIN.Domain.Repositories
         public IRepository<T> GetRepository<T>() where T : class,IAggregateRoot
         {
             // Repositories are looked up by aggregate type and share this manager's context.
-            return null;
+            var repositoryType = FindRepositoryType(typeof(T));
+            return repositoryType == null ? null : (IRepository<T>)Activator.CreateInstance(repositoryType, _Context);
         }
 
         /// <summary>
@@ -58,14 +66,32 @@ namespace BRILELIN.Domain.Repositories
         /// </summary>
         public void Commit()
         {
-            
+            _Context.Commit();
         }
         /// <summary>
         /// 回滚
         /// </summary>
         public void Rollback()
         {
+            _Context.Rollback();
+        }
 
+        /// <summary>
+        /// 在已加载的程序集（以及仓储程序集 BRILELIN.Domain.Repositories）中查找实现 IRepository&lt;T&gt; 的具体类。
+        /// </summary>
+        private static Type FindRepositoryType(Type aggregateType)
+        {
+            var wanted = typeof(IRepository<>).MakeGenericType(aggregateType);
+            Func<Type> find = () => AppDomain.CurrentDomain.GetAssemblies()
+                .SelectMany(assembly => { try { return assembly.GetTypes(); } catch (ReflectionTypeLoadException e) { return e.Types.Where(t => t != null).ToArray(); } })
+                .FirstOrDefault(type => type.IsClass && !type.IsAbstract && wanted.IsAssignableFrom(type));
+            var found = find();
+            if (found == null)
+            {
+                try { Assembly.Load("BRILELIN.Domain.Repositories"); } catch (System.IO.IOException) { return null; }
+                found = find();
+            }
+            return found;
         }
 
     }

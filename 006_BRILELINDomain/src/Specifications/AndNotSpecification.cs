@@ -8,6 +8,10 @@ namespace BRILELIN.Domain.Specifications
     /// </summary>
     public class AndNotSpecification<T> : CompositeSpecification<T>
     {
+        public AndNotSpecification(ISpecification<T> left, ISpecification<T> right) : base(left, right)
+        {
+        }
+
         public override Expression<Func<T, bool>> GetExpression()
         {
             return null;

@@ -1,0 +1,9 @@
+namespace BRILELIN.Infrastructure
+{
+    /// <summary>
+    /// 实体标记接口。
+    /// </summary>
+    public interface IEntity
+    {
+    }
+}

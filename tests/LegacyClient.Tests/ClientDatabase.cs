@@ -1,0 +1,46 @@
+using System;
+using System.IO;
+using System.Xml;
+using BRILELIN.DBUtility;
+
+namespace LegacyClient.Tests
+{
+    /// <summary>
+    /// A client database in a temp folder, created from InitializeScript.xml the way the client's
+    /// InitializeScript page does: per table, each node marked IsRun="true", in its order.
+    /// </summary>
+    public sealed class ClientDatabase : IDisposable
+    {
+        public string Folder { get; } = Path.Combine(Path.GetTempPath(), "brilelin-client-" + Guid.NewGuid().ToString("N"));
+
+        public ClientDatabase()
+        {
+            Directory.CreateDirectory(Folder);
+            DbHelper.DatabasePath = Path.Combine(Folder, "DB", "BRILELIN.db3");
+            var script = new XmlDocument();
+            script.Load(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "InitializeScript.xml"));
+            foreach (XmlNode table in script.SelectSingleNode("//Tables").ChildNodes)
+            {
+                foreach (var step in new[] { "Create", "Alter", "SetupData", "UpdateSql", "Drop" })
+                {
+                    var node = table[step];
+                    if (node.Attributes["IsRun"].Value == "true")
+                    {
+                        DbHelper.ExecuteNonQuery(node.InnerText, null);
+                    }
+                }
+            }
+        }
+
+        public long Count(string sql)
+        {
+            return Convert.ToInt64(DbHelper.ExecuteScalar(sql, null));
+        }
+
+        public void Dispose()
+        {
+            DbHelper.DatabasePath = null;
+            Directory.Delete(Folder, true);
+        }
+    }
+}
