@@ -91,7 +91,7 @@ namespace BRILELIN.Client.UI
             DateTime? endTime = dtpEnd.SelectedDate.HasValue ? dtpEnd.SelectedDate.Value.AddDays(1) : (DateTime?)null;
             // GetList takes a zero-based page index, so page 1 is index 0; the total row count
             // comes back through count.
-            this.grdList.ItemsSource = pushHistoryImpl.GetList(pcPage.PageSize, index - 1, NSRSBH, dtpStart.SelectedDate, endTime, ref count);
+            this.grdList.ItemsSource = pushHistoryImpl.GetList(pcPage.PageSize, index - 1, NSRSBH, dtpStart.SelectedDate, endTime, 0, out count);
             pcPage.TotalCount = count;
         }
 

@@ -1,4 +1,3 @@
-using AutoMapper;
 using BRILELIN.Infrastructure;
 using System.Collections.Generic;
 
@@ -10,19 +9,25 @@ namespace BRILELIN.Application.Conversion
     public class DataObjectToEntity
     {
         /// <summary>
-        /// Always returns null, whatever the input; the entity argument is not read.
+        /// Copies the data object's values into the given entity (by property name) and returns it.
         /// </summary>
         public static IAggregateRoot ConvertDataObjectToEntity(object dataObj, IAggregateRoot entity)
         {
-            return null;
+            PropertyCopier.Copy(dataObj, entity);
+            return entity;
         }
 
         /// <summary>
-        /// Always returns null rather than an empty list, even for an empty input.
+        /// One new entity of the given entity's type for each data object, in order.
         /// </summary>
         public static List<IAggregateRoot> ConvertDataObjectToEntityList(List<object> dataObjList, IAggregateRoot entity)
         {
-            return null;
+            var list = new List<IAggregateRoot>();
+            foreach (var dataObj in dataObjList)
+            {
+                list.Add(ConvertDataObjectToEntity(dataObj, (IAggregateRoot)System.Activator.CreateInstance(entity.GetType())));
+            }
+            return list;
         }
     }
 }

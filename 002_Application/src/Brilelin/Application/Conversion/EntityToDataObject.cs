@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using BRILELIN.Infrastructure;
-using AutoMapper;
 using BRILELIN.Application.DataObjects;
 
 
@@ -10,19 +9,25 @@ namespace BRILELIN.Application.Conversion
     public class EntityToDataObject
     {
         /// <summary>
-        /// Returns the given dataobject unchanged; the entity is not read.
+        /// Copies the entity's values into the given data object (by property name) and returns it.
         /// </summary>
         public static Object ConvertEntityToDataObject(IAggregateRoot entity, Object dataobject)
         {
+            PropertyCopier.Copy(entity, dataobject);
             return dataobject;
         }
 
         /// <summary>
-        /// Always returns null, whatever list is passed.
+        /// One new data object of the given object's type for each entity, in order.
         /// </summary>
         public static List<Object> ConvertEntityToDataObjectList(List<IAggregateRoot> entityList, BaseDataObject dataObjList)
         {
-            return null;
+            var list = new List<Object>();
+            foreach (var entity in entityList)
+            {
+                list.Add(ConvertEntityToDataObject(entity, Activator.CreateInstance(dataObjList.GetType())));
+            }
+            return list;
         }
     }
 }

@@ -78,5 +78,24 @@ namespace BRILELIN.Application.DataObjects
         public string InvoiceCipher { get; set; }
 
         public string VerificationCode { get; set; }
+
+        // 客户端与实体使用的拼音名称，读写上方同义属性。
+        public string NSRSBH { get { return TaxpayerNumber; } set { TaxpayerNumber = value; } }
+        public string BYZD1 { get { return ReserveField1; } set { ReserveField1 = value; } }
+        public string BYZD2 { get { return ReserveField2; } set { ReserveField2 = value; } }
+        public string BYZD3 { get { return ReserveField3; } set { ReserveField3 = value; } }
+        public string BYZD4 { get { return ReserveField4; } set { ReserveField4 = value; } }
+        public string BYZD5 { get { return ReserveField5; } set { ReserveField5 = value; } }
+        public string BYZD6 { get { return ReserveField6; } set { ReserveField6 = value; } }
+        public string PTBM { get { return ItemCode; } set { ItemCode = value; } }
+        public string DSPTBM { get { return DisplayItemCode; } set { DisplayItemCode = value; } }
+        public string ZCM { get { return PrimaryCode; } set { PrimaryCode = value; } }
+        public string SQM { get { return AuthorizationCode; } set { AuthorizationCode = value; } }
+        public string FPDM { get { return InvoiceCode; } set { InvoiceCode = value; } }
+        public string FPHM { get { return InvoiceNumber; } set { InvoiceNumber = value; } }
+        public System.DateTime KPRQ { get { return IssueDate; } set { IssueDate = value; } }
+        public string KPJE { get { return IssueAmount; } set { IssueAmount = value; } }
+        public string GHFMC { get { return BuyerName; } set { BuyerName = value; } }
+        public double KPHJJE { get { return TotalAmount; } set { TotalAmount = value; } }
     }
 }

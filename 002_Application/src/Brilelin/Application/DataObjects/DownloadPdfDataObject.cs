@@ -1,5 +1,4 @@
 using System;
-using BRILELIN.Domain.ValueObjects;
 
 namespace BRILELIN.Application.DataObjects
 {

@@ -124,5 +124,12 @@ namespace BRILELIN.Application.DataObjects
             get { return _FPHM; }
             set { _FPHM = value; }
         }
+
+        // 客户端与实体使用的拼音名称，读写上方同义属性。
+        public string NSRSBH { get { return TaxpayerNo; } set { TaxpayerNo = value; } }
+        public string PTBM { get { return PtbmCode; } set { PtbmCode = value; } }
+        public string ZCM { get { return ZcmCode; } set { ZcmCode = value; } }
+        public string FPDM { get { return InvoiceCode; } set { InvoiceCode = value; } }
+        public string FPHM { get { return InvoiceNumber; } set { InvoiceNumber = value; } }
     }
 }

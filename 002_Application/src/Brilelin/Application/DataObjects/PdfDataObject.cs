@@ -1,4 +1,3 @@
-using BRILELIN.Domain.ValueObjects;
 
 namespace BRILELIN.Application.DataObjects
 {

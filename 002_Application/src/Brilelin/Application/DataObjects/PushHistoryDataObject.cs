@@ -158,10 +158,9 @@ namespace BRILELIN.Application.DataObjects
             get; 
             set;
             }
-        #endregion 
+        #endregion
+
+        // 客户端与实体使用的拼音名称，读写上方同义属性。
+        public string FPTSLSH { get { return InvoiceSerialNo; } set { InvoiceSerialNo = value; } }
     }
-
-
 }
-
-#pragma warning restore 1591

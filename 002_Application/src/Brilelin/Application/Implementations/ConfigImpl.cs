@@ -1,19 +1,17 @@
 using System.Collections.Generic;
+using System.Linq;
 using BRILELIN.Application.Services;
 using BRILELIN.Infrastructure;
 using BRILELIN.Domain.Repositories;
 using BRILELIN.Domain.Entities;
-using AppConfig = BRILELIN.Application.Configurations.AppConfiguration;
 using BRILELIN.Application.DataObjects;
 using BRILELIN.Domain;
-using BRILELIN.Infrastructure.Extensions;
-using AutoMapper;
 using BRILELIN.Application.Conversion;
 
 namespace BRILELIN.Application.Implementations
 {
     /// <summary>
-    /// The public repository fields are never assigned here and no method reads them.
+    /// Taxpayers (UT_Config) through the config repository and its unit of work.
     /// </summary>
     public class ConfigImpl : IConfigService
     {
@@ -21,56 +19,74 @@ namespace BRILELIN.Application.Implementations
         public IRepository<ConfigEntity> _repository;
 
         public ConfigImpl()
-        {  
+        {
+            _repositoryContextManager = ServiceSupport.NewContextManager();
+            _repository = _repositoryContextManager.GetRepository<ConfigEntity>();
         }
 
         /// <summary>
-        /// Always null, not an empty list, so iterating the result throws NullReferenceException.
+        /// 已注册（平台编码 PTBM 非空）的纳税人。
         /// </summary>
         public List<ConfigDataObject> GetAllListWithPtbm()
-        { 
-            return null;
+        {
+            return ServiceSupport.ToDataObjects<ConfigDataObject>(_repository.GetList("PTBM is not null and PTBM<>''", "ID"));
         }
-        /// <summary>
-        /// Always null; same null handling as GetAllListWithPtbm.
-        /// </summary>
+
         public List<ConfigDataObject> GetAllList()
-        { 
-            return null;
+        {
+            return ServiceSupport.ToDataObjects<ConfigDataObject>(_repository.GetList("1=1", "ID"));
         }
 
         /// <summary>
-        /// Always true for any taxpayer number, including null or a duplicate.
+        /// False for an empty taxpayer number or one that is already there.
         /// </summary>
         public bool Add(string NSRSBH)
         {
+            if (string.IsNullOrWhiteSpace(NSRSBH) || Exist(NSRSBH))
+            {
+                return false;
+            }
+            _repository.Add(new ConfigEntity { NSRSBH = NSRSBH });
+            _repositoryContextManager.Commit();
             return true;
         }
 
         public bool Update(ConfigDataObject configobj)
         {
+            if (configobj == null || !Exist(configobj.NSRSBH))
+            {
+                return false;
+            }
+            _repository.Update(ServiceSupport.ToEntity<ConfigEntity>(configobj));
+            _repositoryContextManager.Commit();
             return true;
         }
 
-        /// <summary>
-        /// Always true, so an add guarded by this check never runs.
-        /// </summary>
         public bool Exist(string NSRSBH)
         {
-            return true;
+            return !string.IsNullOrEmpty(NSRSBH) && _repository.Exists("NSRSBH=" + ServiceSupport.Quote(NSRSBH));
         }
 
+        /// <summary>
+        /// Deletes one taxpayer, or, given a parenthesised list such as ('A','B'), every taxpayer not in it.
+        /// </summary>
         public bool Delete(string NSRSBH)
         {
+            if (string.IsNullOrEmpty(NSRSBH))
+            {
+                return false;
+            }
+            _repository.Remove(new ConfigEntity { NSRSBH = NSRSBH });
+            _repositoryContextManager.Commit();
             return true;
         }
 
         /// <summary>
-        /// Always null, even for a known taxpayer number.
+        /// Null for an unknown taxpayer number.
         /// </summary>
         public ConfigDataObject GetConfigDataObject(string NSRSBH)
         {
-            return null;
+            return ServiceSupport.ToDataObject<ConfigDataObject>(_repository.Get("NSRSBH=" + ServiceSupport.Quote(NSRSBH)).FirstOrDefault());
         }
     }
 }

@@ -1,18 +1,16 @@
+using System.Linq;
 using BRILELIN.Application.Services;
 using BRILELIN.Infrastructure;
 using BRILELIN.Domain.Repositories;
 using BRILELIN.Domain.Entities;
-using AppConfig = BRILELIN.Application.Configurations.AppConfiguration;
 using BRILELIN.Application.DataObjects;
 using BRILELIN.Domain;
-using BRILELIN.Infrastructure.Extensions;
-using AutoMapper;
 using BRILELIN.Application.Conversion;
 
 namespace BRILELIN.Application.Implementations
 {
     /// <summary>
-    /// The public repository fields are never assigned here and no method reads them.
+    /// The one settings row (UT_SysConfig) through the settings repository and its unit of work.
     /// </summary>
     public class SysConfigImpl : ISysConfigService
     {
@@ -20,47 +18,53 @@ namespace BRILELIN.Application.Implementations
         public IRepository<SysConfigEntity> _repository;
 
         public SysConfigImpl()
-        {  
+        {
+            _repositoryContextManager = ServiceSupport.NewContextManager();
+            _repository = _repositoryContextManager.GetRepository<SysConfigEntity>();
         }
 
-        /// <summary>
-        /// Always reports success without touching the repository.
-        /// </summary>
         public bool Add(SysConfigDataObject sysconfigobj)
         {
+            _repository.Add(ServiceSupport.ToEntity<SysConfigEntity>(sysconfigobj));
+            _repositoryContextManager.Commit();
             return true;
         }
 
+        /// <summary>
+        /// Writes the given settings into the one settings row, keeping the others; false when there is no row.
+        /// </summary>
         public bool Update(SysConfigDataObject sysconfigobj)
         {
+            var current = _repository.Get("1=1").FirstOrDefault();
+            if (current == null) return false;
+            if (sysconfigobj.Config1 != null) current.Config1 = sysconfigobj.Config1;
+            if (sysconfigobj.Config2 != null) current.Config2 = sysconfigobj.Config2;
+            _repository.Update(current);
+            _repositoryContextManager.Commit();
             return true;
         }
 
-        /// <summary>
-        /// Always true, so a caller that skips Add when this is true never adds.
-        /// </summary>
         public bool Exist()
         {
-            return true;
+            return _repository.Exists();
         }
 
         /// <summary>
-        /// Always reports success, whatever object is passed, including null.
+        /// Deletes the settings row holding these Config1 and Config2 values.
         /// </summary>
         public bool Delete(SysConfigDataObject sysconfigobj)
         {
-  
+            _repository.Remove(ServiceSupport.ToEntity<SysConfigEntity>(sysconfigobj));
+            _repositoryContextManager.Commit();
             return true;
         }
 
         /// <summary>
-        /// Always null; callers must handle a null result.
+        /// The settings row; null when there is none.
         /// </summary>
         public SysConfigDataObject Get()
         {
-            return null;
+            return ServiceSupport.ToDataObject<SysConfigDataObject>(_repository.Get("1=1").FirstOrDefault());
         }
-
-
     }
 }
