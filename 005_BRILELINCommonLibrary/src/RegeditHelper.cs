@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.Linq;
 using Microsoft.Win32;
 
 namespace BRILELIN.Common.Library
@@ -10,9 +11,19 @@ namespace BRILELIN.Common.Library
     public class RegeditHelper
     {
         #region 读取文件夹地址
+        /// <summary>
+        /// Registry key of the invoicing program's report settings: one subkey per report with the
+        /// values Path (export folder), BusinessCode (taxpayer number) and KPVersion, and the value
+        /// ServicePath on the key itself.
+        /// </summary>
+        public const string ReportKey = @"Software\BRILELIN\SBConfig";
+
+        /// <summary>
+        /// The export folders registered for one taxpayer number.
+        /// </summary>
         public static List<string> Read(string path)
         {
-            return null;
+            return ReadPath().Where(item => item.BusinessCode == path && !string.IsNullOrEmpty(item.Path)).Select(item => item.Path).ToList();
         }
         /// <summary>
         /// 读取注册表默认路径
@@ -20,20 +31,35 @@ namespace BRILELIN.Common.Library
         /// <returns></returns>
         public static List<string> Read()
         {
-            return null;
+            return ReadPath().Select(item => item.BusinessCode).Where(code => !string.IsNullOrEmpty(code)).Distinct().ToList();
         }
         #endregion
         #region 读取文服务路径
         public static string ReadServicePath()
         {
-            return null;
+            using (var key = Registry.CurrentUser.OpenSubKey(ReportKey))
+            {
+                return key == null ? null : key.GetValue("ServicePath") as string;
+            }
         }
         #endregion
 
         #region 读取注册表中保存的报表信息
         public static List<sBConfigInfo> ReadPath()
         {
-            return null;
+            var list = new List<sBConfigInfo>();
+            using (var key = Registry.CurrentUser.OpenSubKey(ReportKey))
+            {
+                if (key == null) return list;
+                foreach (var name in key.GetSubKeyNames())
+                {
+                    using (var report = key.OpenSubKey(name))
+                    {
+                        list.Add(new sBConfigInfo { Path = report.GetValue("Path") as string, BusinessCode = report.GetValue("BusinessCode") as string, KPVersion = report.GetValue("KPVersion") as string });
+                    }
+                }
+            }
+            return list;
         }
         /// <summary>
         /// 报表配置信息

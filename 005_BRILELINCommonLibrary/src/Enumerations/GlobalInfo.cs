@@ -21,15 +21,26 @@ namespace BRILELIN.Common.Library.Enumerations
             WXUrl = "";
             // Joins three setting values in the order written. Reordering them changes the
             // resulting address.
-            TemplateUrl = ConfigHelper.GetAppSettingValue("") + "" + ConfigHelper.GetAppSettingValue("") + "" + ConfigHelper.GetAppSettingValue("");
-            WeixinAuthUrl = ConfigHelper.GetAppSettingValue("");
+            TemplateUrl = ConfigHelper.GetAppSettingValue("TemplateUrlHost") + "" + ConfigHelper.GetAppSettingValue("TemplateUrlPath") + "" + ConfigHelper.GetAppSettingValue("TemplateUrlQuery");
+            WeixinAuthUrl = ConfigHelper.GetAppSettingValue("WeixinAuthUrl");
             WeixinAuthPara = "";
-            WeixinUrl = ConfigHelper.GetAppSettingValue("");
+            WeixinUrl = ConfigHelper.GetAppSettingValue("WeixinUrl");
         }
 
+        /// <summary>
+        /// The refresh interval in seconds: Config1 of the settings row, else 30.
+        /// </summary>
         public static String GetDefaultTimeService()
         {
-            return null;
+            try
+            {
+                var settings = new BRILELIN.Application.Implementations.SysConfigImpl().Get();
+                return settings == null || string.IsNullOrWhiteSpace(settings.Config1) ? "30" : settings.Config1;
+            }
+            catch (System.Data.SQLite.SQLiteException)
+            {
+                return "30";
+            }
         }
     }
 }

@@ -216,6 +216,7 @@ namespace BRILELIN.Common.Library.Enumerations
         /// 9981--网络连接失败，请检查网络连接没问题用的时候，证书不在有效期，纳税人信息为空，当前登录税号不匹配
         /// </summary>
         public static readonly MyKeyValue Result9981 = new MyKeyValue("9981", "网络连接失败，请检查网络连接没问题用的时候，证书不在有效期，纳税人信息为空，当前登录税号不匹配");
+        public static MyKeyValue C9981 { get { return Result9981; } }
     }
 
     /// <summary>
@@ -246,6 +247,21 @@ namespace BRILELIN.Common.Library.Enumerations
     /// </summary>
     public class ResponseDrownloadResult: ResponseOCXResult
     {
+        public ResponseDrownloadResult()
+        {
+        }
+
+        /// <summary>
+        /// 文件下载结果：返回码与说明，OutputData 为 PDF 的 Base64 内容（没有响应时为空）。
+        /// </summary>
+        public ResponseDrownloadResult(Port.WebService16.DownloadResponse response, string code, string description)
+        {
+            ReturnCode = code;
+            ReturnInfo = description;
+            OutputData = response == null ? string.Empty : response.Pdf ?? string.Empty;
+            OutputDataLen = OutputData.Length;
+        }
+
         /// <summary>
         /// 返回发票票池序列号
         /// </summary>
@@ -268,6 +284,7 @@ namespace BRILELIN.Common.Library.Enumerations
         /// 返回打印服务器文件唯一序列号
         /// </summary>
         public string PushSerial { get; set; }
+        public string FPTSLSH { get { return PushSerial; } set { PushSerial = value; } }
     }
     /// <summary>
     /// 带方式代码的空白信息查询
@@ -281,6 +298,7 @@ namespace BRILELIN.Common.Library.Enumerations
         /// <summary>
         /// 权益信息
         /// </summary>
-        public Application.DataObjects.DownloadDJDSQYXX TaxpayerInfoValue { get; set; }
+        public Application.DataObjects.EnterpriseRegistrationResponse TaxpayerInfoValue { get; set; }
+        public Application.DataObjects.EnterpriseRegistrationResponse downloadDJDSQYXX { get { return TaxpayerInfoValue; } set { TaxpayerInfoValue = value; } }
     }
 }

@@ -47,4 +47,11 @@ namespace BRILELIN.Common.Library.Enumerations
             set { _ENTLIST = value; }
         }
     }
+
+    /// <summary>
+    /// 企业列表中的一项（报文 RESPONSE_ENTINFO）。
+    /// </summary>
+    public class ENTINFO
+    {
+    }
 }

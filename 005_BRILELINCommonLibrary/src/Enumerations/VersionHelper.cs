@@ -14,13 +14,28 @@ namespace BRILELIN.Common.Library.Enumerations
         /// </summary>
         private static string localUrl = System.Windows.Forms.Application.StartupPath + @"\template\Version.xml";
 
+        /// <summary>
+        /// The saved version record; an empty record when the file does not exist yet.
+        /// </summary>
         public static VersionInfo GetVersionInfo()
         {
-            return null;
+            if (!System.IO.File.Exists(localUrl))
+            {
+                return new VersionInfo();
+            }
+            using (var stream = System.IO.File.OpenRead(localUrl))
+            {
+                return (VersionInfo)new XmlSerializer(typeof(VersionInfo)).Deserialize(stream);
+            }
         }
 
         public static void SaveVersionInfo(VersionInfo data)
         {
+            System.IO.Directory.CreateDirectory(System.IO.Path.GetDirectoryName(localUrl));
+            using (var stream = System.IO.File.Create(localUrl))
+            {
+                new XmlSerializer(typeof(VersionInfo)).Serialize(stream, data);
+            }
         }
 
     }

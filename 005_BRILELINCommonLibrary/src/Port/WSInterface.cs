@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using BRILELIN.Core.Logging;
 using BRILELIN.Core.WSUtils;
 using System.Web;
 using System.IO;
@@ -9,7 +10,6 @@ using System.Runtime.Serialization.Json;
 using ZipHelpers;
 using BRILELIN.Common.Library.Enumerations;
 using System.Data.SqlTypes;
-using BRILELIN.Application.Control;
 
 using System.Runtime.InteropServices;
 using System.Security.AccessControl;
@@ -79,26 +79,76 @@ namespace BRILELIN.Common.Library.Port
         #endregion
 
         /// <summary>
-        /// Stub that always reports success, so callers never see a failed check.
+        /// True when the configured invoice service (DefaultFrontServiceUrl) answers at all.
         /// </summary>
         public static Boolean TestRequest()
         {
-            return true;
+            return TestRequest(ConfigHelper.GetAppSettingValue("DefaultFrontServiceUrl"));
         }
 
+        /// <summary>
+        /// True when the host answers an ICMP echo within 3 seconds.
+        /// </summary>
         public static Boolean Ping(string ip)
         {
-            return true;
+            try
+            {
+                return new System.Net.NetworkInformation.Ping().Send(ip, 3000).Status == System.Net.NetworkInformation.IPStatus.Success;
+            }
+            catch (Exception)
+            {
+                return false;
+            }
         }
 
+        /// <summary>
+        /// True when the address answers an HTTP request within 5 seconds, whatever the status.
+        /// </summary>
         public static Boolean TestRequest(string inputUrl)
         {
-            return true;
+            if (string.IsNullOrWhiteSpace(inputUrl)) return false;
+            try
+            {
+                var request = (HttpWebRequest)WebRequest.Create(inputUrl);
+                request.Method = "GET";
+                request.Timeout = 5000;
+                using (request.GetResponse())
+                {
+                    return true;
+                }
+            }
+            catch (WebException exception)
+            {
+                return exception.Response != null;
+            }
+            catch (UriFormatException)
+            {
+                return false;
+            }
         }
 
+        /// <summary>
+        /// Taxpayer registration query (REQUEST_DSQYXX): the registration data and platform list of
+        /// the taxpayer, or the platform's error code and message.
+        /// </summary>
         public static PlaninfoResult GetPlaninfo(String NSRSBH, String zcm, String erpXmlSource)
         {
-            return null;
+            var result = new PlaninfoResult { DownloadDSPTXXs = new List<Application.DataObjects.DownloadDSPTXX>() };
+            string code = string.Empty, message = string.Empty;
+            var content = PostEnvelope(XMLParameters.INTRA_DSQYXX, NSRSBH, NSRSBH, string.Empty, zcm, erpXmlSource, ref code, ref message, result);
+            if (content == null) return result;
+            var document = new System.Xml.XmlDocument();
+            document.LoadXml("<CONTENT>" + content + "</CONTENT>");
+            var djdsqyxx = document.SelectSingleNode(XMLParameters.response_DJDSQYXX);
+            if (djdsqyxx != null)
+            {
+                result.TaxpayerInfoValue = Deserialize<Application.DataObjects.EnterpriseRegistrationResponse>(djdsqyxx.OuterXml);
+            }
+            foreach (System.Xml.XmlNode dsptxx in document.SelectNodes(XMLParameters.response_DOWNLOADDSPTXX))
+            {
+                result.DownloadDSPTXXs.Add(Deserialize<Application.DataObjects.DownloadDSPTXX>(dsptxx.OuterXml));
+            }
+            return result;
         }
 
         //交付便文
@@ -160,8 +210,8 @@ namespace BRILELIN.Common.Library.Port
                                            new System.ServiceModel.EndpointAddress(ConfigHelper.GetAppSettingValue("XML15TransferPort")));
 
             // Any non-empty "zzSOAP" setting enables the raised object-graph limit and the custom
-            // resolver for every operation of the contract.
-            if (ConfigHelper.GetAppSettingValue("zzSOAP") != string.Empty)
+            // resolver for every operation of the contract; a missing setting leaves them alone.
+            if (!string.IsNullOrEmpty(ConfigHelper.GetAppSettingValue("zzSOAP")))
             {
                 foreach (System.ServiceModel.Description.OperationDescription op in downFpTransferFactory.Endpoint.Contract.Operations)
                 {
@@ -215,9 +265,9 @@ namespace BRILELIN.Common.Library.Port
                 ErrorLogHelper.GetInstance().Info(XMLHelpers.Serializer2String(result));
                 downFpResponse = result.Response;
 
-                // The value returned by the decode is used as the file name; savePath itself is
-                // returned as dec_pdf.
-                string nameFile = Base64DecodeImage(result.Response.Pdf);
+                // The value returned by the decode is used as the file name (empty when the platform
+                // answers no PDF); savePath itself is returned as dec_pdf.
+                string nameFile = result.Response == null ? string.Empty : Base64DecodeImage(result.Response.Pdf);
                 string path = savePath;
 
                 fileName = nameFile;
@@ -244,25 +294,85 @@ namespace BRILELIN.Common.Library.Port
             #endregion
         }
 
+        /// <summary>
+        /// Pushes an invoice link by e-mail (REQUEST_EMAILPHONEFPTS); PushSerial is the platform's
+        /// push serial (FPTSLSH) when the return code is "0000".
+        /// </summary>
         public static ResponsePushResult SendMailRequest(string inputErpXmlSource, String strNSRSBH, String strDSPTBM, String strPTBM, String strSQM, String strZCM)
         {
-            return null;
-        }
-
-        public static ResponsePushResult SendMailRequest2(int Type, string inputErpXmlSource, String strNSRSBH, String strDSPTBM, String strPTBM, String strSQM, String strZCM)
-        {
-            return null;
+            var result = new ResponsePushResult();
+            string code = string.Empty, message = string.Empty;
+            var content = PostEnvelope(XMLParameters.INTRA_MAIL, string.IsNullOrEmpty(strDSPTBM) ? strPTBM : strDSPTBM, strNSRSBH, strSQM, strZCM, inputErpXmlSource, ref code, ref message, result);
+            if (content == null) return result;
+            var document = new System.Xml.XmlDocument();
+            document.LoadXml("<CONTENT>" + content + "</CONTENT>");
+            foreach (System.Xml.XmlNode node in document.SelectNodes(XMLParameters.response_NODE))
+            {
+                if (node["NAME"] != null && node["NAME"].InnerText.Trim() == XMLParameters.response_FPTSLSH && node["VALUE"] != null)
+                {
+                    result.PushSerial = node["VALUE"].InnerText;
+                }
+            }
+            return result;
         }
 
         /// <summary>
-        /// Stubs: the checks always pass and logging does nothing.
+        /// The same push; Type (0 e-mail, 1 SMS) travels inside the request XML.
+        /// </summary>
+        public static ResponsePushResult SendMailRequest2(int Type, string inputErpXmlSource, String strNSRSBH, String strDSPTBM, String strPTBM, String strSQM, String strZCM)
+        {
+            return SendMailRequest(inputErpXmlSource, strNSRSBH, strDSPTBM, strPTBM, strSQM, strZCM);
+        }
+
+        /// <summary>
+        /// Reads the return code and message of a response (returnStateInfo, or the OUTPUT_RESULT
+        /// JG_DM/JG_MS form) into result; true only for "0000".
         /// </summary>
         private static bool CheckOcxResponse(string response, ref string code, ref string message,
-			ref ResponseOCXResult result) => true;
-		private static void LogOcxMessage(string code, string message) { }
+			ref ResponseOCXResult result)
+        {
+            var document = new System.Xml.XmlDocument();
+            try
+            {
+                document.LoadXml(response ?? string.Empty);
+            }
+            catch (System.Xml.XmlException exception)
+            {
+                code = ReturnOCXResult.Result7205.Key;
+                message = exception.Message;
+            }
+            var codeNode = document.SelectSingleNode("//returnStateInfo/returnCode") ?? document.SelectSingleNode("//JG_DM");
+            var messageNode = document.SelectSingleNode("//returnStateInfo/returnMessage") ?? document.SelectSingleNode("//JG_MS");
+            if (codeNode != null)
+            {
+                code = codeNode.InnerText.Trim();
+                message = messageNode == null ? string.Empty : messageNode.InnerText;
+            }
+            else if (string.IsNullOrEmpty(code))
+            {
+                code = ReturnOCXResult.Result7205.Key;
+                message = ReturnOCXResult.Result7205.Value;
+            }
+            result.ReturnCode = code;
+            result.ReturnInfo = message;
+            if (code != ReturnOCXResult.Result0000.Key) LogOcxMessage(code, message);
+            return code == ReturnOCXResult.Result0000.Key;
+        }
+		private static void LogOcxMessage(string code, string message) { LogHelper.Write("接口返回 " + code + " " + message); }
+        /// <summary>
+        /// True when data holds something and the code is "0000"; the code, message and length go
+        /// into result.
+        /// </summary>
 		private static bool CheckOcxBytes(
 			byte[] data, string code, string message,
-			ref ResponseOCXResult result) => true;
+			ref ResponseOCXResult result)
+        {
+            result.ReturnCode = code;
+            result.ReturnInfo = message;
+            result.OutputDataLen = data == null ? 0 : data.Length;
+            if (code != ReturnOCXResult.Result0000.Key) LogOcxMessage(code, message);
+            return code == ReturnOCXResult.Result0000.Key && data != null && data.Length > 0;
+        }
 
         public static string GetAuthz()
         {

@@ -1,5 +1,5 @@
 using System.Security.Cryptography;
-using ICSharpCode.SharpZipLib.Checksums;
+using ICSharpCode.SharpZipLib.Checksum;
 using ICSharpCode.SharpZipLib.Zip;
 
 namespace ZipHelpers

@@ -253,5 +253,9 @@ namespace BRILELIN.Application.DataObjects
                 this.invoiceStatus = value;
             }
         }
+
+        // 客户端使用的拼音名称（不参与序列化）。
+        [XmlIgnore] public string DSPTBM { get { return TaxpayerCode; } set { TaxpayerCode = value; } }
+        [XmlIgnore] public string NSRMC { get { return TaxpayerName; } set { TaxpayerName = value; } }
     }
 }
