@@ -80,22 +80,38 @@ namespace BRILELIN.Client.Library
         public static extern bool closeHidCamera();
 
         /// <summary>
-        /// Always reports success and never calls into the camera library, so a true result says
-        /// nothing about whether a camera is attached; judgeHidCamera and connectHidCamera report
-        /// the device state.
+        /// Opens the HID camera: true only when a camera is plugged in, the decode and video
+        /// libraries start and the camera connects; false when any of these fails or the camera
+        /// library (ewmsoftdll.dll) is not installed.
         /// </summary>
         public static bool Open()
         {
-            return true;
+            try
+            {
+                return judgeHidCamera() && initDecodeLib() && initVedioLib() && connectHidCamera();
+            }
+            catch (System.Exception exception) when (exception is System.DllNotFoundException || exception is System.EntryPointNotFoundException)
+            {
+                return false;
+            }
         }
 
         /// <summary>
-        /// Always reports success without calling closeHidCamera or releasing the decode or video
-        /// libraries, so those native calls still have to be made where the camera is shut down.
+        /// Closes the camera and releases the decode and video libraries; true when all three
+        /// succeed, false when one fails or the camera library is not installed.
         /// </summary>
         public static bool Close()
         {
-            return true;
+            try
+            {
+                bool closed = closeHidCamera();
+                bool decodeReleased = releaseDecodeLib();
+                return releaseVedioLib() && closed && decodeReleased;
+            }
+            catch (System.Exception exception) when (exception is System.DllNotFoundException || exception is System.EntryPointNotFoundException)
+            {
+                return false;
+            }
         }
 
 
