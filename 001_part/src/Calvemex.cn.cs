@@ -1,5 +1,6 @@
 namespace 增值税电子普通发票软件
 {
+    using BRILELIN.Common.Library;
     using BRILELIN.Common.Library.Enumerations;
     using BRILELIN.Core.Logging;
     using BRILELIN.Core.Utilites;

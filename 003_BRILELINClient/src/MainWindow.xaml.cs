@@ -21,9 +21,7 @@ using BRILELIN.Client.UI;
 using BRILELIN.Client.ViewModels;
 using BRILELIN.Common.Library;
 using BRILELIN.Common.Library.Enumerations;
-using BRILELIN.Core.Enumerations;
 using BRILELIN.Core.Logging;
-using BRILELIN.Core.Utilities;
 using BRILELIN.Client.Library;
 
 namespace BRILELIN.Client

@@ -1,8 +1,6 @@
 using System;
 using System.Windows;
 using System.Windows.Input;
-using BRILELIN.Core.Data;
-using BRILELIN.Core.UI;
 using BRILELIN.Core.Logging;
 using BRILELIN.Client.Resources.xskin;
 using BRILELIN.Core.Utilites;

@@ -7,11 +7,9 @@ using System.Windows.Documents;
 using System.Windows.Input;
 using BRILELIN.Application.Implementations;
 using BRILELIN.Application.Services;
-using BRILELIN.Client.Commons;
 using BRILELIN.Client.Library;
 using BRILELIN.Common.Library;
 using BRILELIN.Application.DataObjects;
-using BRILELIN.Core.Enumerations;
 using BRILELIN.Core.Logging;
 
 namespace BRILELIN.Client.UI

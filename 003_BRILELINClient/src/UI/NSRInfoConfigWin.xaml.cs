@@ -11,6 +11,8 @@ using BRILELIN.Common.Library.Enumerations;
 using BRILELIN.Common.Library.Port;
 using BRILELIN.Core.Logging;
 
+using DownloadDJDSQYXX = BRILELIN.Application.DataObjects.EnterpriseRegistrationResponse;
+
 namespace BRILELIN.Client.UI
 {
     /// <summary>

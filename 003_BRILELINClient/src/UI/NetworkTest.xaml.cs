@@ -2,6 +2,7 @@ using System;
 using System.Net;
 using System.Windows;
 using System.Windows.Controls;
+using BRILELIN.Common.Library;
 using BRILELIN.Core.Utilites;
 
 namespace BRILELIN.Client.UI

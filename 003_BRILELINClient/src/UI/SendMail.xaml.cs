@@ -3,8 +3,6 @@ using System.Web;
 using BRILELIN.Application.DataObjects;
 using BRILELIN.Application.Implementations;
 using BRILELIN.Application.Services;
-using BRILELIN.Client.Common;
-using BRILELIN.Client.Commons;
 using BRILELIN.Client.Library;
 using BRILELIN.Common.Library;
 using BRILELIN.Common.Library.Enumerations;

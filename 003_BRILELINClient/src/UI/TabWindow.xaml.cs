@@ -1,6 +1,5 @@
 using BRILELIN.Application.DataObjects;
 using BRILELIN.Application.Implementations;
-using BRILELIN.Client.Library.Helpers;
 using System;
 using System.Collections.Generic;
 using System.Windows;

@@ -21,6 +21,8 @@ using BRILELIN.Application.Implementation;
 using System.Threading;
 using BRILELIN.Core.Logging;
 
+using FpkjfptDataObject = BRILELIN.Application.DataObjects.InvoiceHeaderDataObject;
+
 namespace BRILELIN.Client.UI
 {
     /// <summary>

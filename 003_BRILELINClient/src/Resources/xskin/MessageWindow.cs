@@ -46,12 +46,12 @@ namespace BRILELIN.Client.Resources.xskin
             this.Loaded += (a, b) => { this.InitializeEvent(this.Icon, this.Title); };
             // FindName only finds parts built from this template for this window, so the style
             // must apply this same template instance.
-            this.windowTemplate=(ControlTemplate)Application.Current.Resources["MessageWindowControlTemplate"];
+            this.windowTemplate=(ControlTemplate)System.Windows.Application.Current.Resources["MessageWindowControlTemplate"];
         }
 
         private void InitializeStyle()
         {
-            this.Style=(Style)Application.Current.Resources["BaseWindowStyle1"];
+            this.Style=(Style)System.Windows.Application.Current.Resources["BaseWindowStyle1"];
         }
 
         private void InitializeEvent(ImageSource icon,string title)
@@ -147,7 +147,7 @@ namespace BRILELIN.Client.Resources.xskin
         {
             // The path is resolved relative to the application's resources.
             var imageUri = new System.Uri(sourceUri, UriKind.Relative);
-            StreamResourceInfo streamInfo = Application.GetResourceStream(imageUri);
+            StreamResourceInfo streamInfo = System.Windows.Application.GetResourceStream(imageUri);
             var myImageSourceConverter = new ImageSourceConverter();
             ImageSource imagesource = (ImageSource)myImageSourceConverter.ConvertFrom(streamInfo.Stream);
             return imagesource;
