@@ -4,6 +4,7 @@ using BRILELIN.InvoicePush.DataObjects;
 using Newtonsoft.Json;
 using BRILELIN.InvoicePush.Helper;
 using System.Web.Script.Serialization;
+using PushInfoDataObject = BRILELIN.Application.DataObjects.PushInfoDataObject;
 
 namespace BRILELIN.InvoicePush
 {

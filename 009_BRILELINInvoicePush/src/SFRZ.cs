@@ -5,7 +5,7 @@ using System.IO;
 using System.Windows.Forms;
 using BRILELIN.InvoicePush.DataObjects;
 using BRILELIN.InvoicePush.Helper;
-using BRILELIN.InvoicePush.Services;
+using ConfigDataObject = BRILELIN.Application.DataObjects.ConfigDataObject;
 using System.Security.Cryptography;
 using Microsoft.Win32;
 

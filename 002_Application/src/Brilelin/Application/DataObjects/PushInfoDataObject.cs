@@ -39,5 +39,21 @@ namespace BRILELIN.Application.DataObjects
         public string BuyerTaxId { get; set; }
 
         public string BuyerName { get; set; }
+
+        // The names of the push request (InvoicePush's Interface.CollectFile).
+        public string sjly { get { return DataSource; } set { DataSource = value; } }
+        public string tsbz { get { return PushFlag; } set { PushFlag = value; } }
+        public string tsdz { get { return PushUrl; } set { PushUrl = value; } }
+        public string jflx { get { return BillingType; } set { BillingType = value; } }
+        public string jfdz { get { return DeliveryAddress; } set { DeliveryAddress = value; } }
+        public string xsf_nsrsbh { get { return SellerTaxId; } set { SellerTaxId = value; } }
+        public string fp_dm { get { return InvoiceCode; } set { InvoiceCode = value; } }
+        public string fp_hm { get { return InvoiceNumber; } set { InvoiceNumber = value; } }
+        public string kprq { get { return IssueDate; } set { IssueDate = value; } }
+        public string hjje { get { return TotalAmount; } set { TotalAmount = value; } }
+        public string hjse { get { return TotalTax; } set { TotalTax = value; } }
+        public string jym { get { return CheckCode; } set { CheckCode = value; } }
+        public string gmf_nsrsbh { get { return BuyerTaxId; } set { BuyerTaxId = value; } }
+        public string gmf_mc { get { return BuyerName; } set { BuyerName = value; } }
     }
 }
