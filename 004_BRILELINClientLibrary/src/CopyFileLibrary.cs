@@ -72,10 +72,11 @@ namespace BRILELIN.Client.Library
                 var destDirectory = Path.Combine(StartupPath, "DownloadFiles", config.NSRSBH);
                 foreach (var source in sources.Where(Directory.Exists))
                 {
+                    var machineNo = GetMachineNO(source, config.NSRSBH);
                     foreach (var file in Directory.GetFiles(source, "*.XML").Where(name => name.EndsWith(".XML", StringComparison.OrdinalIgnoreCase)))
                     {
                         bool failed;
-                        var error = CopyOne(file, source, destDirectory, config.NSRSBH, out failed);
+                        var error = CopyOne(file, source, machineNo, destDirectory, config.NSRSBH, out failed);
                         if (error == null) continue;
                         errors.Add(error);
                         if (failed)
@@ -94,7 +95,7 @@ namespace BRILELIN.Client.Library
         /// Copies, records and removes one export file; null when done or already recorded,
         /// else the reason (failed: the copy could not be recorded or written).
         /// </summary>
-        private static string CopyOne(string file, string sourceDirectory, string destDirectory, string nsrsbh, out bool failed)
+        private static string CopyOne(string file, string sourceDirectory, string machineNo, string destDirectory, string nsrsbh, out bool failed)
         {
             failed = false;
             if (!string.IsNullOrEmpty(CheckFileName(file))) return file + "文件命名错误";
@@ -110,16 +111,16 @@ namespace BRILELIN.Client.Library
                 return string.IsNullOrEmpty(message) ? "读取文件:" + file + "失败" : message;
             }
             CopyFileDataObject copy = null;
-            failed = true;
-            if (!SaveCopyFile(day, year, destPath, destName, GetMachineNO(sourceDirectory, nsrsbh), nsrsbh, header, fileName, ref copy))
+            if (!SaveCopyFile(day, year, destPath, destName, machineNo, nsrsbh, header, fileName, ref copy))
             {
+                failed = true;
                 return "纳税人" + nsrsbh + "数据保存未成功";
             }
             if (!CheckDirectory(preAddress) || !CheckXmlFile(destName, file))
             {
+                failed = true;
                 return "纳税人" + nsrsbh + "文件拷贝未成功";
             }
-            failed = false;
             File.Delete(file);
             return null;
         }
@@ -280,13 +281,13 @@ namespace BRILELIN.Client.Library
         }
 
         /// <summary>
-        /// The PDF folder of the taxpayer: the Config2 setting or &lt;program&gt;\DownloadPDFs, then NSRSBH.
+        /// The PDF folder: the Config2 setting or &lt;program&gt;\DownloadPDFs; the taxpayers' folders are below it.
         /// </summary>
-        private static string PdfRoot(string nsrsbh)
+        private static string PdfFolder()
         {
             var settings = new SysConfigImpl();
             var folder = settings.Exist() ? settings.Get().Config2 : null;
-            return Path.Combine(string.IsNullOrWhiteSpace(folder) ? Path.Combine(StartupPath, "DownloadPDFs") : folder, nsrsbh);
+            return string.IsNullOrWhiteSpace(folder) ? Path.Combine(StartupPath, "DownloadPDFs") : folder;
         }
 
         /// <summary>
@@ -303,7 +304,7 @@ namespace BRILELIN.Client.Library
         /// </summary>
         public static string NoYearGetTruePath(string year, string nsrsbh, string day)
         {
-            var root = PdfRoot(nsrsbh);
+            var root = Path.Combine(PdfFolder(), nsrsbh);
             if (Directory.Exists(Path.Combine(root, year, day))) return Path.Combine(root, year, day);
             if (Directory.Exists(Path.Combine(root, year))) return Path.Combine(root, year);
             Directory.CreateDirectory(root);
@@ -329,15 +330,21 @@ namespace BRILELIN.Client.Library
                 if (files == null || files.Count == 0)
                 {
                     files = copyService.GetAllNotFinisedList((DateTime?)null);
+                    var configs = new Dictionary<string, ConfigDataObject>();
                     foreach (var file in files)
                     {
-                        var config = configService.GetConfigDataObject(file.NSRSBH) ?? new ConfigDataObject();
+                        ConfigDataObject config;
+                        if (!configs.TryGetValue(file.NSRSBH, out config))
+                        {
+                            config = configs[file.NSRSBH] = configService.GetConfigDataObject(file.NSRSBH) ?? new ConfigDataObject();
+                        }
                         file.DSPTBM = config.DSPTBM;
                         file.PTBM = config.PTBM;
                         file.ZCM = config.ZCM;
                         file.SQM = config.SQM;
                     }
                 }
+                var pdfFolder = PdfFolder();
                 foreach (var file in files)
                 {
                     if (string.IsNullOrEmpty(file.DSPTBM) || string.IsNullOrEmpty(file.PTBM) || string.IsNullOrEmpty(file.ZCM))
@@ -345,7 +352,7 @@ namespace BRILELIN.Client.Library
                         if (!errors.Contains(file.NSRSBH)) errors.Add(file.NSRSBH);
                         continue;
                     }
-                    var code = DownloadOne(file, copyService);
+                    var code = DownloadOne(file, pdfFolder, copyService);
                     if (code == ReturnOCXResult.C9981.Key)
                     {
                         msg = code;
@@ -366,7 +373,7 @@ namespace BRILELIN.Client.Library
         /// One copy: the platform's return code ("0000" when the PDF was saved), or "" when the
         /// export file could not be read.
         /// </summary>
-        private static string DownloadOne(CopyFileDataObject file, CopyFileImpl copyService)
+        private static string DownloadOne(CopyFileDataObject file, string pdfFolder, CopyFileImpl copyService)
         {
             var header = new InvoiceHeaderDataObject();
             string fileName = string.Empty, message = string.Empty;
@@ -383,7 +390,7 @@ namespace BRILELIN.Client.Library
                 copyService.FinishPDF(file);
                 return string.Empty;
             }
-            var folder = Path.Combine(PdfRoot(file.NSRSBH), file.BLLYEAR, file.BLLDATE);
+            var folder = Path.Combine(pdfFolder, file.NSRSBH, file.BLLYEAR, file.BLLDATE);
             Directory.CreateDirectory(folder);
             string tempFile, savePath;
             var erp = file.DSPTBM + "|" + header.InvoiceCode + "-" + header.InvoiceNumber + "|" + header.InvoiceStatus + "|" + file.NSRSBH;

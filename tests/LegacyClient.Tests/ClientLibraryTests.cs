@@ -2,8 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Net;
-using System.Net.Sockets;
 using BRILELIN.Application.DataObjects;
 using BRILELIN.Application.Implementation;
 using BRILELIN.Application.Implementations;
@@ -20,23 +18,14 @@ namespace LegacyClient.Tests
     [Collection("client database")]
     public class ClientLibraryTests : IDisposable
     {
-        private const string Taxpayer = "91330100MA2TEST001";
+        private const string Taxpayer = CommonLibraryTests.Taxpayer;
         private readonly ClientDatabase database = new ClientDatabase();
         private readonly PlatformServer platform;
         private readonly string exportFolder;
 
         public ClientLibraryTests()
         {
-            var listener = new TcpListener(IPAddress.Loopback, 0);
-            listener.Start();
-            var port = ((IPEndPoint)listener.LocalEndpoint).Port;
-            listener.Stop();
-            platform = new PlatformServer(port, new Dictionary<string, string> { { Taxpayer, "测试电子商务有限公司" } });
-            platform.Start();
-            ConfigHelper.ConfigFilePath = Path.Combine(database.Folder, "BRILELIN.Client.exe.config");
-            File.WriteAllText(ConfigHelper.ConfigFilePath, "<?xml version=\"1.0\" encoding=\"utf-8\"?><configuration><appSettings>" +
-                "<add key=\"DefaultFrontServiceUrl\" value=\"" + platform.Prefix + "front\" />" +
-                "<add key=\"XML15TransferPort\" value=\"" + platform.Prefix + "ws16\" /></appSettings></configuration>");
+            platform = CommonLibraryTests.StartPlatform(database.Folder);
             CopyFileLibrary.StartupPath = Path.Combine(database.Folder, "program");
             var invoicing = Path.Combine(database.Folder, "invoicing");
             exportFolder = Path.Combine(invoicing, "OutPutFile", "EInvExportFile");

@@ -18,21 +18,29 @@ namespace LegacyClient.Tests
     [Collection("client database")]
     public class CommonLibraryTests : IDisposable
     {
-        private const string Taxpayer = "91330100MA2TEST001";
+        internal const string Taxpayer = "91330100MA2TEST001";
         private readonly string folder = Path.Combine(Path.GetTempPath(), "brilelin-common-" + Guid.NewGuid().ToString("N"));
         private readonly PlatformServer platform;
 
         public CommonLibraryTests()
         {
             Directory.CreateDirectory(folder);
-            var port = FreePort();
-            platform = new PlatformServer(port, new Dictionary<string, string> { { Taxpayer, "测试电子商务有限公司" } });
+            platform = StartPlatform(folder);
+        }
+
+        /// <summary>
+        /// Starts the platform stand-in, knowing Taxpayer, and points a client config in folder at it.
+        /// </summary>
+        internal static PlatformServer StartPlatform(string folder)
+        {
+            var platform = new PlatformServer(FreePort(), new Dictionary<string, string> { { Taxpayer, "测试电子商务有限公司" } });
             platform.Start();
             ConfigHelper.ConfigFilePath = Path.Combine(folder, "BRILELIN.Client.exe.config");
             File.WriteAllText(ConfigHelper.ConfigFilePath, "<?xml version=\"1.0\" encoding=\"utf-8\"?><configuration><appSettings>" +
                 "<add key=\"DefaultFrontServiceUrl\" value=\"" + platform.Prefix + "front\" />" +
                 "<add key=\"XML15TransferPort\" value=\"" + platform.Prefix + "ws16\" />" +
                 "<add key=\"ISDSPT\" value=\"false\" /></appSettings></configuration>");
+            return platform;
         }
 
         public void Dispose()

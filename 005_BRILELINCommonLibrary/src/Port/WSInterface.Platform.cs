@@ -28,12 +28,13 @@ namespace BRILELIN.Common.Library.Port
 
         /// <summary>
         /// Posts one request and checks its return code. Returns the decoded business content for
-        /// "0000"; otherwise null, with the code and message in result (7204 when the service
-        /// cannot be reached).
+        /// "0000", under one root element CONTENT (it may hold several); otherwise null, with the
+        /// code and message in result (7204 when the service cannot be reached).
         /// </summary>
-        private static string PostEnvelope(string interfaceCode, string requestCode, string taxpayerId, string authorizationCode, string password,
-            string businessXml, ref string code, ref string message, ResponseOCXResult result)
+        private static XmlDocument PostEnvelope(string interfaceCode, string requestCode, string taxpayerId, string authorizationCode, string password,
+            string businessXml, ResponseOCXResult result)
         {
+            string code = string.Empty, message = string.Empty;
             var now = DateTime.Now;
             var exchangeId = requestCode + now.ToString("yyyyMMddHHmmssfff") + new Random().Next(1000, 9999);
             var global = string.Format(XMLParameters.xmlFrontGlobal, interfaceCode, requestCode, now.ToString("yyyy-MM-dd HH:mm:ss"), XMLParameters.SJY,
@@ -68,7 +69,9 @@ namespace BRILELIN.Common.Library.Port
             var document = new XmlDocument();
             document.LoadXml(response);
             var content = document.SelectSingleNode(XMLParameters.content);
-            return content == null ? string.Empty : Encoding.UTF8.GetString(Convert.FromBase64String(content.InnerText));
+            var business = new XmlDocument();
+            business.LoadXml("<CONTENT>" + (content == null ? string.Empty : Encoding.UTF8.GetString(Convert.FromBase64String(content.InnerText))) + "</CONTENT>");
+            return business;
         }
 
         private static T Deserialize<T>(string xml)

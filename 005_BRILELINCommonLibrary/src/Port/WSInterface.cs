@@ -134,11 +134,8 @@ namespace BRILELIN.Common.Library.Port
         public static PlaninfoResult GetPlaninfo(String NSRSBH, String zcm, String erpXmlSource)
         {
             var result = new PlaninfoResult { DownloadDSPTXXs = new List<Application.DataObjects.DownloadDSPTXX>() };
-            string code = string.Empty, message = string.Empty;
-            var content = PostEnvelope(XMLParameters.INTRA_DSQYXX, NSRSBH, NSRSBH, string.Empty, zcm, erpXmlSource, ref code, ref message, result);
-            if (content == null) return result;
-            var document = new System.Xml.XmlDocument();
-            document.LoadXml("<CONTENT>" + content + "</CONTENT>");
+            var document = PostEnvelope(XMLParameters.INTRA_DSQYXX, NSRSBH, NSRSBH, string.Empty, zcm, erpXmlSource, result);
+            if (document == null) return result;
             var djdsqyxx = document.SelectSingleNode(XMLParameters.response_DJDSQYXX);
             if (djdsqyxx != null)
             {
@@ -301,11 +298,8 @@ namespace BRILELIN.Common.Library.Port
         public static ResponsePushResult SendMailRequest(string inputErpXmlSource, String strNSRSBH, String strDSPTBM, String strPTBM, String strSQM, String strZCM)
         {
             var result = new ResponsePushResult();
-            string code = string.Empty, message = string.Empty;
-            var content = PostEnvelope(XMLParameters.INTRA_MAIL, string.IsNullOrEmpty(strDSPTBM) ? strPTBM : strDSPTBM, strNSRSBH, strSQM, strZCM, inputErpXmlSource, ref code, ref message, result);
-            if (content == null) return result;
-            var document = new System.Xml.XmlDocument();
-            document.LoadXml("<CONTENT>" + content + "</CONTENT>");
+            var document = PostEnvelope(XMLParameters.INTRA_MAIL, string.IsNullOrEmpty(strDSPTBM) ? strPTBM : strDSPTBM, strNSRSBH, strSQM, strZCM, inputErpXmlSource, result);
+            if (document == null) return result;
             foreach (System.Xml.XmlNode node in document.SelectNodes(XMLParameters.response_NODE))
             {
                 if (node["NAME"] != null && node["NAME"].InnerText.Trim() == XMLParameters.response_FPTSLSH && node["VALUE"] != null)
