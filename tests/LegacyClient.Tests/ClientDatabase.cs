@@ -1,4 +1,5 @@
 using System;
+using System.Data.SQLite;
 using System.IO;
 using System.Xml;
 using BRILELIN.DBUtility;
@@ -6,8 +7,9 @@ using BRILELIN.DBUtility;
 namespace LegacyClient.Tests
 {
     /// <summary>
-    /// A client database in a temp folder, created from InitializeScript.xml the way the client's
-    /// InitializeScript page does: per table, each node marked IsRun="true", in its order.
+    /// A client database in a temp folder, made the way the client's first-run page (InitializeScript)
+    /// makes it: a new file, ChangePassword, then per table of InitializeScript.xml each node marked
+    /// IsRun="true", in its order.
     /// </summary>
     public sealed class ClientDatabase : IDisposable
     {
@@ -16,7 +18,14 @@ namespace LegacyClient.Tests
         public ClientDatabase()
         {
             Directory.CreateDirectory(Folder);
+            Directory.CreateDirectory(Path.Combine(Folder, "DB"));
             DbHelper.DatabasePath = Path.Combine(Folder, "DB", "BRILELIN.db3");
+            SQLiteConnection.CreateFile(DbHelper.DatabasePath);
+            using (var connection = new SQLiteConnection("Data Source=" + DbHelper.DatabasePath))
+            {
+                connection.Open();
+                connection.ChangePassword("DB_PASSWORD_PLACEHOLDER");
+            }
             var script = new XmlDocument();
             script.Load(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "InitializeScript.xml"));
             foreach (XmlNode table in script.SelectSingleNode("//Tables").ChildNodes)

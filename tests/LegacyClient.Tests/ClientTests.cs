@@ -2,16 +2,44 @@ using System;
 using System.IO;
 using System.Linq;
 using System.Windows.Forms;
+using BRILELIN.Application.Implementations;
+using BRILELIN.Client;
 using BRILELIN.Client.UI;
+using BRILELIN.Common.Library;
+using Microsoft.Win32;
 using Xunit;
 
 namespace LegacyClient.Tests
 {
     /// <summary>
-    /// The client's Windows Forms parts (they need an X display under Mono: xvfb-run).
+    /// The client's own code (003): first-run setup, and the Windows Forms folder view (it needs an
+    /// X display under Mono: xvfb-run).
     /// </summary>
-    public class ClientWindowTests
+    [Collection("client database")]
+    public class ClientTests
     {
+        [Fact]
+        public void FirstRunSetupImportsTheRegisteredTaxpayersOnce()
+        {
+            // ClientDatabase creates the file, sets its key and runs the table scripts, as the
+            // InitializeScript page does before it imports the taxpayers.
+            using (new ClientDatabase())
+            using (var key = Registry.CurrentUser.CreateSubKey(RegeditHelper.ReportKey + @"\1"))
+            {
+                key.SetValue("BusinessCode", CommonLibraryTests.Taxpayer);
+                try
+                {
+                    CommonMethod.InitialNSRInfo(new ConfigImpl());
+                    CommonMethod.InitialNSRInfo(new ConfigImpl());
+                    Assert.Equal(new[] { CommonLibraryTests.Taxpayer }, new ConfigImpl().GetAllList().Select(config => config.NSRSBH));
+                }
+                finally
+                {
+                    Registry.CurrentUser.DeleteSubKeyTree(RegeditHelper.ReportKey);
+                }
+            }
+        }
+
         [Fact]
         public void TheFolderViewListsTheFolderItOpens()
         {
