@@ -419,7 +419,7 @@ namespace BRILELIN.Client.Library
             double.TryParse(header.TotalWithTax, out total);
             var pdf = new DownloadPdfDataObject
             {
-                BLLDATE = file.BLLDATE,
+                BLLDATE = file.BLLDATE.Insert(6, "-").Insert(4, "-"),
                 BLLYEAR = file.BLLYEAR,
                 FILENAME = pdfName,
                 FILEPATH = pdfPath,

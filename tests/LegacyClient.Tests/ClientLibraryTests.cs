@@ -96,7 +96,10 @@ namespace LegacyClient.Tests
             var pdfs = Directory.GetFiles(Path.Combine(CopyFileLibrary.StartupPath, "DownloadPDFs", Taxpayer, "2026", "20261213")).OrderBy(name => name).ToList();
             Assert.Equal(new[] { "033001_00000001_499000000001_20261213103000.pdf", "033001_00000002_499000000001_20261213103000.pdf" }, pdfs.Select(Path.GetFileName));
             Assert.Contains("Invoice code 033001  number 00000002", File.ReadAllText(pdfs[1]));
-            Assert.Equal(2, database.Count("select count(*) from UT_DownloadPdf where FPDM='033001' and NSRSBH='" + Taxpayer + "'"));
+            int total;
+            var search = new ParaDownloadPdfDataObject { NSRSBH = Taxpayer, DeliveryStatus = "全部", StartDate = "2026-12-13", EndDate = "2026-12-13" };
+            var listed = new DownloadPdfImpl().GetList(search, 0, 20, out total, "");
+            Assert.Equal(pdfs, listed.Select(pdf => pdf.FILEPATH).OrderBy(name => name));
             Assert.Equal(2, database.Count("select count(*) from UT_COPYFILE where ISFINISHED='1'"));
 
             copyError = Refresh(out errors, out made);

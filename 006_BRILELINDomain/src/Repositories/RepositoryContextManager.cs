@@ -77,21 +77,13 @@ namespace BRILELIN.Domain.Repositories
         }
 
         /// <summary>
-        /// 在已加载的程序集（以及仓储程序集 BRILELIN.Domain.Repositories）中查找实现 IRepository&lt;T&gt; 的具体类。
+        /// 在仓储程序集 BRILELIN.Domain.Repositories 中查找实现 IRepository&lt;T&gt; 的具体类。
         /// </summary>
         private static Type FindRepositoryType(Type aggregateType)
         {
             var wanted = typeof(IRepository<>).MakeGenericType(aggregateType);
-            Func<Type> find = () => AppDomain.CurrentDomain.GetAssemblies()
-                .SelectMany(assembly => { try { return assembly.GetTypes(); } catch (ReflectionTypeLoadException e) { return e.Types.Where(t => t != null).ToArray(); } })
+            return Assembly.Load("BRILELIN.Domain.Repositories").GetTypes()
                 .FirstOrDefault(type => type.IsClass && !type.IsAbstract && wanted.IsAssignableFrom(type));
-            var found = find();
-            if (found == null)
-            {
-                try { Assembly.Load("BRILELIN.Domain.Repositories"); } catch (System.IO.IOException) { return null; }
-                found = find();
-            }
-            return found;
         }
 
     }
