@@ -214,5 +214,14 @@ namespace BRILELIN.Domain.Repositories
         {
             throw new NotSupportedException();
         }
+
+        /// <summary>
+        /// 按纳税人识别号查询。
+        /// </summary>
+        public IEnumerable<ConfigEntity> GetByNSRSBH(string NSRSBH)
+        {
+            var parms = new[] { new SQLiteParameter("@NSRSBH", DbType.String) { Value = NSRSBH } };
+            return DbHelper.QueryForList<ConfigEntity>("select * from UT_Config where NSRSBH=@NSRSBH", parms);
+        }
     }
 }

@@ -315,5 +315,27 @@ namespace BRILELIN.Domain.Repositories
         {
             return DoPersistExistItem("1=1");
         }
+
+        /// <summary>
+        /// 按文件名查询（带纳税人配置），按 ID 排序。
+        /// </summary>
+        public IEnumerable<CopyFileEntity> GetByFileName(string FILENAME)
+        {
+            SQLiteParameter[] Parameters = { new SQLiteParameter("@FILENAME", DbType.String) { Value = FILENAME } };
+            return DbHelper.QueryForList<CopyFileEntity>("select a.*,b.PTBM,b.DSPTBM,b.ZCM,b.SQM from UT_COPYFILE a left join UT_CONFIG b on a.NSRSBH=b.NSRSBH where a.FILENAME=@FILENAME order by a.ID", Parameters);
+        }
+
+        /// <summary>
+        /// 未生成 PDF 的文件（带纳税人配置），按 ID 排序；NSRSBH、操作时间起点为 null 时不作条件。
+        /// </summary>
+        public IEnumerable<CopyFileEntity> GetNotFinished(string NSRSBH, string startDate)
+        {
+            SQLiteParameter[] Parameters = {
+                          new SQLiteParameter("@NSRSBH", DbType.String) { Value = NSRSBH },
+                          new SQLiteParameter("@STARTDATE", DbType.String) { Value = startDate }
+              };
+            return DbHelper.QueryForList<CopyFileEntity>("select a.*,b.PTBM,b.DSPTBM,b.ZCM,b.SQM from UT_COPYFILE a left join UT_CONFIG b on a.NSRSBH=b.NSRSBH" +
+                " where a.ISFINISHED=0 and (@NSRSBH is null or a.NSRSBH=@NSRSBH) and (@STARTDATE is null or a.OPERATEDATE>=@STARTDATE) order by a.ID", Parameters);
+        }
     }
 }

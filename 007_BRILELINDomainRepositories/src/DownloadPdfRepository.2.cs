@@ -374,9 +374,8 @@ select a.id,a.nsrsbh,null as ptbm,null as zcm,substr(a.blldate,1,4)||'-'||substr
 
         protected IEnumerable<BRILELIN.Domain.Entities.DownloadPdfEntity> DoPersistDoGetList(string where, string sort, int pageIndex, int pageSize)
         {
-            string strSql = string.Format("select a.* ,b.downpdfid from UT_DownloadPdf a left join UT_PushHistory b on a.id=b.DownPdfID where {0} order by {1} LIMIT {2},{3}",
-                where, sort, pageIndex * pageSize, pageSize);
-            return DbHelper.QueryForList<DownloadPdfEntity>(strSql, null);
+            string strSql = "select a.* ,b.downpdfid from UT_DownloadPdf a left join UT_PushHistory b on a.id=b.DownPdfID where " + where + " order by " + sort + " LIMIT @offset, @size";
+            return DbHelper.QueryForList<DownloadPdfEntity>(strSql, DbHelper.PageParameters(pageIndex, pageSize));
         }
 
         public override int PersistNewItem(BRILELIN.Domain.Entities.DownloadPdfEntity aggregateRoot)

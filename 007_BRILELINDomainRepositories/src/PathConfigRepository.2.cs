@@ -79,19 +79,17 @@ namespace BRILELIN.Domain.Repositories
         protected int DoPersistUpdatedItem(PathConfigEntity entity)
         {
             StringBuilder strSql = new StringBuilder();
-            strSql.Append("Update UT_ConfigPath Set XMLPATH = @XMLPATH, BYZD1=@BYZD1 ");
+            strSql.Append("Update UT_ConfigPath Set XMLPATH = @XMLPATH, BYZD1=@XMLPATH ");
             strSql.Append(" where NSRSBH = @NSRSBH and ID= @ID");
 
             SQLiteParameter[] Parameters ={
                                        new SQLiteParameter("@NSRSBH", DbType.String),
                                        new SQLiteParameter("@ID", DbType.String),
-                                       new SQLiteParameter("@XMLPATH", DbType.String),
-                                       new SQLiteParameter("@BYZD1", DbType.String)
+                                       new SQLiteParameter("@XMLPATH", DbType.String)
                                    };
             Parameters[0].Value = entity.NSRSBH;
             Parameters[1].Value = entity.ID;
             Parameters[2].Value = entity.XMLPATH;
-            Parameters[3].Value = entity.BYZD1;
 
             object result = DbHelper.ExecuteNonQuery(strSql.ToString(), Parameters);
             if (Convert.ToInt32(result) == 0)
@@ -248,6 +246,15 @@ namespace BRILELIN.Domain.Repositories
         protected override bool DoExists()
         {
             return DoPersistExistItem("1=1");
+        }
+
+        /// <summary>
+        /// 按纳税人识别号查询其全部路径（按 ID 排序）。
+        /// </summary>
+        public IEnumerable<PathConfigEntity> GetByNSRSBH(string NSRSBH)
+        {
+            SQLiteParameter[] Parameters = { new SQLiteParameter("@NSRSBH", DbType.String) { Value = NSRSBH } };
+            return DbHelper.QueryForList<PathConfigEntity>("select * from UT_ConfigPath where NSRSBH=@NSRSBH order by ID", Parameters);
         }
     }
 }

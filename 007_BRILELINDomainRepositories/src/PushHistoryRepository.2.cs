@@ -137,7 +137,7 @@ namespace BRILELIN.Domain.Repositories
 
         protected IEnumerable<PushHistoryEntity> DoPersistDoGetList(string where, string sort, int pageIndex, int pageSize)
         {
-            return DbHelper.QueryForList<PushHistoryEntity>(string.Format("select * from UT_PushHistory where {0} order by {1} LIMIT {2},{3}", where, sort, pageIndex * pageSize, pageSize), null);
+            return DbHelper.QueryForList<PushHistoryEntity>("select * from UT_PushHistory where " + where + " order by " + sort + " LIMIT @offset, @size", DbHelper.PageParameters(pageIndex, pageSize));
         }
 
         /// <summary>

@@ -288,7 +288,7 @@ namespace BRILELIN.Domain.Repositories
 
         protected override IEnumerable<SysConfigEntity> DoGetList(string @where, string sort, int pageNumber, int pageSize)
         {
-            return DbHelper.QueryForList<SysConfigEntity>(string.Format("select * from UT_SysConfig where {0} order by {1} LIMIT {2},{3}", @where, sort, pageNumber * pageSize, pageSize), null);
+            return DbHelper.QueryForList<SysConfigEntity>("select * from UT_SysConfig where " + @where + " order by " + sort + " LIMIT @offset, @size", DbHelper.PageParameters(pageNumber, pageSize));
         }
     }
 }

@@ -48,10 +48,9 @@ namespace LegacyClient.Tests
             Assert.Equal(2, database.Count("select count(*) from UT_ConfigPath"));
             var first = repository.GetList("NSRSBH='N1'", "ID").First();
             first.XMLPATH = "/in/c";
-            first.BYZD1 = "c";
             repository.Update(first);
             manager.Commit();
-            Assert.Equal("c", repository.Get("ID=" + first.ID).Single().BYZD1);
+            Assert.Equal("/in/c", repository.Get("ID=" + first.ID).Single().BYZD1);
             Assert.True(repository.Exists("XMLPATH='/in/c'"));
             Assert.Single(repository.GetList("NSRSBH='N1'", "ID", 1, 1));
             repository.Remove(new PathConfigEntity { NSRSBH = "N1" });

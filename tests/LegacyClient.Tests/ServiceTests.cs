@@ -35,6 +35,7 @@ namespace LegacyClient.Tests
             Assert.Equal(new[] { "91330100AAA" }, service.GetAllListWithPtbm().Select(item => item.NSRSBH));
             Assert.Equal(2, service.GetAllList().Count);
             Assert.True(service.Delete("91330100BBB"));
+            Assert.False(service.Delete("91330100BBB"));
             Assert.Null(service.GetConfigDataObject("91330100BBB"));
         }
 
@@ -93,6 +94,7 @@ namespace LegacyClient.Tests
             Assert.Equal("60", settings.Config1);
             Assert.Equal("/pdf", settings.Config2);
             Assert.True(service.Delete(settings));
+            Assert.False(service.Delete(settings));
             Assert.False(service.Exist());
             Assert.Null(service.Get());
             Assert.False(service.Update(new SysConfigDataObject { Config1 = "90" }));
@@ -111,6 +113,7 @@ namespace LegacyClient.Tests
             Assert.True(service.Update(first));
             Assert.Equal("/export/z", service.GetConfigDataObject("N3").XMLPATH);
             Assert.True(service.Delete("N3"));
+            Assert.False(service.Delete("N3"));
             Assert.False(service.Exist("N3"));
             Assert.Single(service.GetAllList());
             Assert.Empty(service.GetList("N9"));

@@ -70,6 +70,14 @@ namespace BRILELIN.DBUtility
             return list.Count == 0 ? default(T) : list[0];
         }
 
+        /// <summary>
+        /// 分页参数 @offset、@size（pageIndex 从 0 开始），供 "LIMIT @offset, @size" 使用。
+        /// </summary>
+        public static SQLiteParameter[] PageParameters(int pageIndex, int pageSize)
+        {
+            return new[] { new SQLiteParameter("@offset", pageIndex * pageSize), new SQLiteParameter("@size", pageSize) };
+        }
+
         private static TResult Execute<TResult>(string sql, SQLiteParameter[] parameters, Func<SQLiteCommand, TResult> run)
         {
             var directory = Path.GetDirectoryName(DatabasePath);

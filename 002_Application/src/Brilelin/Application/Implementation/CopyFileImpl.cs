@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using BRILELIN.Domain.Repositories;
 using BRILELIN.Domain.Entities;
 using BRILELIN.Infrastructure;
@@ -19,9 +20,11 @@ namespace BRILELIN.Application.Implementation
             _repository = _repositoryContextManager.GetRepository<CopyFileEntity>();
         }
 
+        private CopyFileRepository Repository { get { return (CopyFileRepository)_repository; } }
+
         public bool Exists(string FILENAME)
         {
-            return _repository.Exists("FILENAME=" + BRILELIN.Application.Implementations.ServiceSupport.Quote(FILENAME));
+            return Repository.GetByFileName(FILENAME).Any();
         }
 
         /// <summary>
@@ -39,7 +42,7 @@ namespace BRILELIN.Application.Implementation
 
         public List<CopyFileDataObject> GetList(string fileName)
         {
-            return ToDataObjects(_repository.GetList("a.FILENAME=" + BRILELIN.Application.Implementations.ServiceSupport.Quote(fileName), "a.ID"));
+            return ToDataObjects(Repository.GetByFileName(fileName));
         }
 
         /// <summary>
@@ -47,17 +50,12 @@ namespace BRILELIN.Application.Implementation
         /// </summary>
         public List<CopyFileDataObject> GetAllNotFinisedList(DateTime? startDate)
         {
-            var where = "a.ISFINISHED=0";
-            if (startDate.HasValue)
-            {
-                where += " and a.OPERATEDATE>=" + BRILELIN.Application.Implementations.ServiceSupport.Quote(startDate.Value.ToString("yyyy-MM-dd HH:mm:ss"));
-            }
-            return ToDataObjects(_repository.GetList(where, "a.ID"));
+            return ToDataObjects(Repository.GetNotFinished(null, startDate.HasValue ? startDate.Value.ToString("yyyy-MM-dd HH:mm:ss") : null));
         }
 
         public List<CopyFileDataObject> GetAllNotFinisedList(string NSRSBH)
         {
-            return ToDataObjects(_repository.GetList("a.ISFINISHED=0 and a.NSRSBH=" + BRILELIN.Application.Implementations.ServiceSupport.Quote(NSRSBH), "a.ID"));
+            return ToDataObjects(Repository.GetNotFinished(NSRSBH, null));
         }
 
         /// <summary>
@@ -74,15 +72,13 @@ namespace BRILELIN.Application.Implementation
         }
 
         /// <summary>
-        /// Marks the copy finished through the unit of work.
+        /// Marks the copy finished; false when no row changed.
         /// </summary>
         public bool UpdatePDFFinish(CopyFileDataObject aggregateRoot)
         {
             var entity = ToEntity(aggregateRoot);
             entity.ISFINISHED = "1";
-            _repository.Update(entity);
-            _repositoryContextManager.Commit();
-            return true;
+            return _repository.PersistUpdatedItem(entity) > 0;
         }
 
         private static CopyFileEntity ToEntity(CopyFileDataObject dataObject)

@@ -24,6 +24,8 @@ namespace BRILELIN.Application.Implementations
             _repository = _repositoryContextManager.GetRepository<ConfigEntity>();
         }
 
+        private ConfigRepository Repository { get { return (ConfigRepository)_repository; } }
+
         /// <summary>
         /// 已注册（平台编码 PTBM 非空）的纳税人。
         /// </summary>
@@ -64,7 +66,7 @@ namespace BRILELIN.Application.Implementations
 
         public bool Exist(string NSRSBH)
         {
-            return !string.IsNullOrEmpty(NSRSBH) && _repository.Exists("NSRSBH=" + ServiceSupport.Quote(NSRSBH));
+            return !string.IsNullOrEmpty(NSRSBH) && Repository.GetByNSRSBH(NSRSBH).Any();
         }
 
         /// <summary>
@@ -76,9 +78,7 @@ namespace BRILELIN.Application.Implementations
             {
                 return false;
             }
-            _repository.Remove(new ConfigEntity { NSRSBH = NSRSBH });
-            _repositoryContextManager.Commit();
-            return true;
+            return _repository.PersistDeletedItem(new ConfigEntity { NSRSBH = NSRSBH }) > 0;
         }
 
         /// <summary>
@@ -86,7 +86,7 @@ namespace BRILELIN.Application.Implementations
         /// </summary>
         public ConfigDataObject GetConfigDataObject(string NSRSBH)
         {
-            return ServiceSupport.ToDataObject<ConfigDataObject>(_repository.Get("NSRSBH=" + ServiceSupport.Quote(NSRSBH)).FirstOrDefault());
+            return ServiceSupport.ToDataObject<ConfigDataObject>(Repository.GetByNSRSBH(NSRSBH).FirstOrDefault());
         }
     }
 }

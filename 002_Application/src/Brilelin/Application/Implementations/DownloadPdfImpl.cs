@@ -35,7 +35,7 @@ namespace BRILELIN.Application.Implementations
             return true;
         }
         public int Add(DownloadPdfDataObject aggregateRoot) { return _repository.PersistNewItem(ServiceSupport.ToEntity<DownloadPdfEntity>(aggregateRoot)); }
-        public bool ExistsPdf(string FILENAME) { return _repository.Exists("FILENAME=" + ServiceSupport.Quote(FILENAME)); }
+        public bool ExistsPdf(string FILENAME) { return Repository.DownloadPdfGetFirstByFileName(FILENAME) != null; }
         public int Delete(DownloadPdfDataObject aggregateRoot) { return _repository.PersistDeletedItem(ServiceSupport.ToEntity<DownloadPdfEntity>(aggregateRoot)); }
         /// <summary>
         /// The client's search (taxpayer, codes, date range, delivery status) over registered taxpayers, one page.

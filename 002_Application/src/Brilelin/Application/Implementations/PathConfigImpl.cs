@@ -21,6 +21,8 @@ namespace BRILELIN.Application.Implementations
             _repository = _repositoryContextManager.GetRepository<PathConfigEntity>();
         }
 
+        private PathConfigRepository Repository { get { return (PathConfigRepository)_repository; } }
+
         public List<PathConfigDataObject> GetAllList()
         {
             return ServiceSupport.ToDataObjects<PathConfigDataObject>(_repository.GetList("1=1", "ID"));
@@ -33,12 +35,12 @@ namespace BRILELIN.Application.Implementations
 
         public List<PathConfigDataObject> GetList(string NSRSBH)
         {
-            return ServiceSupport.ToDataObjects<PathConfigDataObject>(_repository.GetList("NSRSBH=" + ServiceSupport.Quote(NSRSBH), "ID"));
+            return ServiceSupport.ToDataObjects<PathConfigDataObject>(Repository.GetByNSRSBH(NSRSBH));
         }
 
         public bool Exist(string NSRSBH)
         {
-            return _repository.Exists("NSRSBH=" + ServiceSupport.Quote(NSRSBH));
+            return Repository.GetByNSRSBH(NSRSBH).Any();
         }
 
         /// <summary>
@@ -46,9 +48,7 @@ namespace BRILELIN.Application.Implementations
         /// </summary>
         public bool Delete(string NSRSBH)
         {
-            _repository.Remove(new PathConfigEntity { NSRSBH = NSRSBH });
-            _repositoryContextManager.Commit();
-            return true;
+            return _repository.PersistDeletedItem(new PathConfigEntity { NSRSBH = NSRSBH }) > 0;
         }
 
         public PathConfigDataObject GetConfigDataObject(string NSRSBH)
@@ -61,9 +61,7 @@ namespace BRILELIN.Application.Implementations
         /// </summary>
         public bool Update(PathConfigDataObject configobj)
         {
-            _repository.Update(ServiceSupport.ToEntity<PathConfigEntity>(configobj));
-            _repositoryContextManager.Commit();
-            return true;
+            return _repository.PersistUpdatedItem(ServiceSupport.ToEntity<PathConfigEntity>(configobj)) > 0;
         }
     }
 }

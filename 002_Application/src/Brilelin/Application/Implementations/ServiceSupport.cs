@@ -7,22 +7,14 @@ using BRILELIN.Infrastructure;
 namespace BRILELIN.Application.Implementations
 {
     /// <summary>
-    /// Shared by the service implementations: the unit of work they run on, SQL text literals for
-    /// the repositories' where strings, and entity/data-object conversion.
+    /// Shared by the service implementations: the unit of work they run on and entity/data-object
+    /// conversion.
     /// </summary>
     internal static class ServiceSupport
     {
         public static IRepositoryContextManager NewContextManager()
         {
             return new RepositoryContextManager { Context = new SqlRepositoryContext() };
-        }
-
-        /// <summary>
-        /// A quoted SQL text literal (single quotes doubled), for the repositories' where strings.
-        /// </summary>
-        public static string Quote(string value)
-        {
-            return "'" + (value ?? string.Empty).Replace("'", "''") + "'";
         }
 
         public static TDataObject ToDataObject<TDataObject>(IAggregateRoot entity) where TDataObject : new()

@@ -25,9 +25,7 @@ namespace BRILELIN.Application.Implementations
 
         public bool Add(SysConfigDataObject sysconfigobj)
         {
-            _repository.Add(ServiceSupport.ToEntity<SysConfigEntity>(sysconfigobj));
-            _repositoryContextManager.Commit();
-            return true;
+            return _repository.PersistNewItem(ServiceSupport.ToEntity<SysConfigEntity>(sysconfigobj)) > 0;
         }
 
         /// <summary>
@@ -54,9 +52,7 @@ namespace BRILELIN.Application.Implementations
         /// </summary>
         public bool Delete(SysConfigDataObject sysconfigobj)
         {
-            _repository.Remove(ServiceSupport.ToEntity<SysConfigEntity>(sysconfigobj));
-            _repositoryContextManager.Commit();
-            return true;
+            return _repository.PersistDeletedItem(ServiceSupport.ToEntity<SysConfigEntity>(sysconfigobj)) > 0;
         }
 
         /// <summary>
