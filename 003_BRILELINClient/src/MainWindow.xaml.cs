@@ -1365,10 +1365,16 @@ namespace BRILELIN.Client
         private void btnTest_Click(object sender, RoutedEventArgs e)
         {
             var win2 = new NetworkTest();
+            var tabs = new TabWindow();
+            tabs.AddTabItem(win2, "网络设置");
+            tabs.ShowDialog();
         }
         private void btnTimeTest_Click(object sender, RoutedEventArgs e)
         {
             var win2 = new TimeTest();
+            var tabs = new TabWindow();
+            tabs.AddTabItem(win2, "刷新设置");
+            tabs.ShowDialog();
         }
         /// <summary>
         /// An open TabWindow is brought forward without waiting; only a new one is shown modally.

@@ -107,7 +107,7 @@ namespace BRILELIN.Client.UI
         /// Tabs are keyed by header text. A repeated menu click reselects the existing tab, and the
         /// page the caller just built goes unused.
         /// </summary>
-        private void AddTabItem(System.Windows.Controls.Page page, string headerTitle)
+        internal void AddTabItem(System.Windows.Controls.Page page, string headerTitle)
         {
             var flag = false;
             foreach (TabItem tabItem in this.tabMainFrame.Items)

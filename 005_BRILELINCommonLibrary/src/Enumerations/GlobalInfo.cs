@@ -21,10 +21,10 @@ namespace BRILELIN.Common.Library.Enumerations
             WXUrl = "";
             // Joins three setting values in the order written. Reordering them changes the
             // resulting address.
-            TemplateUrl = ConfigHelper.GetAppSettingValue("TemplateUrlHost") + "" + ConfigHelper.GetAppSettingValue("TemplateUrlPath") + "" + ConfigHelper.GetAppSettingValue("TemplateUrlQuery");
-            WeixinAuthUrl = ConfigHelper.GetAppSettingValue("WeixinAuthUrl");
+            TemplateUrl = ConfigHelper.GetAppSettingValue("") + "" + ConfigHelper.GetAppSettingValue("") + "" + ConfigHelper.GetAppSettingValue("");
+            WeixinAuthUrl = ConfigHelper.GetAppSettingValue("");
             WeixinAuthPara = "";
-            WeixinUrl = ConfigHelper.GetAppSettingValue("WeixinUrl");
+            WeixinUrl = ConfigHelper.GetAppSettingValue("");
         }
 
         /// <summary>
