@@ -11,19 +11,25 @@ using Microsoft.Extensions.DependencyInjection;
 namespace Backend.Tests;
 
 /// <summary>
-/// A seeded SQLite database in a temp folder and the container AddBrilelinInfrastructure builds
-/// over it, as a host would use them: one scope per call.
+/// A seeded SQLite database in a temp folder (or the given database, as it is) and the container
+/// AddBrilelinInfrastructure builds over it, as a host would use them: one scope per call.
 /// </summary>
 public sealed class BackendFixture : IAsyncLifetime
 {
     private readonly TempFolder _folder = new();
+    private readonly DatabaseOptions? _options;
     public string DatabasePath => _folder.File("exam.sqlite");
     public ServiceProvider Provider { get; private set; } = null!;
 
+    public BackendFixture() { }
+
+    internal BackendFixture(DatabaseOptions options) => _options = options;
+
     public async Task InitializeAsync()
     {
-        var options = DatabaseOptions.CreateSqlite(DatabasePath);
-        await new DatabaseMaintenanceService(options).ExecuteAsync(DatabaseMaintenanceMode.Seed, DatabasePath, false, false, CancellationToken.None);
+        var options = _options ?? DatabaseOptions.CreateSqlite(DatabasePath);
+        if (_options is null)
+            await new DatabaseMaintenanceService(options).ExecuteAsync(DatabaseMaintenanceMode.Seed, DatabasePath, false, false, CancellationToken.None);
         Provider = new ServiceCollection().AddBrilelinInfrastructure(options, DocumentVerificationOptions.FromEnvironment(false),
             AuthenticationOptions.FromEnvironment(false), new CandidateMigrationOptions(false), new AdminMigrationOptions(false)).BuildServiceProvider();
         await Provider.InitializeBrilelinDatabaseAsync();

@@ -1,3 +1,6 @@
+using System.Text.Json.Nodes;
+using Brilelin.Application.Administration;
+using Brilelin.Infrastructure.Data;
 using Brilelin.Tools;
 using MySqlConnector;
 
@@ -120,6 +123,26 @@ public class DatabaseCommandTests
                 await connection.OpenAsync();
                 await using var count = new MySqlCommand("SELECT (SELECT COUNT(*) FROM candidate_profiles) + (SELECT COUNT(*) FROM results)", connection);
                 Assert.Equal(12000L, Convert.ToInt64(await count.ExecuteScalarAsync()));
+            }
+
+            // The services on MariaDB: a school, then its admin, who signs in.
+            var backend = new BackendFixture(DatabaseOptions.CreateMySql(connectionString));
+            await backend.InitializeAsync();
+            try
+            {
+                var super = await backend.LoginAsync("admin");
+                var school = await backend.Call<IAdminOrganizationService, AdminEndpointResult>(service => service.CreateSchoolAsync(super, new JsonObject { ["name"] = "MariaDB 学校", ["code"] = "MD01" }, CancellationToken.None));
+                Assert.Equal(201, school.StatusCode);
+                var admin = await backend.Call<IAdminOrganizationService, AdminEndpointResult>(service => service.CreateAdminAsync(super, new JsonObject
+                {
+                    ["username"] = "md01admin", ["displayName"] = "校管理员", ["password"] = "long-enough", ["adminLevel"] = "school", ["schoolId"] = school.Body["school"]!["id"]!.DeepClone()
+                }, CancellationToken.None));
+                Assert.Equal(201, admin.StatusCode);
+                await backend.LoginAsync("md01admin", "long-enough");
+            }
+            finally
+            {
+                await backend.DisposeAsync();
             }
         }
         finally

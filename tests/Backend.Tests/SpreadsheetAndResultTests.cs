@@ -139,6 +139,8 @@ public class SpreadsheetAndResultTests(BackendFixture backend) : IClassFixture<B
 
         using var workbook = Open(await backend.Call<IAdminResultService, AdminDocumentResult>(service => service.ExportAsync(super, Exam, new HashSet<string>(), None)));
         Assert.Equal(10802, workbook.Worksheets.First().LastRowUsed()!.RowNumber());
+        using var otherExam = Open(await backend.Call<IAdminResultService, AdminDocumentResult>(service => service.ExportAsync(super, "exam_demo_2027", new HashSet<string>(), None)));
+        Assert.Equal(2, otherExam.Worksheets.First().LastRowUsed()!.RowNumber());
     }
 
     [Fact]

@@ -2,6 +2,7 @@ using System.Globalization;
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json.Nodes;
+using static Brilelin.Infrastructure.Administration.AdminJson;
 
 namespace Brilelin.Infrastructure.Administration;
 
@@ -165,6 +166,4 @@ internal static class AdminArrangementPlanner
             if (segment.Width is not { } width || width <= 0) return value;
             return value.Length >= width ? value[^width..] : value.PadLeft(width, '0');
         }));
-
-    private static string Text(JsonNode? node) => node is JsonValue value && value.TryGetValue<string>(out var text) ? text : node?.ToString() ?? "";
 }

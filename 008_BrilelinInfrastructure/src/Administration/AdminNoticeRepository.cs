@@ -2,6 +2,7 @@ using System.Data.Common;
 using System.Text.Json.Nodes;
 using Brilelin.Infrastructure.Caching;
 using Brilelin.Infrastructure.Data;
+using static Brilelin.Infrastructure.Data.SqlValue;
 
 namespace Brilelin.Infrastructure.Administration;
 
@@ -135,29 +136,4 @@ internal sealed class AdminNoticeRepository(IRelationalConnectionFactory connect
         command.Transaction = transaction;
         await command.ExecuteNonQueryAsync(cancellationToken);
     }
-
-    private static async Task<List<T>> QueryAsync<T>(DbConnection connection, string sql, IReadOnlyList<SqlValue> values, Func<DbDataReader, T> read, CancellationToken cancellationToken)
-    {
-        await using var command = CreateCommand(connection, sql, values);
-        await using var reader = await command.ExecuteReaderAsync(cancellationToken);
-        var rows = new List<T>();
-        while (await reader.ReadAsync(cancellationToken)) rows.Add(read(reader));
-        return rows;
-    }
-
-    private static DbCommand CreateCommand(DbConnection connection, string sql, IReadOnlyList<SqlValue> values)
-    {
-        var command = connection.CreateCommand();
-        command.CommandText = sql;
-        foreach (var value in values)
-        {
-            var parameter = command.CreateParameter();
-            parameter.ParameterName = value.Name;
-            parameter.Value = value.Value ?? DBNull.Value;
-            command.Parameters.Add(parameter);
-        }
-        return command;
-    }
-
-    private sealed record SqlValue(string Name, object? Value);
 }

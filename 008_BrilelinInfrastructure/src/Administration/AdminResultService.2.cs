@@ -137,12 +137,12 @@ internal sealed partial class AdminResultService : IAdminResultService
         if (authorized.Error is not null) return DocumentError(authorized.Error);
         var operational = await operationalSnapshotLoader.LoadAsync(cancellationToken);
         var directory = await directorySnapshotLoader.LoadAsync(cancellationToken);
-        // An empty examId loads results for all exams rather than a single one.
+        // An empty examId exports the results and registrations of all exams rather than a single one.
         var results = examId.Length > 0
             ? await resultSnapshotLoader.LoadForExamAsync(examId, cancellationToken)
             : await resultSnapshotLoader.LoadAsync(cancellationToken);
         var rows = new List<AdminResultExportRow>();
-        foreach (var registration in operational.Registrations.Where(item => item.Status == "approved"))
+        foreach (var registration in operational.Registrations.Where(item => item.Status == "approved" && (examId.Length == 0 || item.ExamId == examId)))
         {
             var exam = operational.Exams.FirstOrDefault(item => item.Id == registration.ExamId);
             var profile = operational.Profiles.FirstOrDefault(item => item.UserId == registration.UserId);

@@ -1,6 +1,7 @@
 using System.Data.Common;
 using System.Globalization;
 using Brilelin.Infrastructure.Data;
+using static Brilelin.Infrastructure.Data.SqlValue;
 
 namespace Brilelin.Infrastructure.Candidate;
 
@@ -132,23 +133,6 @@ internal sealed class CandidateReadSnapshotLoader(IRelationalConnectionFactory c
             organization.FirstOrDefault() ?? "");
     }
 
-    private static async Task<List<T>> QueryAsync<T>(DbConnection connection, string sql, IReadOnlyList<SqlValue> values, Func<DbDataReader, T> read, CancellationToken cancellationToken)
-    {
-        await using var command = connection.CreateCommand();
-        command.CommandText = sql;
-        foreach (var value in values)
-        {
-            var parameter = command.CreateParameter();
-            parameter.ParameterName = value.Name;
-            parameter.Value = value.Value ?? DBNull.Value;
-            command.Parameters.Add(parameter);
-        }
-        await using var reader = await command.ExecuteReaderAsync(cancellationToken);
-        var rows = new List<T>();
-        while (await reader.ReadAsync(cancellationToken)) rows.Add(read(reader));
-        return rows;
-    }
-
     private static string? Optional(DbDataReader reader, string name)
     {
         var value = reader.GetValue(reader.GetOrdinal(name));
@@ -164,6 +148,4 @@ internal sealed class CandidateReadSnapshotLoader(IRelationalConnectionFactory c
     }
 
     private static bool? Boolean(DbDataReader reader, string name) => Number(reader, name) is { } number ? number != 0 : null;
-
-    private sealed record SqlValue(string Name, object? Value);
 }

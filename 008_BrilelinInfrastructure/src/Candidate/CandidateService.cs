@@ -5,6 +5,7 @@ using Brilelin.Application.Candidate;
 using Brilelin.Application.Public;
 using Brilelin.Infrastructure.Authentication;
 using Brilelin.Infrastructure.Security;
+using static Brilelin.Infrastructure.Administration.AdminJson;
 
 namespace Brilelin.Infrastructure.Candidate;
 
@@ -476,7 +477,6 @@ internal sealed class CandidateService(
         new(status, null, fileName, new JsonObject { ["ok"] = false, ["message"] = message });
     private static CandidateEndpointResult Success(JsonObject body) => new(200, body);
     private static CandidateEndpointResult Error(int status, string message) => new(status, new JsonObject { ["ok"] = false, ["message"] = message });
-    private static string Text(JsonNode? node) => node is JsonValue value && value.TryGetValue<string>(out var text) ? text : node?.ToString() ?? "";
     private static string Clean(string value, int maximum) { var clean = value.Trim(); return clean[..Math.Min(clean.Length, maximum)]; }
     private static bool JsBoolean(JsonNode? node) => node is JsonValue value && (value.TryGetValue<bool>(out var flag) ? flag : Text(value) is { Length: > 0 } text && text != "0" && text != "false");
     private static int Integer(JsonNode? node, int fallback) => int.TryParse(Text(node), NumberStyles.Integer, CultureInfo.InvariantCulture, out var value) ? value : fallback;

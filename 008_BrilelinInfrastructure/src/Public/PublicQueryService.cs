@@ -7,6 +7,7 @@ using Brilelin.Infrastructure.Caching;
 using Brilelin.Infrastructure.Candidate;
 using Brilelin.Infrastructure.Data;
 using Brilelin.Infrastructure.Security;
+using static Brilelin.Infrastructure.Administration.AdminJson;
 
 namespace Brilelin.Infrastructure.Public;
 
@@ -209,7 +210,6 @@ internal sealed class PublicQueryService(
     private static string Optional(DbDataReader reader, int ordinal) => reader.IsDBNull(ordinal) ? "" : Convert.ToString(reader.GetValue(ordinal), CultureInfo.InvariantCulture) ?? "";
     private static string First(string configured, string stored) => configured.Length > 0 ? configured : stored;
     private static string MaskName(string name) => name.Length <= 1 ? name : name[0] + new string('*', name.Length - 1);
-    private static string Text(JsonNode? node) => node is JsonValue value && value.TryGetValue<string>(out var text) ? text : node?.ToString() ?? "";
     private static DateTimeOffset ParseDate(string value) =>
         DateTimeOffset.TryParse(value, CultureInfo.InvariantCulture, DateTimeStyles.AssumeUniversal, out var parsed) ? parsed : DateTimeOffset.MinValue;
 }
