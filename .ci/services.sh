@@ -1,6 +1,6 @@
 #!/usr/bin/env bash
 # Starts MariaDB (with an empty test database brilelin_test for user brilelin, no password) and
-# Redis on 127.0.0.1, for the back end's tests. Sourced by .ci/run; safe to run again.
+# Redis on 127.0.0.1, for the back end's tests. Run by .ci/run (bash .ci/services.sh); safe to run again.
 set -euo pipefail
 if ! mysqladmin ping --silent 2>/dev/null; then
   mkdir -p /run/mysqld && chown mysql:mysql /run/mysqld

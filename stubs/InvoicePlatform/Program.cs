@@ -7,7 +7,7 @@
 //    an unknown taxpayer gets 7214, a registration query without a code 7206;
 //  - POST /ws16, SOAP 1.1 (MTOM) PdfUrlQuery: answers a small generated PDF naming the invoice code
 //    and number asked for (dataExchangeId "FPDM-FPHM"), or 7214 for an unknown taxpayer.
-// Usage: mono InvoicePlatform.exe [--port 8090] [--taxpayer NSRSBH=name ...]
+// Usage: mono InvoicePlatform.exe [--port 8090] --taxpayer NSRSBH=name [--taxpayer ...]
 using System;
 using System.Collections.Generic;
 
@@ -28,7 +28,11 @@ namespace InvoicePlatform
                     taxpayers[parts[0]] = parts.Length > 1 ? parts[1] : parts[0];
                 }
             }
-            if (taxpayers.Count == 0) taxpayers["91330100MA2DEMO001"] = "示例电子商务有限公司";
+            if (taxpayers.Count == 0)
+            {
+                Console.Error.WriteLine("usage: InvoicePlatform.exe [--port 8090] --taxpayer NSRSBH=name [--taxpayer ...]");
+                return 2;
+            }
             using (var server = new PlatformServer(port, taxpayers))
             {
                 server.Start();

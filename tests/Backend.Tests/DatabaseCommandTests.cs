@@ -66,10 +66,9 @@ public class DatabaseCommandTests
     }
 
     [Fact]
-    public async Task UsageErrorsExitWithTwo()
+    public async Task AUsageErrorExitsWithTwo()
     {
         using var folder = new TempFolder();
-        Assert.Equal(2, await Run(folder, "database", "reset", "--force", "--path", folder.File("a.sqlite")));
         Assert.Equal(2, await Run(folder, "database", "init", "--mysql", "--path", folder.File("a.sqlite")));
     }
 

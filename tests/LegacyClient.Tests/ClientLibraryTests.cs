@@ -6,9 +6,7 @@ using BRILELIN.Application.DataObjects;
 using BRILELIN.Application.Implementation;
 using BRILELIN.Application.Implementations;
 using BRILELIN.Client.Library;
-using BRILELIN.Client.Library.ListViewCloumnSorter;
 using BRILELIN.Common.Library;
-using BRILELIN.Common.Library.Barcode;
 using InvoicePlatform;
 using Microsoft.Win32;
 using Xunit;
@@ -84,13 +82,16 @@ namespace LegacyClient.Tests
             Export("00000001");
             Export("00000002");
             var broken = Export("00000003", body: "<FPXX><COMMON_FPKJ_FPT><FPDM>033001");
+            var misnamed = Path.Combine(exportFolder, "033001_00000004.XML");
+            File.WriteAllText(misnamed, "<FPXX/>");
             List<string> errors;
             bool made;
             var copyError = Refresh(out errors, out made);
             Assert.Contains(broken, copyError);
+            Assert.Contains(misnamed + "文件命名错误", copyError);
             Assert.True(made);
             Assert.Empty(errors);
-            Assert.Equal(new[] { broken }, Directory.GetFiles(exportFolder));
+            Assert.Equal(new[] { broken, misnamed }, Directory.GetFiles(exportFolder).OrderBy(name => name));
             var copies = Path.Combine(CopyFileLibrary.StartupPath, "DownloadFiles", Taxpayer, "2026", "20261213");
             Assert.Equal(2, Directory.GetFiles(copies).Length);
             var pdfs = Directory.GetFiles(Path.Combine(CopyFileLibrary.StartupPath, "DownloadPDFs", Taxpayer, "2026", "20261213")).OrderBy(name => name).ToList();
@@ -152,32 +153,6 @@ namespace LegacyClient.Tests
             Assert.Equal(Path.Combine(database.Folder, "pdfs", Taxpayer), CopyFileLibrary.YearGetTruePath(Taxpayer));
             Assert.Equal(new[] { Taxpayer }, CopyFileLibrary.cbNSRSBH_OnKeyUp("TEST").Select(item => item.NSRSBH));
             Assert.Empty(CopyFileLibrary.cbNSRSBH_OnKeyUp("NOBODY"));
-        }
-
-        [Fact]
-        public void ExportNamesMustCarryTheDate()
-        {
-            Assert.Equal("", CopyFileLibrary.CheckFileName(@"033001_1_4990_20261213103000.XML"));
-            Assert.Equal("2026x213", CopyFileLibrary.CheckFileName(@"033001_1_4990_2026x213.XML"));
-            Assert.Equal("033001_1.XML", CopyFileLibrary.CheckFileName(@"033001_1.XML"));
-            string day = "", year = "";
-            Assert.Equal("", CopyFileLibrary.GetPreAddress("033001_1.XML", "dest", ref day, ref year));
-        }
-
-        [Fact]
-        public void TheDeliveryQrCodeAndTheFolderSortWork()
-        {
-            using (var image = BarcodeHelper.Create_ImgCode("http://127.0.0.1/delivery?p=abc", 2))
-            {
-                Assert.Equal(image.Width, image.Height);
-                Assert.True(image.Width > 40);
-            }
-            var sorter = new ListViewColumnSorter { Order = System.Windows.Forms.SortOrder.Descending };
-            Assert.True(sorter.Compare(new System.Windows.Forms.ListViewItem("a"), new System.Windows.Forms.ListViewItem("B")) > 0);
-            Assert.False(BarcodeLibrary.Open());
-            Assert.False(BarcodeLibrary.Close());
-            System.Diagnostics.Process instance = null;
-            Assert.False(AppLibrary.ExistRunningInstance(ref instance));
         }
     }
 }

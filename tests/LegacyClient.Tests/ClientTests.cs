@@ -54,7 +54,7 @@ namespace LegacyClient.Tests
                     view.openDirectory(folder, "91330100MA2TEST001");
                     var list = view.Controls.Cast<Control>().SelectMany(c => c.Controls.Cast<Control>()).OfType<ListView>().Single();
                     Assert.Equal(new[] { "044031900111_00000001.pdf:0", "20261201:1" },
-                        list.Items.Cast<ListViewItem>().Select(i => i.Text + ":" + i.ImageIndex).OrderBy(t => t, StringComparer.Ordinal));
+                        list.Items.Cast<ListViewItem>().Select(i => i.Text + ":" + i.ImageIndex));
                     Assert.Equal(3, list.LargeImageList.Images.Count);
                 }
             }

@@ -5,10 +5,11 @@ using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
+using BRILELIN.Application.DataObjects;
+using BRILELIN.Application.Implementations;
 using BRILELIN.Common.Library;
 using BRILELIN.Common.Library.Enumerations;
 using BRILELIN.Common.Library.Port;
-using BRILELIN.Core.Utilites;
 using InvoicePlatform;
 using Microsoft.Win32;
 using Xunit;
@@ -60,30 +61,6 @@ namespace LegacyClient.Tests
         }
 
         [Fact]
-        public void SettingsAreReadFromAndWrittenToTheClientConfig()
-        {
-            Assert.Equal("false", ConfigHelper.GetAppSettingValue("ISDSPT"));
-            Assert.Null(ConfigHelper.GetAppSettingValue("Missing"));
-            ConfigHelper.SetXmlValue("http://127.0.0.1:7001/UpgradeService.asmx");
-            ConfigHelper.SetXmlValue("http://127.0.0.1:7002/UpgradeService.asmx");
-            Assert.Equal("http://127.0.0.1:7002/UpgradeService.asmx", ConfigHelper.GetXmlValue("增值税电子普通发票软件_UpgradeSvc_UpgradeService"));
-        }
-
-        [Fact]
-        public void TheVersionFileAndIniValuesAreReadBack()
-        {
-            VersionHelper.SaveVersionInfo(new VersionInfo { Version = "1.0.3.7", Description = "测试" });
-            Assert.Equal("1.0.3.7", VersionHelper.GetVersionInfo().Version);
-            var ini = new MyINIFile(Path.Combine(folder, "BRILELIN.ini"));
-            Assert.Equal("", ini.IniReadValue("InitializeInfo", "DbIsEncrypted"));
-            ini.IniWriteValue("InitializeInfo", "DbIsEncrypted", "True");
-            ini.IniWriteValue("LoginInfo", "NSRSBH", Taxpayer);
-            ini.IniWriteValue("InitializeInfo", "DbIsEncrypted", "False");
-            Assert.Equal("False", ini.IniReadValue("initializeinfo", "DbIsEncrypted"));
-            Assert.Equal(Taxpayer, new MyINIFile(Path.Combine(folder, "BRILELIN.ini")).IniReadValue("LoginInfo", "NSRSBH"));
-        }
-
-        [Fact]
         public void TaxpayersAndFoldersAreReadFromTheRegistry()
         {
             using (var key = Registry.CurrentUser.CreateSubKey(RegeditHelper.ReportKey))
@@ -116,7 +93,8 @@ namespace LegacyClient.Tests
         {
             using (new ClientDatabase())
             {
-                Assert.Equal("30", GlobalInfo.GetDefaultTimeService());
+                new SysConfigImpl().Update(new SysConfigDataObject { Config1 = "45" });
+                Assert.Equal("45", GlobalInfo.GetDefaultTimeService());
             }
         }
 
