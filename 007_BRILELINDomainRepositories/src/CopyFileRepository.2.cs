@@ -317,12 +317,17 @@ namespace BRILELIN.Domain.Repositories
         }
 
         /// <summary>
+        /// 复制文件及其纳税人配置（GetByFileName、GetNotFinished 共用）。
+        /// </summary>
+        private const string SelectWithConfig = "select a.*,b.PTBM,b.DSPTBM,b.ZCM,b.SQM from UT_COPYFILE a left join UT_CONFIG b on a.NSRSBH=b.NSRSBH";
+
+        /// <summary>
         /// 按文件名查询（带纳税人配置），按 ID 排序。
         /// </summary>
         public IEnumerable<CopyFileEntity> GetByFileName(string FILENAME)
         {
             SQLiteParameter[] Parameters = { new SQLiteParameter("@FILENAME", DbType.String) { Value = FILENAME } };
-            return DbHelper.QueryForList<CopyFileEntity>("select a.*,b.PTBM,b.DSPTBM,b.ZCM,b.SQM from UT_COPYFILE a left join UT_CONFIG b on a.NSRSBH=b.NSRSBH where a.FILENAME=@FILENAME order by a.ID", Parameters);
+            return DbHelper.QueryForList<CopyFileEntity>(SelectWithConfig + " where a.FILENAME=@FILENAME order by a.ID", Parameters);
         }
 
         /// <summary>
@@ -334,7 +339,7 @@ namespace BRILELIN.Domain.Repositories
                           new SQLiteParameter("@NSRSBH", DbType.String) { Value = NSRSBH },
                           new SQLiteParameter("@STARTDATE", DbType.String) { Value = startDate }
               };
-            return DbHelper.QueryForList<CopyFileEntity>("select a.*,b.PTBM,b.DSPTBM,b.ZCM,b.SQM from UT_COPYFILE a left join UT_CONFIG b on a.NSRSBH=b.NSRSBH" +
+            return DbHelper.QueryForList<CopyFileEntity>(SelectWithConfig +
                 " where a.ISFINISHED=0 and (@NSRSBH is null or a.NSRSBH=@NSRSBH) and (@STARTDATE is null or a.OPERATEDATE>=@STARTDATE) order by a.ID", Parameters);
         }
     }

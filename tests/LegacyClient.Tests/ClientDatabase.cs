@@ -17,7 +17,6 @@ namespace LegacyClient.Tests
 
         public ClientDatabase()
         {
-            Directory.CreateDirectory(Folder);
             Directory.CreateDirectory(Path.Combine(Folder, "DB"));
             DbHelper.DatabasePath = Path.Combine(Folder, "DB", "BRILELIN.db3");
             SQLiteConnection.CreateFile(DbHelper.DatabasePath);

@@ -51,7 +51,7 @@ namespace LegacyClient.Tests
                 // As MainWindow builds it on each size change, then opens the taxpayer's folder.
                 using (var view = new FileDirectory2(600, 400))
                 {
-                    view.openDirectory(folder, "91330100MA2TEST001");
+                    view.openDirectory(folder, CommonLibraryTests.Taxpayer);
                     var list = view.Controls.Cast<Control>().SelectMany(c => c.Controls.Cast<Control>()).OfType<ListView>().Single();
                     Assert.Equal(new[] { "044031900111_00000001.pdf:0", "20261201:1" },
                         list.Items.Cast<ListViewItem>().Select(i => i.Text + ":" + i.ImageIndex));
