@@ -85,8 +85,21 @@ public class AuthenticationTests(BackendFixture backend) : IClassFixture<Backend
         var registered = await Register();
         Assert.Equal(201, registered.StatusCode);
         var number = BackendFixture.Text(registered.Body["registrationNumber"]);
-        Assert.StartsWith("2026-HZ04-F-", number);
+        Assert.StartsWith($"{DateTime.Now.Year}-HZ04-F-", number);
         await backend.LoginAsync(number, "password-1");
+
+        // Under a two-digit-year rule the numbers already given still count towards the sequence.
+        var rule = new JsonObject
+        {
+            ["name"] = "两位年份", ["separator"] = "-",
+            ["segments"] = new JsonArray(new JsonObject { ["type"] = "year", ["width"] = 2 }, new JsonObject { ["type"] = "school_code" }, new JsonObject { ["type"] = "sequence", ["width"] = 3 })
+        };
+        Assert.Equal(200, (await backend.Call<IAdminConfigurationService, AdminEndpointResult>(service => service.SaveNumberRuleAsync(admin, rule, None))).StatusCode);
+        var first = BackendFixture.Text((await Register()).Body["registrationNumber"]);
+        var second = BackendFixture.Text((await Register()).Body["registrationNumber"]);
+        Assert.Equal($"{DateTime.Now.Year % 100:00}-HZ04-001", first);
+        Assert.NotEqual(first, second);
+        await backend.LoginAsync(second, "password-1");
     }
 
     /// <summary>

@@ -114,7 +114,7 @@ internal sealed partial class AdminAccountBatchService
         var schoolCode = snapshot.Schools.FirstOrDefault(item => item.Id == schoolId)?.Code ?? "";
         // The prefix joins year and school code, skipping empty parts, and is used to count
         // existing numbers sharing it.
-        var prefix = string.Join(rule.Separator, rule.Segments.Where(item => item.Type != "sequence").Select(item => item.Type == "year" ? year : item.Type == "school_code" ? schoolCode : "").Where(item => item.Length > 0));
+        var prefix = string.Join(rule.Separator, rule.Segments.Where(item => item.Type != "sequence").Select(item => item.Type == "year" ? year[^Math.Min(year.Length, Math.Max(2, item.Width == 0 ? 4 : item.Width))..] : item.Type == "school_code" ? schoolCode : "").Where(item => item.Length > 0));
         // Sequence is existing matching candidates plus one; e.g. 41 numbers starting "2025-S01"
         // give sequence 42, padded to "0042" at the default width of 4.
         var sequence = users.Count(item => item.Role == "candidate" && item.CandidateNumber is not null && (prefix.Length == 0 || item.CandidateNumber.StartsWith(prefix, StringComparison.Ordinal))) + 1;

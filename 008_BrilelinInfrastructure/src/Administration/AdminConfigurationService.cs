@@ -96,7 +96,7 @@ internal sealed class AdminConfigurationService(
             .Where(item => item.Type != "sequence")
             .Select(item => item.Type switch
             {
-                "year" => year,
+                "year" => year[^Math.Min(year.Length, Math.Max(2, item.Width == 0 ? 4 : item.Width))..],
                 "school_code" => school?.Code ?? "",
                 _ => ""
             })
@@ -104,7 +104,7 @@ internal sealed class AdminConfigurationService(
         // Counts existing candidate numbers that start with the joined year and school-code
         // prefix, so the preview's sequence is one past them. Example: prefix "2025-S01" with 41
         // matches gives 42. When the prefix is empty, every numbered candidate counts. The prefix
-        // uses the full four-digit year, unlike the year segment below.
+        // writes the year as the year segment below does.
         var sequence = snapshot.Users.Count(item => item.Role == "candidate" && item.CandidateNumber is not null
                                                     && (prefix.Length == 0 || item.CandidateNumber.StartsWith(prefix, StringComparison.Ordinal)))
                        + 1;

@@ -138,14 +138,14 @@ WHERE rule_id = @ruleId ORDER BY position, id
                 [new SqlParameterValue("@schoolId", schoolId)],
                 cancellationToken);
             var schoolCode = Convert.ToString(schoolCodeValue, CultureInfo.InvariantCulture) ?? string.Empty;
-            // The prefix joins only the year and school code in full form, with empty values
-            // dropped. It is matched against stored numbers, so it only lines up with them when
-            // the rule puts those segments first and in full width.
+            // The prefix joins only the year and school code as their segments write them, with
+            // empty values dropped. It is matched against stored numbers, so it only lines up with
+            // them when the rule puts those segments first.
             var prefix = string.Join(separator,
                 segments.Where(segment => segment.Type != "sequence")
                     .Select(segment => segment.Type switch
                     {
-                        "year" => year,
+                        "year" => LastCharacters(year, Math.Max(2, segment.Width == 0 ? 4 : segment.Width)),
                         "school_code" => schoolCode,
                         _ => string.Empty
                     })
