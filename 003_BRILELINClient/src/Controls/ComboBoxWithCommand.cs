@@ -21,7 +21,7 @@ namespace BRILELIN.Client.Controls
         public static readonly DependencyProperty CommandParameterProperty =
                           DependencyProperty.Register("CommandParameter", typeof(object),
                           typeof(ComboBoxWithCommand), new PropertyMetadata((object)null));
-        private static EventHandler canExecuteChangedHandler;
+        private EventHandler canExecuteChangedHandler;
 
         public WPFCommmand.ICommand Command
         {
