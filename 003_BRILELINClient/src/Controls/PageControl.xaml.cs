@@ -158,6 +158,8 @@ namespace BRILELIN.Client.Controls
                     if (cbbCurrentPage.SelectedIndex > countPageNum - 1)
                     {
                         cbbCurrentPage.SelectedIndex = countPageNum - 1;
+                        _currentPage = countPageNum;
+                        currentPage = countPageNum;
                     }
 
                     for (int i = cbbCurrentPage.Items.Count - 1; i > countPageNum - 1; i--)
