@@ -39,6 +39,7 @@ namespace BRILELIN.Client
         public IConfigService ConfigService;
         public IDownloadPdfService DownloadPdfService;
         private Thread barcodeThread;
+        private bool barcodeStopped = false;
         private static MainWindow MainWindowInstance = null;
         public static ICopyFileService CopyFileService = new CopyFileImpl();
         // 同步锁
@@ -244,7 +245,7 @@ namespace BRILELIN.Client
                                             //连接不成功
                                             continue;
                                         }
-                                        string xml = System.Text.Encoding.UTF8.GetString(buffer).Replace("<V/>", "</V>");
+                                        string xml = System.Text.Encoding.UTF8.GetString(buffer).TrimEnd('\0').Replace("<V/>", "</V>");
                                         // Only payloads that start with <DA> in any case, after
                                         // leading whitespace, are parsed. Anything else reports a
                                         // format error.
@@ -459,9 +460,13 @@ namespace BRILELIN.Client
 
             foreach (string str in xmlpaths)
             {
+                if (!System.IO.Directory.Exists(str))
+                {
+                    continue;
+                }
                 System.IO.FileSystemWatcher fswWatcher = new System.IO.FileSystemWatcher();
                 // Setting Path throws ArgumentException when the directory does not exist, so
-                // every collected path must exist.
+                // paths that do not exist are skipped.
                 fswWatcher.Path = str;
                 fswWatcher.EnableRaisingEvents = true;
                 // Filter matching is case-insensitive on Windows, so ".xml" files also match.
@@ -515,6 +520,7 @@ namespace BRILELIN.Client
             if (this.cbNSRSBH.Items.Count == 0)
             {
                 var tw = new TabWindow();
+                tw.ShowDialog();
                 BindCB();
                 btnQuery_Click(null, null);
                 btnQuery2_Click(null, null);
@@ -817,6 +823,7 @@ namespace BRILELIN.Client
             if (msg == SendMessageValue)
             {
                 this.Show();
+                ResumeBarcode();
             }
             return hwnd;
         }
@@ -917,6 +924,7 @@ namespace BRILELIN.Client
                     {
                         barcodeThread.Abort();
                         BarcodeLibrary.Close();
+                        barcodeStopped = true;
                     }
                 }
             }
@@ -1032,9 +1040,19 @@ namespace BRILELIN.Client
             }
         }
 
+        private void ResumeBarcode()
+        {
+            if (barcodeStopped)
+            {
+                barcodeStopped = false;
+                InitialBarcode();
+            }
+        }
+
         private void NotifyMenuItemMax_Click(object sender, EventArgs e)
         {
             Show();
+            ResumeBarcode();
             WindowState = System.Windows.WindowState.Normal;
             SetMyWindowState(BaseWindowState.Normal);
             Activate();
@@ -1047,6 +1065,7 @@ namespace BRILELIN.Client
         private void NotifyMenuItemRestore_Click(object sender, EventArgs e)
         {
             Show();
+            ResumeBarcode();
             WindowState = System.Windows.WindowState.Normal;
             Activate();
             if (OnChildWindowShowOrHide != null)
@@ -1102,11 +1121,11 @@ namespace BRILELIN.Client
                                 if (checkbox.IsChecked.HasValue && checkbox.IsChecked == true)
                                 {
                                     var copyFile = new CopyFileDataObject();
-                                    if (config == null)
+                                    if (config == null || config.NSRSBH != selectedRow.NSRSBH)
                                     {
-                                        // The config is read once, from the first checked row's
-                                        // NSRSBH, and its PTBM, ZCM and DSPTBM are used for every
-                                        // selected row.
+                                        // The config is read again whenever a checked row's
+                                        // NSRSBH differs from the last one read, and its PTBM, ZCM
+                                        // and DSPTBM are used for that row.
                                         config = this.ConfigService.GetConfigDataObject(selectedRow.NSRSBH);
                                     }
                                     copyFile.ID = selectedRow.ID;
