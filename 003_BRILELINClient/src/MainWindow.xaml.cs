@@ -176,6 +176,8 @@ namespace BRILELIN.Client
             var left = (Width - 1024) / 2;
             var top = (Height - 740) / 2;
             RectSizeRestore = new Rect(left, top, 1024, 740);
+            // The window starts filling the work area, so the first maximise click restores.
+            MyWindowState = BaseWindowState.Maximized;
         }
 
         /// <summary>

@@ -31,9 +31,9 @@ namespace BRILELIN.Client.Resources.xskin
         protected Rect RectSizeMax,RectSizeRestore;
         /// <summary>
         /// Holds the state the next maximise click will leave, not the current one; starting at
-        /// Maximized makes the first click restore to RectSizeRestore.
+        /// Normal makes the first click fill the work area.
         /// </summary>
-        protected MessageWindowState MyWindowState = MessageWindowState.Maximized;
+        protected MessageWindowState MyWindowState = MessageWindowState.Normal;
 
         protected ControlTemplate windowTemplate = null;
 
@@ -119,6 +119,7 @@ namespace BRILELIN.Client.Resources.xskin
             switch (this.MyWindowState)
             {
                 case MessageWindowState.Normal:
+                    RectSizeRestore = new Rect(this.Left, this.Top, this.ActualWidth, this.ActualHeight);
                     this.Top =SystemParameters.WorkArea.Top;
                     this.Left = SystemParameters.WorkArea.Left;
                     this.Width = SystemParameters.WorkArea.Width;
