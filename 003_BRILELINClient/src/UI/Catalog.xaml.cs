@@ -169,14 +169,14 @@ namespace BRILELIN.Client.UI
                 foreach (string sourceFile in files)
                 {
                     // Only names with at least four '_'-separated parts are handled. Split runs on
-                    // the whole path, so underscores in folder names count too. Other files are
-                    // left untouched and never deleted.
-                    if (sourceFile.Split('_').Length >= 4)
+                    // the file name only, so underscores in folder names do not count. Other files
+                    // are left untouched and never deleted.
+                    if (Path.GetFileName(sourceFile).Split('_').Length >= 4)
                     {
                         // The first 8 characters of the fourth part give the date folder. With
                         // "yyyyMMdd" there, the file goes to dest\yyyy\yyyyMMdd\. A part shorter
                         // than 8 characters throws, and the catch below reports it.
-                        string BLLDATE = sourceFile.Split('_')[3].Substring(0, 8);
+                        string BLLDATE = Path.GetFileName(sourceFile).Split('_')[3].Substring(0, 8);
                         string BLLYEAR = BLLDATE.Substring(0, 4);
                         string destinationDirectory = destDirectory + (@"\") + BLLYEAR + (@"\") + BLLDATE + (@"\");
                         if (!Directory.Exists(destinationDirectory))
@@ -240,9 +240,9 @@ namespace BRILELIN.Client.UI
             {
                 foreach (string sourceFile in files)
                 {
-                    if (sourceFile.Split('_').Length >= 4)
+                    if (Path.GetFileName(sourceFile).Split('_').Length >= 4)
                     {
-                        string BLLDATE = sourceFile.Split('_')[3].Substring(0, 8);
+                        string BLLDATE = Path.GetFileName(sourceFile).Split('_')[3].Substring(0, 8);
                         string BLLYEAR = BLLDATE.Substring(0, 4);
                         string destinationDirectory = destDirectory + (@"\") + BLLYEAR + (@"\") + BLLDATE + (@"\");
                         if (!Directory.Exists(destinationDirectory))
@@ -390,6 +390,10 @@ namespace BRILELIN.Client.UI
                             }
                         }
                     }
+                    if (!copyIsSuccess)
+                    {
+                        return;
+                    }
                     this.Dispatcher.Invoke(new Action(() =>
                     {
                         lblStatus.Content = "扫描完成";
@@ -457,7 +461,7 @@ namespace BRILELIN.Client.UI
                                         detailObj.FPHXZ = "0";
                                     }
 
-                                    skpszxhxxzStr.AppendFormat("<FPQZ_XMXX class=\"FPQZ_XMXX\"><FPHXZ>{0}</FPHXZ><XMMC>{1}</XMMC><GGXH>{2}</GGXH><DW>{3}</DW><XMSL>{4}</XMSL><XMDJ>{5}</XMDJ><XMJE>{6}</XMJE><SL>{7}</SL><SE>{8}</SE><HSBZ>{9}</HSBZ><SPBM>{10}</SPBM><ZXBM>{11}</ZXBM><YHZCBS>{12}</YHZCBS><LSLBS>{13}</LSLBS><ZZSTSGL>{14}</ZZSTSGL><KCE>{15}</KCE></FPQZ_XMXX>", detailObj.FPHXZ, detailObj.SPMC, detailObj.GGXH, detailObj.JLDW, detailObj.SL, detailObj.DJ, detailObj.JE, detailObj.SLV, detailObj.SE, detailObj.HSBZ, detailObj.SPBM, detailObj.ZXBM, detailObj.YHZCBS, detailObj.LSLBS, detailObj.ZZSTSGL, "");
+                                    skpszxhxxzStr.AppendFormat("<FPQZ_XMXX class=\"FPQZ_XMXX\"><FPHXZ>{0}</FPHXZ><XMMC>{1}</XMMC><GGXH>{2}</GGXH><DW>{3}</DW><XMSL>{4}</XMSL><XMDJ>{5}</XMDJ><XMJE>{6}</XMJE><SL>{7}</SL><SE>{8}</SE><HSBZ>{9}</HSBZ><SPBM>{10}</SPBM><ZXBM>{11}</ZXBM><YHZCBS>{12}</YHZCBS><LSLBS>{13}</LSLBS><ZZSTSGL>{14}</ZZSTSGL><KCE>{15}</KCE></FPQZ_XMXX>", detailObj.FPHXZ, HttpUtility.HtmlEncode(detailObj.SPMC), HttpUtility.HtmlEncode(detailObj.GGXH), HttpUtility.HtmlEncode(detailObj.JLDW), detailObj.SL, detailObj.DJ, detailObj.JE, detailObj.SLV, detailObj.SE, detailObj.HSBZ, detailObj.SPBM, detailObj.ZXBM, detailObj.YHZCBS, detailObj.LSLBS, detailObj.ZZSTSGL, "");
                                 }
                             }
                         }
@@ -473,14 +477,14 @@ namespace BRILELIN.Client.UI
                         Encoding encoder = Encoding.GetEncoding("utf-8");
                         byte[] sourceByte = encoder.GetBytes(renViewString);
                         var renView = Convert.ToBase64String(sourceByte);
-                        // FPQQLSH is FPDM followed by FPHM. Only FPMW is HTML-encoded; the other
-                        // values are inserted as they are.
+                        // FPQQLSH is FPDM followed by FPHM. FPMW and the text values are
+                        // HTML-encoded; the other values are inserted as they are.
                         result =
                             string.Format(
                                 @"<REQUEST_FPQZ class=""REQUEST_FPQZ""><FPQZ_INFO>{31}</FPQZ_INFO><FPQZ_FPT class=""FPQZ_FPT""><FPQQLSH>{0}</FPQQLSH><KPLX>{1}</KPLX><DKBZ>{34}</DKBZ><SGBZ>{35}</SGBZ><BMB_BBH>{30}</BMB_BBH><QD_BZ>{32}</QD_BZ><QDXMMC>{33}</QDXMMC><XSF_NSRSBH>{2}</XSF_NSRSBH><XSF_MC>{3}</XSF_MC><XSF_DZDH>{4}</XSF_DZDH><XSF_YHZH>{5}</XSF_YHZH><GMF_NSRSBH>{6}</GMF_NSRSBH><GMF_MC>{7}</GMF_MC><GMF_DZDH>{8}</GMF_DZDH><GMF_YHZH>{9}</GMF_YHZH><KPR>{10}</KPR><SKR>{11}</SKR><FHR>{12}</FHR><YFP_DM>{13}</YFP_DM><YFP_HM>{14}</YFP_HM><JSHJ>{15}</JSHJ><HJJE>{16}</HJJE><HJSE>{17}</HJSE><BZ>{18}</BZ><FPZT>{19}</FPZT><JQBH>{20}</JQBH><FP_DM>{21}</FP_DM><FP_HM>{22}</FP_HM><KPRQ>{23}</KPRQ><FP_MW>{24}</FP_MW><JYM>{25}</JYM><EWM>{26}</EWM><PDF_XZFS>{27}</PDF_XZFS></FPQZ_FPT><FPQZ_XMXXS class=""FPQZ_XMXX;"" size=""{28}"">{29}</FPQZ_XMXXS></REQUEST_FPQZ>",
-                                fptObj.FPDM + fptObj.FPHM, jshj >= 0 ? "0" : "1", fptObj.XSF_NSRSBH, fptObj.XSF_MC,
-                                fptObj.XSF_DZDH, fptObj.XSF_YHZH, fptObj.GMF_NSRSBH, fptObj.GMF_MC, fptObj.GMF_DZDH, fptObj.GMF_YHZH, fptObj.KPR, fptObj.SKR, fptObj.FHR,
-                                "", "", fptObj.JSHJ, fptObj.HJJE, fptObj.HJSE, fptObj.BZ, fptObj.FPZT, fptObj.JQBH, fptObj.FPDM, fptObj.FPHM, fptObj.KPRQ, HttpUtility.HtmlEncode(fptObj.FPMW), fptObj.JYM, fptObj.EWM, "1", skpszxhxxz, skpszxhxxzStr.ToString(), fptObj.BMB_BBH, renView, "", "", "", "");
+                                fptObj.FPDM + fptObj.FPHM, jshj >= 0 ? "0" : "1", fptObj.XSF_NSRSBH, HttpUtility.HtmlEncode(fptObj.XSF_MC),
+                                HttpUtility.HtmlEncode(fptObj.XSF_DZDH), HttpUtility.HtmlEncode(fptObj.XSF_YHZH), fptObj.GMF_NSRSBH, HttpUtility.HtmlEncode(fptObj.GMF_MC), HttpUtility.HtmlEncode(fptObj.GMF_DZDH), HttpUtility.HtmlEncode(fptObj.GMF_YHZH), HttpUtility.HtmlEncode(fptObj.KPR), HttpUtility.HtmlEncode(fptObj.SKR), HttpUtility.HtmlEncode(fptObj.FHR),
+                                "", "", fptObj.JSHJ, fptObj.HJJE, fptObj.HJSE, HttpUtility.HtmlEncode(fptObj.BZ), fptObj.FPZT, fptObj.JQBH, fptObj.FPDM, fptObj.FPHM, fptObj.KPRQ, HttpUtility.HtmlEncode(fptObj.FPMW), fptObj.JYM, fptObj.EWM, "1", skpszxhxxz, skpszxhxxzStr.ToString(), fptObj.BMB_BBH, renView, "", "", "", "");
                     }
                     else
                     {
@@ -550,7 +554,24 @@ namespace BRILELIN.Client.UI
                         // under OutPutFile\EInvExportFile beneath it.
                         string sourceDirectory = result + @"\OutPutFile\EInvExportFile\";
                         string destDirectory = System.Windows.Forms.Application.StartupPath + @"\DownloadFiles\" + c.NSRSBH + "\\";
-                        copyDirectory(sourceDirectory, destDirectory, c.NSRSBH);
+                        try
+                        {
+                            copyDirectory(sourceDirectory, destDirectory, c.NSRSBH);
+                        }
+                        catch (Exception ex)
+                        {
+                            this.Dispatcher.Invoke(new Action(() =>
+                            {
+                                lblStatus.Content = "纳税人" + c.NSRSBH + "文件拷贝未成功";
+                                Color color = (Color)ColorConverter.ConvertFromString("#FF3333");
+                                Brush brush = new SolidColorBrush(color);
+                                lblStatus.Foreground = brush;
+                                LogHelper.Write("纳税人：" + c.NSRSBH + "文件拷贝未成功" + ex.Message + Environment.NewLine + ex.StackTrace);
+                                btnOK.IsEnabled = true;
+                            }));
+                            copyIsSuccess = false;
+                            return;
+                        }
                     }
                 }
             }
