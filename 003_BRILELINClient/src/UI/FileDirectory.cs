@@ -170,8 +170,15 @@ namespace BRILELIN.Client.UI
         {
             if (listViewFile.SelectedItems[0].SubItems[1].Text.Equals("文件夹"))
             {
-                this.txtDirectory.Text = listViewFile.SelectedItems[0].SubItems[2].Text;
-                this.ListViewShow(listViewFile.SelectedItems[0].SubItems[2].Text);
+                try
+                {
+                    this.ListViewShow(listViewFile.SelectedItems[0].SubItems[2].Text);
+                    this.txtDirectory.Text = listViewFile.SelectedItems[0].SubItems[2].Text;
+                }
+                catch (Exception err)
+                {
+                    BRILELIN.Core.Logging.LogHelper.Write("打开列表文件夹失败： " + err.ToString());
+                }
             }
             else if (listViewFile.SelectedItems[0].SubItems[1].Text.Equals("文件"))
             {
