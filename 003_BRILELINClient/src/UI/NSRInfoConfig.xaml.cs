@@ -49,6 +49,12 @@ namespace BRILELIN.Client.UI
                 // Edits the selected list object in place. NSRSBH is taken from the combo's text,
                 // not from the item.
                 ConfigDataObject config = cmbNSRSBH.SelectedItem as ConfigDataObject;
+                if (config == null)
+                {
+                    MessageBoxEx.Show("请选择纳税人识别号！", "提示", MessageBoxExButtons.OK, MessageBoxExIcon.Warning);
+                    cmbNSRSBH.Focus();
+                    return;
+                }
                 config.NSRSBH = cmbNSRSBH.Text;
                 config.PTBM = txtPTBM.Text.Trim();
                 // DSPTBM is always saved equal to PTBM; the push request sends both.
