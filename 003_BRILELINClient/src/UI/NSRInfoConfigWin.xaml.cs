@@ -181,6 +181,14 @@ namespace BRILELIN.Client.UI
                                             {
                                                 configDataObject.BYZD2 = window2.Name;
                                                 configDataObject.DSPTBM = window2.Code;
+                                                foreach (var dsptxx in downloadDSPTXXs)
+                                                {
+                                                    if (dsptxx.DSPTBM == window2.Code)
+                                                    {
+                                                        configDataObject.SQM = dsptxx.ICP;
+                                                        break;
+                                                    }
+                                                }
                                             }
                                             else
                                             {
