@@ -32,12 +32,11 @@ namespace BRILELIN.Client.UI
         /// <param name="path"></param>
         private void regPdfPath(String path)
         {
-            // Writes under HKEY_LOCAL_MACHINE, which needs write access there. OpenSubKey returns
-            // null when the App Paths key for the exe does not exist, so that key must already be
-            // present.
+            // Writes under HKEY_LOCAL_MACHINE, which needs write access there. CreateSubKey opens
+            // the App Paths key for the exe, creating it when it does not exist.
             Microsoft.Win32.RegistryKey regUrl = Microsoft.Win32.Registry.LocalMachine;
             //保存PDF路径
-            Microsoft.Win32.RegistryKey regKey = regUrl.OpenSubKey(@"SOFTWARE\Microsoft\Windows\CurrentVersion\App Paths\" + "增值税电子普通发票软件.exe" + @"\", true);
+            Microsoft.Win32.RegistryKey regKey = regUrl.CreateSubKey(@"SOFTWARE\Microsoft\Windows\CurrentVersion\App Paths\" + "增值税电子普通发票软件.exe" + @"\");
             regKey.SetValue("PdfPath", path);
             regUrl.Close();
         }
@@ -183,6 +182,10 @@ namespace BRILELIN.Client.UI
             // SelectedItem is null when the typed text picks no list item, so an item must be
             // selected before path setup opens.
             var config =cbNSRSBH.SelectedItem as ConfigDataObject;
+            if (config == null)
+            {
+                return;
+            }
             pathConfig.NSRSBH = config.NSRSBH;
             pathConfig.ShowDialog();
         }
