@@ -23,11 +23,11 @@ namespace BRILELIN.Client.UI
         }
 
         /// <summary>
-        /// FileName and NSRSBH are static, so every SendMail instance uses the values passed to the
-        /// most recently constructed one.
+        /// FileName and NSRSBH are per instance, so every SendMail instance uses the values passed to
+        /// its own constructor.
         /// </summary>
-        private static string FileName;
-        private static string NSRSBH;
+        private string FileName;
+        private string NSRSBH;
         private IConfigService ConfigService = new ConfigImpl();
         private IDownloadPdfService DownloadPdfService = new DownloadPdfImpl();
         private IPushHistoryService PushHistoryService = new PushHistoryImpl();
