@@ -25,6 +25,7 @@ namespace BRILELIN.Client.UI
             {
                 MainWindow.GetMainWindowInstance.OnChildWindowShowOrHide += GetMainWindowInstance_OnChildWindowShowOrHide;
                 MainWindow.GetMainWindowInstance.OnChildWindowTopMost += GetMainWindowInstance_OnChildWindowTopMost;
+                this.Closed += TabWindow_Closed;
             }
 
             //set system config
@@ -40,8 +41,19 @@ namespace BRILELIN.Client.UI
             InitializeComponent();
             MainWindow.GetMainWindowInstance.OnChildWindowShowOrHide += GetMainWindowInstance_OnChildWindowShowOrHide;
             MainWindow.GetMainWindowInstance.OnChildWindowTopMost += GetMainWindowInstance_OnChildWindowTopMost;
+            this.Closed += TabWindow_Closed;
             //set system config
             btnPath_Click(null, null);
+        }
+
+        private void TabWindow_Closed(object sender, EventArgs e)
+        {
+            MainWindow instance = MainWindow.GetMainWindowInstance;
+            if (instance != null)
+            {
+                instance.OnChildWindowShowOrHide -= GetMainWindowInstance_OnChildWindowShowOrHide;
+                instance.OnChildWindowTopMost -= GetMainWindowInstance_OnChildWindowTopMost;
+            }
         }
 
         private void GetMainWindowInstance_OnChildWindowTopMost(object sender, EventArgs e)
