@@ -90,6 +90,12 @@ namespace BRILELIN.Client.UI
             {
                 // Saving replaces the whole stored list: every row for this taxpayer is deleted
                 // first, then each row in lstPath is added again.
+                if (lstPath.Any(x => string.IsNullOrEmpty(x.XMLPath)))
+                {
+                    MessageBoxEx.Show("XML文件路径未配置！", "提示", MessageBoxExButtons.OK, MessageBoxExIcon.Information);
+                    return;
+                }
+                var stored = PathConfigService.GetList(NSRSBH).ToList();
                 PathConfigService.Delete(NSRSBH);
                 foreach (var item in lstPath)
                 {
@@ -111,8 +117,8 @@ namespace BRILELIN.Client.UI
                     }
                     else
                     {
-                        // A row without a path ends the save here, after the delete above has
-                        // already run, and no success or failure message is shown.
+                        // A row without a path ends the save here, and no success or failure
+                        // message is shown.
                         MessageBoxEx.Show("XML文件路径未配置！", "提示", MessageBoxExButtons.OK, MessageBoxExIcon.Information);
                         return;
                     }
@@ -124,6 +130,11 @@ namespace BRILELIN.Client.UI
                 }
                 else
                 {
+                    PathConfigService.Delete(NSRSBH);
+                    foreach (var old in stored)
+                    {
+                        PathConfigService.Add(old);
+                    }
                     MessageBoxEx.Show("保存失败，请重新保存！", "提示", MessageBoxExButtons.OK, MessageBoxExIcon.Error);
                 }
             }
