@@ -295,6 +295,8 @@ namespace BRILELIN.Client.UI
         private object lockRegeneratePdfFiles = new object();
         #endregion
 
+        private DownloadPdfDataObject regeneratePdfData;   //最近交给重新生成线程的记录
+
         #region 标识线程的运行
         private bool RegenerateFilesIsIdel = true;   //重新生成文件是否处于闲置状态
         private bool downloadFilesIsIdel = true;   //下载的文件是否处于闲置状态
@@ -684,8 +686,7 @@ namespace BRILELIN.Client.UI
                 {
                     string filename = pdfobject.FILENAME.Replace(".pdf", "");
                     List<CopyFileDataObject> copyfilelist = CopyFileService.GetList(filename);
-                    // If no copy record has this file name, ret stays 0. Neither worker starts,
-                    // and the message window is left open.
+                    // If no copy record has this file name, the export files are copied first.
                     if (copyfilelist.Count > 0)
                     {
                         // The copy record must match both invoice code and number, not just the
@@ -707,6 +708,10 @@ namespace BRILELIN.Client.UI
                             ret = 2;
                         }
                     }
+                    else
+                    {
+                        ret = 2;
+                    }
                 }
                 else if (!string.IsNullOrEmpty(pdfobject.BYZD2) && System.IO.File.Exists(pdfobject.BYZD2))
                 {
@@ -723,6 +728,7 @@ namespace BRILELIN.Client.UI
             }
             if (ret == 1)
             {
+                regeneratePdfData = pdfobject;
                 //生成了文件
                 Thread pdfthread = new Thread(NewRegeneratePdf);
                 pdfthread.IsBackground = true;
@@ -954,11 +960,11 @@ namespace BRILELIN.Client.UI
             List<string> cmdList = new List<string>();
             List<CopyFileDataObject> copyFilelst = new List<CopyFileDataObject>();
 
-            // Builds the copy record from the PdfDataObject field. ALLthread chooses regeneration
-            // only when the record it received is not null.
+            // Builds the copy record from the PdfDataObject field, or from the record ALLthread
+            // last handed to regeneration when that field has been cleared.
             if (true)
             {
-                DownloadPdfDataObject pdfdata = PdfDataObject;
+                DownloadPdfDataObject pdfdata = PdfDataObject ?? regeneratePdfData;
                 CopyFileDataObject copyFile = new CopyFileDataObject();
                 if (config == null)
                 {
@@ -1061,9 +1067,12 @@ namespace BRILELIN.Client.UI
                     destDirectoryPath = System.Windows.Forms.Application.StartupPath + @"\DownloadFiles\" + NSRSBH;
                     foreach (PathConfigDataObject pathconfig in pconfiglist)
                     {
-                        // Each call overwrites errorMessage, so with several sources only the last
-                        // one's result reaches the caller.
-                        CopyDirectory(pathconfig.XMLPATH, destDirectoryPath, NSRSBH, FPDM, FPHM, ref errorMessage);
+                        // The first source that succeeds ends the loop; otherwise the last
+                        // reported result reaches the caller.
+                        string pathMessage = null;
+                        CopyDirectory(pathconfig.XMLPATH, destDirectoryPath, NSRSBH, FPDM, FPHM, ref pathMessage);
+                        if (pathMessage != null) errorMessage = pathMessage;
+                        if (pathMessage == "") break;
                     }
                 }
                 else
@@ -1083,7 +1092,10 @@ namespace BRILELIN.Client.UI
 
                             string destDirectoryPath = string.Empty;
                             destDirectoryPath = System.Windows.Forms.Application.StartupPath + @"\DownloadFiles\" + NSRSBH;
-                            CopyDirectory(defPath, destDirectoryPath, NSRSBH, FPDM, FPHM, ref errorMessage);
+                            string pathMessage = null;
+                            CopyDirectory(defPath, destDirectoryPath, NSRSBH, FPDM, FPHM, ref pathMessage);
+                            if (pathMessage != null) errorMessage = pathMessage;
+                            if (pathMessage == "") break;
                         }
                     }
                     else
