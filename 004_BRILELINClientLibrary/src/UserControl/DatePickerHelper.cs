@@ -75,7 +75,7 @@ namespace BRILELIN.Client.Library.UserControl
             if (child == null)
             {
                 if (watermark is string)
-                    watermark = TypeDescriptor.GetConverter(typeof(Panel)).ConvertFromInvariantString((string)watermark);
+                    watermark = new TextBlock { Text = (string)watermark };
                 DatePickerWatermark datePickerWatermark = new DatePickerWatermark();
                 datePickerWatermark.Content = watermark;
                 child = datePickerWatermark;
