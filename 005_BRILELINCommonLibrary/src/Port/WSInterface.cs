@@ -231,6 +231,8 @@ namespace BRILELIN.Common.Library.Port
             downFpRequest.ApplyId = strSQM;
 
             string[] arrErpXmlSource;
+            try
+            {
             // Expects exactly four '|'-separated fields:
             // requestCode|dataExchangeId|responseCode|taxpayerId.
             arrErpXmlSource = inputErpXmlSource.Split('|');
@@ -238,7 +240,7 @@ namespace BRILELIN.Common.Library.Port
             {
                 // On a wrong field count, drops the last five characters and splits again; input
                 // shorter than five characters throws here, and a count still not four fails on
-                // indexing below, both before the try block.
+                // indexing below, both returned as code "10002".
                 inputErpXmlSource = inputErpXmlSource.Substring(0, inputErpXmlSource.Length - 5);
                 arrErpXmlSource = inputErpXmlSource.Split('|');
             }
@@ -247,6 +249,13 @@ namespace BRILELIN.Common.Library.Port
             planeHeader.dataExchangeId = arrErpXmlSource[1];
             planeHeader.responseCode = arrErpXmlSource[2];
             planeHeader.taxpayerId = arrErpXmlSource[3];
+            }
+            catch (Exception ex)
+            {
+                fileName = "";
+                dec_pdf = "";
+                return new ResponseDrownloadResult(null, "10002", ex.Message);
+            }
 
 
             downFpRequest.AccessInfo = planeHeader;
