@@ -104,9 +104,18 @@ namespace BRILELIN.Domain.Repositories
         {
             var sql = new StringBuilder();
             var reStr = aggregateRoot.NSRSBH;
+            var listParms = new List<SQLiteParameter>();
             if (reStr.Contains("("))
             {
-                sql.Append("delete from UT_Config where NSRSBH not in " + aggregateRoot.NSRSBH);
+                var items = reStr.Trim().TrimStart('(').TrimEnd(')').Split(',');
+                var names = new List<string>();
+                for (int i = 0; i < items.Length; i++)
+                {
+                    var name = "@NSRSBH" + i;
+                    names.Add(name);
+                    listParms.Add(new SQLiteParameter(name, DbType.String) { Value = items[i].Trim().Trim('\'').Replace("''", "'") });
+                }
+                sql.Append("delete from UT_Config where NSRSBH not in (" + string.Join(",", names.ToArray()) + ")");
             }
             else
             {
@@ -117,7 +126,7 @@ namespace BRILELIN.Domain.Repositories
                                         new SQLiteParameter("@NSRSBH",DbType.String)
                                     };
             parms[0].Value = aggregateRoot.NSRSBH;
-            int iCount = DbHelper.ExecuteNonQuery(sql.ToString(), parms);
+            int iCount = DbHelper.ExecuteNonQuery(sql.ToString(), parms.Concat(listParms).ToArray());
             if (Convert.ToInt32(iCount) == 0)
             {
                 return 0;
