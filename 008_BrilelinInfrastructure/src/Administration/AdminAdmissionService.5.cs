@@ -35,7 +35,7 @@ internal sealed partial class AdminAdmissionService : IAdminAdmissionService
             .GroupBy(item => item.SchoolId + "|" + Text(item.Payload["categoryCode"]) + "|" + Text(item.Payload["quotaBucket"]))
             .ToDictionary(group => group.Key, group => group.Count(), StringComparer.Ordinal);
         var candidates = new List<AdmissionCandidate>();
-        foreach (var preference in Records(data, "preference", setting.ExamId).Where(item => item.Status == "submitted"))
+        foreach (var preference in Records(data, "preference", setting.ExamId).Where(item => item.Status == "submitted" && Integer(item.Payload["round"], 1) == round))
         {
             // Candidates who already hold a live placement are skipped; a cancelled placement does
             // not block them.
