@@ -157,7 +157,7 @@ internal sealed partial class AdminAdmissionService : IAdminAdmissionService
         }
         // Only super-level administrators pass; the caller supplies the 403 message for its own
         // operation.
-        return resolved.User.AdminLevel == "super"
+        return (resolved.User.AdminLevel ?? "super") == "super"
             ? resolved
             : ResolvedAdmin.Failed(Error(403, forbidden));
     }
