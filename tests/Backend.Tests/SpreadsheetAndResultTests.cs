@@ -76,13 +76,16 @@ public class SpreadsheetAndResultTests(BackendFixture backend) : IClassFixture<B
         var quotas = await Import(school, "account_quotas", Fill(await Template(school, "account_quotas"), new Row { ["班级名称"] = "九年级（7）班", ["申领数量"] = 12 }));
         Assert.Equal(1, quotas.Body["count"]!.GetValue<int>());
 
-        var candidates = await Import(school, "candidates", Fill(await Template(school, "candidates"), new Row
+        var candidate = new Row
         {
             ["报名号"] = "2026-HZ01-M-0020", ["姓名"] = "导入考生", ["性别"] = "男", ["证件号码"] = "330106201101019999", ["手机号"] = "13600000000",
             ["省级代码"] = "330000", ["市级代码"] = "330100", ["区县代码"] = "330106", ["详细住址"] = "导入路 1 号", ["班级"] = "九年级（2）班"
-        }));
-        Assert.Equal(200, candidates.StatusCode);
+        };
+        // The same candidate twice in one file: the second row must not open a second approval flow.
+        var candidates = await Import(school, "candidates", Fill(await Template(school, "candidates"), candidate, candidate));
+        Assert.Contains("第 4 行", BackendFixture.Text(candidates.Body["message"]));
         Assert.Equal(1, backend.Scalar("SELECT COUNT(*) FROM candidate_profiles WHERE user_id = 'usr_bulk_0039' AND name = '导入考生' AND status = 'pending' AND district_name = '西湖区'"));
+        Assert.Equal(1, backend.Scalar("SELECT COUNT(*) FROM workflow_instances w JOIN candidate_profiles p ON p.id = w.business_id WHERE p.user_id = 'usr_bulk_0039' AND w.business_type = 'profile_change' AND w.status = 'pending'"));
 
         var centers = await Import(school, "centers", Fill(await Template(school, "centers"), new Row
         {

@@ -334,14 +334,16 @@ internal sealed class AdminExcelService(
     private async Task<AdminEndpointResult> ImportCandidatesAsync(AuthenticationUser user, IReadOnlyList<JsonObject> rows, CancellationToken cancellationToken) {
         var operational = await operationalLoader.LoadAsync(cancellationToken);
         var directory = await directoryLoader.LoadAsync(cancellationToken);
+        var pendingProfiles = new HashSet<string>(StringComparer.Ordinal);
+        var assignedCounts = new Dictionary<string, int>(StringComparer.Ordinal);
         foreach (var row in rows) {
             var account = operational.Users.FirstOrDefault(item => item.CandidateNumber == Clean(Text(row["candidateNumber"]), 120));
             var profile = operational.Profiles.FirstOrDefault(item => item.UserId == account?.Id);
             if (account is null || profile is null || !InScope(user, profile)) return RowError(row, "报名号不存在或不在数据范围内");
             // At most one pending profile_change instance per profile. The directory snapshot is
-            // loaded once before the loop, so this check does not see instances created by earlier
-            // rows in the same file.
-            if (directory.Instances.Any(item => item.BusinessType == "profile_change" && item.BusinessId == profile.Id && item.Status == "pending")) return RowError(row, "该考生已有待审批资料流程");
+            // loaded once before the loop, so instances created by earlier rows in the same file are
+            // tracked locally.
+            if (pendingProfiles.Contains(profile.Id) || directory.Instances.Any(item => item.BusinessType == "profile_change" && item.BusinessId == profile.Id && item.Status == "pending")) return RowError(row, "该考生已有待审批资料流程");
             var schoolClass = directory.Classes.FirstOrDefault(item => item.SchoolId == profile.SchoolId && item.Name == Clean(Text(row["className"]), 100));
             if (schoolClass is null) return RowError(row, "班级名称无效");
             // All four fields must be non-blank after trimming. The 200 limit here only affects
@@ -384,7 +386,7 @@ internal sealed class AdminExcelService(
                     && (step.AdminLevel == "super"
                         || (step.AdminLevel == "school" && item.SchoolId == profile.SchoolId)
                         || (step.AdminLevel == "class" && item.SchoolId == profile.SchoolId && item.ClassId == schoolClass.Id)))
-                .OrderBy(item => directory.Instances.Count(instance => instance.Status == "pending" && instance.AssigneeId == item.Id))
+                .OrderBy(item => directory.Instances.Count(instance => instance.Status == "pending" && instance.AssigneeId == item.Id) + assignedCounts.GetValueOrDefault(item.Id))
                 .ThenBy(item => directory.Actions.Count(action => action.ToAssigneeId == item.Id))
                 .ThenBy(item => item.CreatedAt, StringComparer.Ordinal)
                 .ThenBy(item => item.Id, StringComparer.Ordinal)
@@ -419,6 +421,8 @@ internal sealed class AdminExcelService(
                 action,
                 cancellationToken
             );
+            pendingProfiles.Add(profile.Id);
+            assignedCounts[assignee.Id] = assignedCounts.GetValueOrDefault(assignee.Id) + 1;
         }
         return Success(new JsonObject { ["ok"] = true, ["count"] = rows.Count });
     }
