@@ -51,7 +51,7 @@ static class AdminResultExporter
         }
         // Keeps the title and header rows visible while scrolling.
         sheet.SheetView.FreezeRows(2);
-        sheet.RangeUsed()?.SetAutoFilter();
+        sheet.Range(2, 1, rows.Count + 2, Headers.Length).SetAutoFilter();
         // One width per header, 18 in all, so this list must change in step with Headers.
         double[] widths = [24, 22, 14, 22, 16, 18, 26, 14, 16, 22, 18, 12, 16, 18, 16, 18, 14, 22];
         for (int i = 0; i < widths.Length; i++) sheet.Column(i + 1).Width = widths[i];
