@@ -86,7 +86,7 @@ internal sealed class ApplicationCache : IApplicationCache, IDisposable
                 TimeSpan.FromSeconds(lifetime));
             return loaded;
         }
-        catch (RedisException)
+        catch (Exception ex) when (ex is RedisException or RedisTimeoutException)
         {
             _unavailable = true;
         }
@@ -111,7 +111,7 @@ internal sealed class ApplicationCache : IApplicationCache, IDisposable
             await _database!.StringIncrementAsync(VersionKey(cacheNamespace));
             return true;
         }
-        catch (RedisException)
+        catch (Exception ex) when (ex is RedisException or RedisTimeoutException)
         {
             _unavailable = true;
             return false;
