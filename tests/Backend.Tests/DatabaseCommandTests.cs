@@ -18,7 +18,7 @@ public class DatabaseCommandTests
         Assert.Equal(0, await Run(folder, "database", "init", "--path", path));
         Assert.Equal(0, await Run(folder, "database", "init", "--path", path));
         Assert.Equal(20, TempFolder.Scalar(path, "SELECT schema_version FROM schema_metadata WHERE id = 1"));
-        Assert.Equal(1, TempFolder.Scalar(path, "SELECT COUNT(*) FROM users WHERE id = 'usr_admin' AND role = 'admin'"));
+        Assert.Equal(1, TempFolder.Scalar(path, "SELECT COUNT(*) FROM users WHERE id = 'usr_admin' AND role = 'admin' AND must_change_password = 1"));
         Assert.Equal(1, TempFolder.Scalar(path, "SELECT COUNT(*) FROM organization"));
         Assert.Equal(4, TempFolder.Scalar(path, "SELECT COUNT(*) FROM number_rule_segments"));
         Assert.Equal(4, TempFolder.Scalar(path, "SELECT COUNT(*) FROM admission_number_rules"));

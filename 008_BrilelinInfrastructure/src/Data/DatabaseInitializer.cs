@@ -115,7 +115,9 @@ internal sealed class DatabaseInitializer
         if (await ScalarLongAsync(connection, "SELECT COUNT(*) FROM users", transaction, cancellationToken) == 0)
         {
             var adminUsername = Environment.GetEnvironmentVariable("INITIAL_ADMIN_USERNAME")?.Trim();
-            var adminPassword = Environment.GetEnvironmentVariable("INITIAL_ADMIN_PASSWORD") ?? "Admin123!";
+            var configuredPassword = Environment.GetEnvironmentVariable("INITIAL_ADMIN_PASSWORD");
+            // The built-in password must be changed after the first sign-in.
+            var adminPassword = configuredPassword ?? "Admin123!";
             var adminName = Environment.GetEnvironmentVariable("INITIAL_ADMIN_DISPLAY_NAME")?.Trim();
             // The fixed id 'usr_admin' is the creator or updater written on the seeded number rule
             // and on the workflow definitions.
@@ -125,13 +127,14 @@ internal sealed class DatabaseInitializer
                   id, username, password_hash, role, admin_level, active, must_change_password,
                   totp_enabled, totp_recovery_codes, display_name, created_at
                 ) VALUES (
-                  'usr_admin', @username, @passwordHash, 'admin', 'super', 1, 0, 0, '[]', @displayName, @createdAt
+                  'usr_admin', @username, @passwordHash, 'admin', 'super', 1, @mustChangePassword, 0, '[]', @displayName, @createdAt
                 )
                 """,
                 new Dictionary<string, object?>
                 {
                     ["@username"] = string.IsNullOrWhiteSpace(adminUsername) ? "admin" : adminUsername,
                     ["@passwordHash"] = _passwords.Hash(adminPassword),
+                    ["@mustChangePassword"] = configuredPassword is null ? 1 : 0,
                     ["@displayName"] = string.IsNullOrWhiteSpace(adminName) ? "系统管理员" : adminName,
                     ["@createdAt"] = now
                 },
