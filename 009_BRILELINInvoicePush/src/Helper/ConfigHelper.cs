@@ -65,7 +65,12 @@ namespace BRILELIN.InvoicePush.Helper
                 return null;
             }
 
-            string constring = config.ConnectionStrings.ToString() + ";Password=YOUR_DB_PASSWORD";
+            System.Configuration.ConnectionStringSettings setting = config.ConnectionStrings.ConnectionStrings[conKey];
+            if (setting == null) {
+                return null;
+            }
+
+            string constring = setting.ConnectionString + ";Password=YOUR_DB_PASSWORD";
             string str = string.Format(constring,
                 "F:\\TFSNEW\\PRO-TALTERIO-BRILELIN\\SourceCode\\动态库\\Integration\\BRILELINSolution\\BRILELIN.Client\\bin\\Debug\\");
            return str;
