@@ -205,8 +205,8 @@ namespace MutationPipeBRILELIN.MsgMutationBrilelin
                 CallBackData type;
                 try
                 {
-                    this._actSendSignatureMsgAsync.EndInvoke(ar);
-                    type = new CallBackData() { RtCode = "0", RtMsg = "OK" };
+                    var rt = this._actSendSignatureMsgAsync.EndInvoke(ar);
+                    type = rt == SUCCESS ? new CallBackData() { RtCode = "0", RtMsg = "OK" } : new CallBackData() { RtCode = rt.ToString(), RtMsg = "FAIL" };
                 }
                 catch (Exception ex)
                 {
@@ -231,8 +231,8 @@ namespace MutationPipeBRILELIN.MsgMutationBrilelin
                 CallBackData type;
                 try
                 {
-                    this._actSendVersionMsgAsync.EndInvoke(ar);
-                    type = new CallBackData() { RtCode = "0", RtMsg = "OK" };
+                    var rt = this._actSendVersionMsgAsync.EndInvoke(ar);
+                    type = rt == SUCCESS ? new CallBackData() { RtCode = "0", RtMsg = "OK" } : new CallBackData() { RtCode = rt.ToString(), RtMsg = "FAIL" };
                 }
                 catch (Exception ex)
                 {
@@ -257,8 +257,8 @@ namespace MutationPipeBRILELIN.MsgMutationBrilelin
                 CallBackData type;
                 try
                 {
-                    this._actSendDeliveryMsgAsync.EndInvoke(ar);
-                    type = new CallBackData() { RtCode = "0", RtMsg = "OK" };
+                    var rt = this._actSendDeliveryMsgAsync.EndInvoke(ar);
+                    type = rt == SUCCESS ? new CallBackData() { RtCode = "0", RtMsg = "OK" } : new CallBackData() { RtCode = rt.ToString(), RtMsg = "FAIL" };
                 }
                 catch (Exception ex)
                 {
