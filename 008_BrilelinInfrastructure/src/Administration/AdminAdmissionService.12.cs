@@ -1,5 +1,0 @@
-namespace Brilelin.Infrastructure.Administration;
-
-internal sealed partial class AdminAdmissionService
-{
-}
