@@ -115,7 +115,7 @@ namespace BRILELIN.Domain.Repositories
                     names.Add(name);
                     listParms.Add(new SQLiteParameter(name, DbType.String) { Value = items[i].Trim().Trim('\'').Replace("''", "'") });
                 }
-                sql.Append("delete from UT_Config where NSRSBH not in (" + string.Join(",", names.ToArray()) + ")");
+                sql.Append("delete from UT_Config where NSRSBH not in (" + string.Join(",", names) + ")");
             }
             else
             {

@@ -146,7 +146,7 @@ namespace BRILELIN.Domain.Repositories
             Parameters[0].Value = aggregateRoot.FILENAME;
             Parameters[1].Value = aggregateRoot.FILEPATH;
             Parameters[2].Value = aggregateRoot.MACHINENO;
-            Parameters[3].Value = string.IsNullOrEmpty(FileNameHouZhui) ? (object)aggregateRoot.FILENAME : "%" + FileNameHouZhui + "%";
+            Parameters[3].Value = string.IsNullOrEmpty(FileNameHouZhui) ? aggregateRoot.FILENAME : "%" + FileNameHouZhui + "%";
             int result = DbHelper.ExecuteNonQuery(strSql.ToString(), Parameters);
             if (Convert.ToInt32(result) == 0)
             {

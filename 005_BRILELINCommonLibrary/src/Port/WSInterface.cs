@@ -233,22 +233,22 @@ namespace BRILELIN.Common.Library.Port
             string[] arrErpXmlSource;
             try
             {
-            // Expects exactly four '|'-separated fields:
-            // requestCode|dataExchangeId|responseCode|taxpayerId.
-            arrErpXmlSource = inputErpXmlSource.Split('|');
-            if (arrErpXmlSource.Length != 4)
-            {
-                // On a wrong field count, drops the last five characters and splits again; input
-                // shorter than five characters throws here, and a count still not four fails on
-                // indexing below, both returned as code "10002".
-                inputErpXmlSource = inputErpXmlSource.Substring(0, inputErpXmlSource.Length - 5);
+                // Expects exactly four '|'-separated fields:
+                // requestCode|dataExchangeId|responseCode|taxpayerId.
                 arrErpXmlSource = inputErpXmlSource.Split('|');
-            }
+                if (arrErpXmlSource.Length != 4)
+                {
+                    // On a wrong field count, drops the last five characters and splits again; input
+                    // shorter than five characters throws here, and a count still not four fails on
+                    // indexing below, both returned as code "10002".
+                    inputErpXmlSource = inputErpXmlSource.Substring(0, inputErpXmlSource.Length - 5);
+                    arrErpXmlSource = inputErpXmlSource.Split('|');
+                }
 
-            planeHeader.requestCode = arrErpXmlSource[0];
-            planeHeader.dataExchangeId = arrErpXmlSource[1];
-            planeHeader.responseCode = arrErpXmlSource[2];
-            planeHeader.taxpayerId = arrErpXmlSource[3];
+                planeHeader.requestCode = arrErpXmlSource[0];
+                planeHeader.dataExchangeId = arrErpXmlSource[1];
+                planeHeader.responseCode = arrErpXmlSource[2];
+                planeHeader.taxpayerId = arrErpXmlSource[3];
             }
             catch (Exception ex)
             {
