@@ -89,7 +89,8 @@ namespace BRILELIN.Client.UI
             try
             {
                 // Saving replaces the whole stored list: every row for this taxpayer is deleted
-                // first, then each row in lstPath is added again.
+                // first, then each row in lstPath is added again. A row without a path stops the
+                // save before anything is deleted.
                 if (lstPath.Any(x => string.IsNullOrEmpty(x.XMLPath)))
                 {
                     MessageBoxEx.Show("XML文件路径未配置！", "提示", MessageBoxExButtons.OK, MessageBoxExIcon.Information);
@@ -99,29 +100,19 @@ namespace BRILELIN.Client.UI
                 PathConfigService.Delete(NSRSBH);
                 foreach (var item in lstPath)
                 {
-                    if (!string.IsNullOrEmpty(item.XMLPath))
+                    var nsrpath = new PathConfigDataObject();
+                    nsrpath.NSRSBH = NSRSBH;
+                    nsrpath.XMLPATH = item.XMLPath;
+                    nsrpath.BYZD1 = item.BYZD1;
+                    int result = PathConfigService.Add(nsrpath);
+                    // An Add result of zero or less counts as failure, and break leaves the
+                    // remaining rows unwritten.
+                    if (result <= 0)
                     {
-                        var nsrpath = new PathConfigDataObject();
-                        nsrpath.NSRSBH = NSRSBH;
-                        nsrpath.XMLPATH = item.XMLPath;
-                        nsrpath.BYZD1 = item.BYZD1;
-                        int result = PathConfigService.Add(nsrpath);
-                        // An Add result of zero or less counts as failure, and break leaves the
-                        // remaining rows unwritten.
-                        if (result <= 0)
-                        {
-                            bln = false;
-                            break;
-                        }
-                        bln = true;
+                        bln = false;
+                        break;
                     }
-                    else
-                    {
-                        // A row without a path ends the save here, and no success or failure
-                        // message is shown.
-                        MessageBoxEx.Show("XML文件路径未配置！", "提示", MessageBoxExButtons.OK, MessageBoxExIcon.Information);
-                        return;
-                    }
+                    bln = true;
                 }
 
                 if (bln)
