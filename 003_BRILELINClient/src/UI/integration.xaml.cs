@@ -1067,12 +1067,7 @@ namespace BRILELIN.Client.UI
                     destDirectoryPath = System.Windows.Forms.Application.StartupPath + @"\DownloadFiles\" + NSRSBH;
                     foreach (PathConfigDataObject pathconfig in pconfiglist)
                     {
-                        // The first source that succeeds ends the loop; otherwise the last
-                        // reported result reaches the caller.
-                        string pathMessage = null;
-                        CopyDirectory(pathconfig.XMLPATH, destDirectoryPath, NSRSBH, FPDM, FPHM, ref pathMessage);
-                        if (pathMessage != null) errorMessage = pathMessage;
-                        if (pathMessage == "") break;
+                        if (CopyFromSource(pathconfig.XMLPATH, destDirectoryPath, NSRSBH, FPDM, FPHM, ref errorMessage)) break;
                     }
                 }
                 else
@@ -1092,10 +1087,7 @@ namespace BRILELIN.Client.UI
 
                             string destDirectoryPath = string.Empty;
                             destDirectoryPath = System.Windows.Forms.Application.StartupPath + @"\DownloadFiles\" + NSRSBH;
-                            string pathMessage = null;
-                            CopyDirectory(defPath, destDirectoryPath, NSRSBH, FPDM, FPHM, ref pathMessage);
-                            if (pathMessage != null) errorMessage = pathMessage;
-                            if (pathMessage == "") break;
+                            if (CopyFromSource(defPath, destDirectoryPath, NSRSBH, FPDM, FPHM, ref errorMessage)) break;
                         }
                     }
                     else
@@ -1140,6 +1132,19 @@ namespace BRILELIN.Client.UI
         #endregion
 
 
+
+        /// <summary>
+        /// Copies from one of several sources; true when the invoice was found and copied, which
+        /// ends the caller's loop. Otherwise errorMessage takes the source's result, so the last
+        /// reported one reaches the caller; a source that fails before reporting leaves it as it was.
+        /// </summary>
+        private bool CopyFromSource(string sourceDirectory, string destDirectory, string NSRSBH, string FPDM, string FPHM, ref string errorMessage)
+        {
+            string pathMessage = null;
+            CopyDirectory(sourceDirectory, destDirectory, NSRSBH, FPDM, FPHM, ref pathMessage);
+            if (pathMessage != null) errorMessage = pathMessage;
+            return pathMessage == "";
+        }
 
         /// <summary>
         /// 拷贝文件夹内的文件
