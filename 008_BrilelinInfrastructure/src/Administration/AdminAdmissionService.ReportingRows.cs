@@ -235,7 +235,7 @@ internal sealed partial class AdminAdmissionService : IAdminAdmissionService
             // The search text is the whole serialized row in lower case, so matches can hit keys
             // and payload values as well as visible fields.
             string haystack = item.ToJsonString().ToLowerInvariant();
-            if (query.Length > 0 && !query.Split((char[]?)null, StringSplitOptions.RemoveEmptyEntries).Any(word => !haystack.Contains(word.ToLowerInvariant(), StringComparison.Ordinal))) continue;
+            if (query.Length > 0 && query.Split((char[]?)null, StringSplitOptions.RemoveEmptyEntries).Any(word => !haystack.Contains(word.ToLowerInvariant(), StringComparison.Ordinal))) continue;
             yield return item;
         }
     }
