@@ -127,6 +127,10 @@ public class SpreadsheetAndResultTests(BackendFixture backend) : IClassFixture<B
         Assert.Equal(2, (await Call<IAdminResultService>(service => service.SaveBulkAsync(super, bulk, None))).Body["count"]!.GetValue<int>());
         Assert.Equal(2, backend.Scalar("SELECT COUNT(*) FROM results WHERE id IN ('result_0101_3', 'result_0102_3') AND published = 0"));
         Assert.Equal(2, backend.Scalar("SELECT COUNT(*) FROM result_statistics WHERE result_id IN ('result_0101_3', 'result_0102_3')"));
+        backend.Scalar("UPDATE registrations SET status = 'pending' WHERE id = 'registration_0105'; SELECT 1");
+        bulk["rows"] = new JsonArray(new JsonObject { ["registrationId"] = "registration_0105", ["score"] = 92 });
+        Assert.Equal(400, (await Call<IAdminResultService>(service => service.SaveBulkAsync(super, bulk, None))).StatusCode);
+        backend.Scalar("UPDATE registrations SET status = 'approved' WHERE id = 'registration_0105'; SELECT 1");
 
         var row = new JsonObject { ["candidateNumber"] = "2026-HZ01-M-0005", ["examCode"] = "ZK2026", ["subjectName"] = "英语", ["score"] = 101, ["published"] = "发布" };
         Assert.Equal(400, (await Call<IAdminResultService>(service => service.ImportAsync(super, new JsonObject { ["rows"] = new JsonArray(row.DeepClone(), row.DeepClone()) }, None))).StatusCode);
@@ -222,6 +226,8 @@ public class SpreadsheetAndResultTests(BackendFixture backend) : IClassFixture<B
 
         using var ledger = Open(await backend.Call<IAdminAdmissionService, AdminDocumentResult>(service => service.ExportAdminLedgerAsync(super, "placements", new Dictionary<string, string> { ["examId"] = Exam }, None)));
         Assert.Equal(22, ledger.Worksheets.First().LastRowUsed()!.RowNumber());
+        using var searched = Open(await backend.Call<IAdminAdmissionService, AdminDocumentResult>(service => service.ExportAdminLedgerAsync(super, "placements", new Dictionary<string, string> { ["examId"] = Exam, ["q"] = "2026-HZ01-M-0001" }, None)));
+        Assert.Equal(3, searched.Worksheets.First().LastRowUsed()!.RowNumber());
         using var reporting = Open(await backend.Call<IAdminAdmissionService, AdminDocumentResult>(service => service.ExportAdmissionSchoolReportingAsync(admissionSchool, Exam, None)));
     }
 }

@@ -39,8 +39,10 @@ internal sealed partial class AdminResultService : IAdminResultService
             // A row that is not an object becomes empty, so its registration lookup fails and it
             // is reported as invalid.
             var row = submittedRows[rowIndex] as JsonObject ?? [];
-            var registration = operational.Registrations.FirstOrDefault(item => item.Id == AdminJson.Text(row["registrationId"]));
-            // A registration appearing twice in one request is rejected.
+            var registration = operational.Registrations.FirstOrDefault(item => item.Id == AdminJson.Text(row["registrationId"])
+                && item.ExamId == exam.Id && item.Status == "approved" && SubjectIds(item).Contains(Text(subject["id"])));
+            // The registration must be an approved one of this exam that chose the subject, and
+            // one appearing twice in one request is rejected.
             if (registration is null || !seenRegistrationIds.Add(registration.Id)) {
                 return Error(400, $"第 {rowIndex + 1} 条考生成绩无效或重复");
             }
